@@ -1,0 +1,15 @@
+#pragma warning disable 1591
+
+[assembly: global::Android.Runtime.ResourceDesignerAttribute("RCLiPoLog.Droid.Resource", IsApplication=true)]
+
+namespace RCLiPoLog.Droid
+{
+	[System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.2.2.120")]
+	public partial class Resource
+	{
+		static Resource()
+		{
+			global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+		}
+	}
+}
