@@ -8,14 +8,13 @@ using Syncfusion.SfCalendar.XForms;
 
 namespace RCLiPoLog
 {
-    [XamlFilePath("Views\\AddFlightPage.xaml")]
     public partial class AddFlightPage : ContentPage
     {
         protected void OnChanged(object sender, EventArgs e)
         {
             // Pack checks run only for a new battery flight. An edited flight keeps its stored
             // packs, so the selectors are not consulted.
-            if (model.Power == Model.fuelTypes.Battery && editedFlight == null)
+            if (model.Power == Model.power.Electric && editedFlight == null)
             {
                 bool blank = false;
                 List<Battery> batteries = Data.GetBatteries();
@@ -122,7 +121,7 @@ namespace RCLiPoLog
             // Check that all packs have been selected and that no packs have been duplicated
             if (startedAsNewFlight)
             {
-                if (model.Power == Model.fuelTypes.Battery)
+                if (model.Power == Model.power.Electric)
                 {
                     bool empty = false;
                     for (int flights = 0; flights < fCount; flights++)
@@ -392,7 +391,7 @@ namespace RCLiPoLog
                 }
 
                 // Need to fill in battery and fuel used before saving
-                if (model.Power == Model.fuelTypes.Battery)
+                if (model.Power == Model.power.Electric)
                 {
                     flight.Batteries = new List<string>();
                     for (int j = 0; j < packCount; j++)
@@ -528,7 +527,7 @@ namespace RCLiPoLog
                     Data.SaveModels(models);
                 }
 
-                if (model.Power == Model.fuelTypes.Battery)
+                if (model.Power == Model.power.Electric)
                 {
                     // Packs are marked per flight, so charge and storage state change once per
                     // flight record.

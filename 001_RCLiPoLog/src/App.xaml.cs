@@ -1,6 +1,3 @@
-using RCLiPoLog.Enums;
-using RCLiPoLog.Utils;
-using RCLiPoLog.ViewModels;
 using Syncfusion.Licensing;
 using Xamarin.Forms;
 

@@ -3,7 +3,6 @@ using Xamarin.Forms.Xaml;
 
 namespace RCLiPoLog
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class BatterySetupPage : ContentPage
     {
         /// <summary>

@@ -27,7 +27,7 @@ namespace RCLiPoLog
         private const int maxCells = 16;
         private const int maxP = 2;
 
-        public BatterySetupPage(bool newBattery, Battery battery)
+        public BatterySetupPage(bool newBattery, Battery battery = null)
         {
             InitializeComponent();
 

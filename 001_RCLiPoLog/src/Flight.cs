@@ -179,7 +179,7 @@ namespace RCLiPoLog
                 if (FuelUsed > 0)
                 {
                     fuelType = "(";
-                    if (Data.options.WetUnits == Options.WetUnitsMl)
+                    if (Data.options.WetUnits == Options.Units.Metric)
                         fuelType += FuelUsed.ToString() + "ml";
                     else
                         fuelType += Util.ConvertmlToGallons(FuelUsed, Data.options.WetUnits).ToString("F3") + " gal";

@@ -250,7 +250,7 @@ namespace RCLiPoLog
 
 			IEnumerable<Flight> list = flights.Where(
 				f => (model == null || f.ModelName == model?.Name)
-					 && (f.Reason == Flight.LogReason.None
+					 && (f.Reason == Flight.LogReason.Flight
 					 || f.Reason == Flight.LogReason.Crash));
 
 			// Only flights with models on current list (remove entries flights with deleted models.
@@ -322,7 +322,7 @@ namespace RCLiPoLog
 
 			IEnumerable<Flight> list = flights.Where(
 				f => (model == null || f.ModelName == model?.Name)
-					 && (f.Reason == Flight.LogReason.None || f.Reason == Flight.LogReason.Crash)
+					 && (f.Reason == Flight.LogReason.Flight || f.Reason == Flight.LogReason.Crash)
 					 && f.Date.Year == selectedYear
 					 && f.Date.Month == selectedMonth);
 
@@ -396,7 +396,7 @@ namespace RCLiPoLog
 			IEnumerable<Flight> list = flights.Where(
 			f => (model == null || f.ModelName == model?.Name)
 				&& f.Date.Year == selectedYear
-				&& (f.Reason == Flight.LogReason.None || f.Reason == Flight.LogReason.Crash));
+				&& (f.Reason == Flight.LogReason.Flight || f.Reason == Flight.LogReason.Crash));
 
 			// Only flights with models on current list (remove entries flights with deleted models.
 			if (model == null)
@@ -471,7 +471,7 @@ namespace RCLiPoLog
 				IEnumerable<Flight> list = flights.Where(
 					f => (model == null || f.ModelName == model?.Name)
 						 && f.Date.Year == y
-						 && (f.Reason == Flight.LogReason.None || f.Reason == Flight.LogReason.Crash));
+						 && (f.Reason == Flight.LogReason.Flight || f.Reason == Flight.LogReason.Crash));
 
 				if (model == null)
 				{
@@ -538,7 +538,7 @@ namespace RCLiPoLog
 			// Other plus 1 per location
 			IEnumerable<Flight> list = flights.Where(
 				f => (model == null || f.ModelName == model?.Name)
-					 && (f.Reason == Flight.LogReason.None || f.Reason == Flight.LogReason.Crash)
+					 && (f.Reason == Flight.LogReason.Flight || f.Reason == Flight.LogReason.Crash)
 
 					 && (f.Date.Year == selectedYear || selectedYearIdx < 1)
 					 && (f.Date.Month == selectedMonth || selectedMonth < 1)
@@ -646,7 +646,7 @@ namespace RCLiPoLog
 
 			IEnumerable<Flight> list = flights.Where(
 				f => (model == null || f.ModelName == model?.Name)
-					 && (f.Reason == Flight.LogReason.None || f.Reason == Flight.LogReason.Crash)
+					 && (f.Reason == Flight.LogReason.Flight || f.Reason == Flight.LogReason.Crash)
 
 					 && (f.Date.Year == selectedYear || selectedYearIdx < 1)
 					 && (f.Date.Month == selectedMonth || selectedMonth < 1)
@@ -737,7 +737,7 @@ namespace RCLiPoLog
 
 			IEnumerable<Flight> list = flights.Where(
 			f => (model == null || f.ModelName == model?.Name)
-				&& (f.Reason == Flight.LogReason.None || f.Reason == Flight.LogReason.Crash));
+				&& (f.Reason == Flight.LogReason.Flight || f.Reason == Flight.LogReason.Crash));
 
 			// Only flights with models on current list (remove entries flights with deleted models.
 			if (model == null)
@@ -819,7 +819,7 @@ namespace RCLiPoLog
 			// Other plus 1 per style
 			IEnumerable<Flight> list = flights.Where(
 				f => (model == null || f.ModelName == model?.Name)
-					 && (f.Reason == Flight.LogReason.None || f.Reason == Flight.LogReason.Crash)
+					 && (f.Reason == Flight.LogReason.Flight || f.Reason == Flight.LogReason.Crash)
 
 					 && (f.Date.Year == selectedYear || selectedYearIdx < 1)
 					 && (f.Date.Month == selectedMonth || selectedMonth < 1)
@@ -925,7 +925,7 @@ namespace RCLiPoLog
 			// Other plus 1 per pilot
 			IEnumerable<Flight> list = flights.Where(
 				f => (model == null || f.ModelName == model?.Name)
-					 && (f.Reason == Flight.LogReason.None || f.Reason == Flight.LogReason.Crash)
+					 && (f.Reason == Flight.LogReason.Flight || f.Reason == Flight.LogReason.Crash)
 
 					 && (f.Date.Year == selectedYear || selectedYearIdx < 1)
 					 && (f.Date.Month == selectedMonth || selectedMonth < 1)

@@ -100,7 +100,7 @@ namespace RCLiPoLog
                 flights = flights.Where(f => f.LocationName == Data.options.FlightLogLocation);
 
             if (filterData.SelectedIndex == 1)
-                flights = flights.Where(f => f.Reason == Flight.LogReason.NoReason || f.Reason == Flight.LogReason.Crash);
+                flights = flights.Where(f => f.Reason == Flight.LogReason.Flight || f.Reason == Flight.LogReason.Crash);
             else if (filterData.SelectedIndex == 2)
                 flights = flights.Where(f => f.Reason == Flight.LogReason.Maintenance || f.Reason == Flight.LogReason.Repaired);
 
@@ -118,7 +118,7 @@ namespace RCLiPoLog
             var flight = e.Item as Flight;
             // Flights and crashes open the flight editor. Maintenance and repair entries open the
             // repair page.
-            if (flight.Reason == Flight.LogReason.Crash || flight.Reason == Flight.LogReason.NoReason)
+            if (flight.Reason == Flight.LogReason.Crash || flight.Reason == Flight.LogReason.Flight)
             {
                 await Navigation.PushAsync(new AddFlightPage(model, flight));
             }

@@ -1,4 +1,3 @@
-using RCLiPoLog.Utils;
 using System.Threading.Tasks;
 
 namespace RCLiPoLog

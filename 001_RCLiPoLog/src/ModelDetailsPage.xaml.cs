@@ -158,9 +158,9 @@ namespace RCLiPoLog
 					if (f.Reason == Flight.LogReason.Crash) crashFound = true;
 					// Only Normal entries count as flights; maintenance, repair and crash entries
 					// are markers, not flights.
-					if (f.Reason == Flight.LogReason.Normal && crashFound == false) crashFlights++;
+					if (f.Reason == Flight.LogReason.Flight && crashFound == false) crashFlights++;
 					if ((f.Reason == Flight.LogReason.Maintenance) || (f.Reason == Flight.LogReason.Repaired)) maintFound = true;
-					else if (f.Reason == Flight.LogReason.Normal && maintFound == false) noflights++;
+					else if (f.Reason == Flight.LogReason.Flight && maintFound == false) noflights++;
 
 					// Both counters are settled once each marker has been seen, so older flights
 					// cannot change the result.

@@ -123,7 +123,7 @@ namespace RCLiPoLog
             string fuelName = "ml";
             // Any non-millilitre wet unit is shown as fluid ounces, both here and in load and save
             // conversions.
-            if (Data.options.WetUnits != Options.wetUnits.mililiters)
+            if (Data.options.WetUnits != Options.Units.Metric)
             {
                 fuelName = "fl.oz";
             }
@@ -272,7 +272,7 @@ namespace RCLiPoLog
                 // so a save can round the stored value.
                 if (oldModel.IsWetFuel)
                 {
-                    if (Data.options.WetUnits == Options.wetUnits.mililiters)
+                    if (Data.options.WetUnits == Options.Units.Metric)
                     {
                         fuelUsage.Text = oldModel.FuelUsage.ToString();
                     }
@@ -650,7 +650,7 @@ namespace RCLiPoLog
             int fuelUsage = 0;
             try 
             { 
-                if (Data.options.WetUnits == Options.wetUnits.mililiters)
+                if (Data.options.WetUnits == Options.Units.Metric)
                 {
                     fuelUsage = Convert.ToInt32(this.fuelUsage.Text);
                 }

@@ -218,6 +218,19 @@ namespace RCLiPoLog {
 			}
 		}
 
+		/// <summary>
+		/// The second line of the pilot list: registration number and default style, when set.
+		/// </summary>
+		[JsonIgnore]
+		public string Description {
+			get {
+				var parts = new List<string>();
+				if (!String.IsNullOrWhiteSpace(RegistrationNo)) parts.Add(Data.Translate("RegistrationNumber") + ": " + RegistrationNo);
+				if (!String.IsNullOrWhiteSpace(DefFlightStyle)) parts.Add(Data.Translate("DefaultStyle") + ": " + DefFlightStyle);
+				return String.Join(", ", parts);
+			}
+		}
+
 		public Pilot() {
 			BirthDate = new DateTime(2000, 1, 1);
 			PhotoRotation = 0.0;

@@ -55,7 +55,7 @@ namespace RCLiPoLog
                     }
                     // Reasons other than Crash and Normal add no flight or time, yet their fuel is
                     // still counted below.
-                    if (flight.Reason == Flight.LogReason.Crash || flight.Reason == Flight.LogReason.Normal)
+                    if (flight.Reason == Flight.LogReason.Crash || flight.Reason == Flight.LogReason.Flight)
                     {
                         flights++;
                         duration = duration.Add(flight.Duration);
@@ -133,7 +133,7 @@ namespace RCLiPoLog
                                 lastcras = flight.Date;
                             crashes++;
                         }
-                        if (flight.Reason == Flight.LogReason.Crash || flight.Reason == Flight.LogReason.Normal)
+                        if (flight.Reason == Flight.LogReason.Crash || flight.Reason == Flight.LogReason.Flight)
                         {
                             flights++;
                             duration = duration.Add(flight.Duration);

@@ -19,7 +19,7 @@ namespace RCLiPoLog
 		string newPhotoPath;
 		double photoRotation;
 
-		public TransmitterSetupPage (ObservableCollection<Transmitter> tranmitters, Transmitter t, bool isNew)
+		public TransmitterSetupPage (ObservableCollection<Transmitter> tranmitters, Transmitter t, bool isNew = false)
 		{
 			InitializeComponent ();
 			isNewTx = isNew;

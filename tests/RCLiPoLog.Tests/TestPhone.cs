@@ -1,0 +1,38 @@
+using System;
+using System.IO;
+using AndroidDevice;
+using RCLiPoLog;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RCLiPoLog.Tests
+{
+    /// <summary>
+    /// Starts the app as the phone does, on a device folder of the test run's own. Data is static and keeps its
+    /// data folder for the whole process, so every test shares that folder; a clean start empties it first.
+    /// </summary>
+    static class TestPhone
+    {
+        public static readonly string DeviceDir = Path.Combine(Path.GetTempPath(), "rclipolog-tests-" + Guid.NewGuid().ToString("N"));
+
+        static bool started;
+
+        public static string DataDir => Path.Combine(DeviceDir, "files");
+
+        /// <summary>Starts (or restarts) the app; with clean, on an empty data folder.</summary>
+        public static Screen Start(bool clean = true)
+        {
+            Environment.SetEnvironmentVariable("RCLIPOLOG_DEVICE_DIR", DeviceDir);
+            Environment.SetEnvironmentVariable("RCLIPOLOG_DROPBOX_DIR", Path.Combine(DeviceDir, "dropbox"));
+            if (clean && Directory.Exists(DeviceDir))
+                Directory.Delete(DeviceDir, true);
+            Directory.CreateDirectory(DataDir);
+            // Before the first start Data isn't loaded yet, and it needs Forms.Init, which the start runs.
+            if (started)
+                Data.ReloadData();
+            started = true;
+            return Phone.Start();
+        }
+    }
+}
