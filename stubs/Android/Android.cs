@@ -126,6 +126,7 @@ namespace Android.Content
     public class Intent : Java.Lang.Object
     {
         public const string ActionMain = "android.intent.action.MAIN";
+        public const string CategoryDefault = "android.intent.category.DEFAULT";
 
         readonly Dictionary<string, object> extras = new Dictionary<string, object>();
 
@@ -221,6 +222,17 @@ namespace Android.App
         public bool MainLauncher { get; set; }
         public LaunchMode LaunchMode { get; set; }
         public ConfigChanges ConfigurationChanges { get; set; }
+    }
+
+    /// <summary>
+    /// An intent the activity takes in the manifest; the text screen delivers tags to the activity itself.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class IntentFilterAttribute : Attribute
+    {
+        public IntentFilterAttribute(string[] actions) { Actions = actions; }
+        public string[] Actions { get; }
+        public string[] Categories { get; set; }
     }
 }
 
