@@ -37,6 +37,7 @@ namespace RCLiPoLog
 
             // Leaving the About tab resets the NFC state, so tag scans go back to their normal
             // handling.
+            Data.tempTagCallback = null;
             Data.disableTagCallback = false;
             Data.NFCPageOpen = false;
 

@@ -649,7 +649,7 @@ namespace RCLiPoLog
                 deleteClicked = true;
 
                 // The photo file is removed only when no other record still points to it. This is
-                // checked against the new path first and the stored path otherwise.
+                // checked against the new path first and then the stored path.
                 if (!string.IsNullOrEmpty(newPhotoPath))
                 {
                     if (!Data.IsPhotoUsed(newPhotoPath))
@@ -657,7 +657,7 @@ namespace RCLiPoLog
                         Data.DeleteFile(newPhotoPath);
                     }
                 }
-                else if (oldBattery != null)
+                if (oldBattery != null)
                 {
                     string newPhotoPath = oldBattery.PhotoPath;
                     if (!string.IsNullOrEmpty(newPhotoPath))

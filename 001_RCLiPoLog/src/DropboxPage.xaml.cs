@@ -23,6 +23,9 @@ namespace RCLiPoLog
 		/// </summary>
 		bool backupFound;
 
+		/// <summary>
+		/// The date of the backup the account holds; a kept backup moves to a folder named by it.
+		/// </summary>
 		DateTime backupDate;
 
 		public DropboxPage()
@@ -135,6 +138,7 @@ namespace RCLiPoLog
 			if (t.Year > 2000)
 			{
 				detailsDropbox.Text = Data.Translate("BackupModified") + ": " + t.ToString();
+				backupDate = t;
 			}
 			else
 				detailsDropbox.Text = Data.Translate("BackupNotFound");
@@ -311,6 +315,7 @@ namespace RCLiPoLog
 				{
 					detailsDropbox.Text = Data.Translate("BackupModified") + ": " + date.ToString();
 					backupFound = true;
+					backupDate = date;
 				}
 				else
 					detailsDropbox.Text = Data.Translate("BackupNotFound");

@@ -112,10 +112,12 @@ namespace RCLiPoLog
             }
 
             // A line needs at least two dates; with zero or one test the chart and its controls
-            // are hidden instead.
+            // are hidden and the no-data text shown instead. Both ways are set, as the page stays
+            // open while tests are deleted or added in the log.
             if (values[0].Count > 1)
             {
                 noData.IsVisible = false;
+                Chart.IsVisible = chartExtras.IsVisible = true;
                 for (int i = 0; i < cellCount; i++)
                 {
                     string cn = (i + 1).ToString();
@@ -141,7 +143,10 @@ namespace RCLiPoLog
                 AddWaterMark(maxY);     // Add watermark after YAxis max scale
             }
             else
+            {
                 Chart.IsVisible = chartExtras.IsVisible = false;
+                noData.IsVisible = true;
+            }
         }
 
         void AddWaterMark(double MaxY)

@@ -273,11 +273,18 @@ namespace AndroidDevice
 				if (x is Label l && LabelText(l) is string s && s.Length > 0) parts.Add(s);
 				else if (x is Button b && !string.IsNullOrEmpty(b.Text)) parts.Add("[" + b.Text + "]");
 				else if (x is Switch sw) parts.Add(sw.IsToggled ? "on" : "off");
+				else if (x is CheckBox cb) parts.Add(cb.IsChecked ? "on" : "off");
+				else if (x is Entry en) parts.Add(en.Text ?? "");
 				foreach (var c in ((IElementController)x).LogicalChildren) Add(c);
 			}
 			if (e != null) Add(e);
 			return string.Join(" | ", parts);
 		}
+
+		/// <summary>The views of type T inside a row's view, in tree order.</summary>
+		static List<T> Inside<T>(Element e) where T : Element =>
+			e == null ? new List<T>() : (e is T t ? new List<T> { t } : new List<T>())
+				.Concat(((IElementController)e).LogicalChildren.SelectMany(Inside<T>)).ToList();
 
 		static string LabelText(Label l) => l.Text ?? l.FormattedText?.ToString();
 
@@ -356,6 +363,11 @@ namespace AndroidDevice
 					{
 						case Entry en: en.Text = third; ((IEntryController)en).SendCompleted(); return null;
 						case Editor ed: ed.Text = third; return null;
+						case ListRow r when r.Cell is ViewCell vc: // a row's entries in order, texts split by '|'
+							var texts = third.Split('|');
+							var entries = Inside<Entry>(vc.View);
+							for (int k = 0; k < texts.Length && k < entries.Count; k++) entries[k].Text = texts[k];
+							return null;
 						case SearchBar sb: sb.Text = third; ((ISearchBarController)sb).OnSearchButtonPressed(); return null;
 						case Stepper st: st.Value = double.Parse(third, CultureInfo.InvariantCulture); return null;
 						case Slider sl: sl.Value = double.Parse(third, CultureInfo.InvariantCulture); return null;
@@ -373,6 +385,8 @@ namespace AndroidDevice
 					{
 						case Switch s: s.IsToggled = !s.IsToggled; return null;
 						case CheckBox c: c.IsChecked = !c.IsChecked; return null;
+						case ListRow r when r.Cell is ViewCell vc && Inside<CheckBox>(vc.View).FirstOrDefault() is CheckBox rc:
+							rc.IsChecked = !rc.IsChecked; return null;
 					}
 					break;
 				case "date":

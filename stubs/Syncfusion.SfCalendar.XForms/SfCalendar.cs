@@ -114,15 +114,16 @@ namespace Syncfusion.SfCalendar.XForms
         }
 
         /// <summary>
-        /// One line for the text screen: view mode, month shown and how many of its days hold entries.
+        /// One line for the text screen: view mode, month shown and how many of its days hold entries, and which.
         /// </summary>
         public string Summary
         {
             get
             {
-                int marked = DataSource == null ? 0 : DataSource.Select(e => e.StartTime.Date)
-                    .Where(d => d.Year == DisplayDate.Year && d.Month == DisplayDate.Month).Distinct().Count();
-                return ViewMode + " " + DisplayDate.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture) + ", " + marked + " marked days";
+                var marked = DataSource == null ? new int[0] : DataSource.Select(e => e.StartTime.Date)
+                    .Where(d => d.Year == DisplayDate.Year && d.Month == DisplayDate.Month).Distinct().Select(d => d.Day).OrderBy(d => d).ToArray();
+                return ViewMode + " " + DisplayDate.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture) + ", " + marked.Length + " marked days"
+                    + (marked.Length > 0 ? " (" + string.Join(", ", marked) + ")" : "");
             }
         }
     }
