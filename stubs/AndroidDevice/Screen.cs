@@ -168,6 +168,8 @@ namespace AndroidDevice
 			shown = now;
 			foreach (var p in Enumerable.Reverse(old).Where(p => !now.Contains(p))) p.SendDisappearing();
 			foreach (var p in now.Where(p => !old.Contains(p))) p.SendAppearing();
+			// The renderer gives each page shown the display's size in device-independent units.
+			foreach (var p in now) p.Layout(new Rectangle(0, 0, 1080 / 2.625, 1920 / 2.625));
 			return true;
 		}
 

@@ -172,7 +172,7 @@ namespace RCLiPoLog.Tests
             Assert.Contains("ListView: 2 items", t);
             Do(s, "back");
             Assert.Equal(new[] { "Aerobatics", "Scale" }, Data.options.Styles.Select(x => x.style));
-            t = Do(s, "tab 2", "tap 2", "tap 12");
+            t = Do(s, "tab 2", "tap 5", "tap 12");
             Assert.Contains("Picker: Flight styles =  (0 Aerobatics|1 Scale)", t);
             Assert.Empty(s.Errors);
         }
@@ -185,15 +185,15 @@ namespace RCLiPoLog.Tests
             AddModel(s, 2, "Old");
             AddModel(s, 3, "Live");
             Do(s, "back", "tap 3", "tap 2", "type 2 P1", "pick 4 0", "type 6 2200", "pick 8 2", "type 11 25", "type 23 0.454", "tap 37", "back");
-            Do(s, "tab 2", "tap 3", "tap 15", "answer Yes", "back");       // retire Old
+            Do(s, "tab 2", "tap 6", "tap 15", "answer Yes", "back");       // retire Old
             Assert.Contains("- Old | Retired", s.Show());
             Do(s, "tab 4", "tap 8", "pick 55 1", "pick 59 2", "toggle 9", "toggle 5", "tap 61");
             s = TestPhone.Start(false);
             Assert.Equal(Theme.Dark, Data.CurrentTheme);                      // day-mode phone, inverted
             var t = Do(s, "tab 2");
             Assert.DoesNotContain("Old", t);
-            Assert.Contains("Temperature(F)", Do(s, "tap 2", "tap 12"));
-            Assert.Contains("Label: 1.00lb", Do(s, "back", "back", "tab 3", "tap 3"));
+            Assert.Contains("Temperature(F)", Do(s, "tap 5", "tap 12"));
+            Assert.Contains("Label: 1.00lb", Do(s, "back", "back", "tab 3", "tap 6"));
             Assert.Empty(s.Errors);
         }
 
