@@ -13,11 +13,7 @@ namespace RCLiPoLog.Tests
     /// </summary>
     public class DataTests
     {
-        static string Tap(Screen screen, string button)
-        {
-            var line = screen.Show().Split('\n').First(l => l.Contains("] Button: " + button));
-            return screen.Run("tap " + line.Substring(1, line.IndexOf(']') - 1));
-        }
+        static string Tap(Screen screen, string button) => screen.Run("tap " + TestPhone.N(screen.Show(), "] Button: " + button));
 
         static List<Model> Models(params string[] names) => names.Select(n => new Model { Name = n }).ToList();
 

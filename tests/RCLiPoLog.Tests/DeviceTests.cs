@@ -18,8 +18,7 @@ namespace RCLiPoLog.Tests
         /// after it with next (a label's field).</summary>
         static string On(Screen screen, string text, string command = "tap", string arg = null, int next = 0)
         {
-            var line = screen.Show().Split('\n').First(l => l.StartsWith("[") && l.Contains(text));
-            int n = int.Parse(line.Substring(1, line.IndexOf(']') - 1)) + next;
+            int n = int.Parse(TestPhone.N(screen.Show(), text)) + next;
             return screen.Run(command + " " + n + (arg == null ? "" : " " + arg));
         }
 

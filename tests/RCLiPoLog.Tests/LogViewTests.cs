@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using AndroidDevice;
 using Xunit;
+using static RCLiPoLog.Tests.TestPhone;
 
 namespace RCLiPoLog.Tests
 {
@@ -21,17 +22,7 @@ namespace RCLiPoLog.Tests
         static Flight Fly(string model, int pilot, string site, string style, DateTime date, int minutes, string pack) =>
             new Flight(0) { ModelName = model, PilotID = pilot, LocationName = site, Style = style, Date = date, Duration = TimeSpan.FromMinutes(minutes), Batteries = { pack } };
 
-        /// <summary>The number of the first element line of the page that contains text.</summary>
-        static string N(string page, string text) =>
-            (page.Split('\n').FirstOrDefault(l => l.StartsWith("[") && l.Contains(text)) ?? throw new Exception(text + " not on\n" + page)).Split(']')[0].TrimStart('[');
 
-        /// <summary>Picks the named item of the picker whose line contains picker.</summary>
-        static string Pick(Screen s, string page, string picker, string item)
-        {
-            var line = page.Split('\n').First(l => l.StartsWith("[") && l.Contains(picker));
-            var index = Regex.Match(line, @"[(|](\d+) " + Regex.Escape(item) + @"[|)]").Groups[1].Value;
-            return s.Run($"pick {N(page, picker)} {index}");
-        }
 
         static string Tap(Screen s, string page, string text) => s.Run("tap " + N(page, text));
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using AndroidDevice;
 using Xunit;
+using static RCLiPoLog.Tests.TestPhone;
 
 namespace RCLiPoLog.Tests
 {
@@ -36,17 +37,7 @@ namespace RCLiPoLog.Tests
             return screen;
         }
 
-        /// <summary>The number of the first element line of the page that contains text.</summary>
-        static string N(string page, string text) =>
-            page.Split('\n').First(l => l.StartsWith("[") && l.Contains(text)).Split(']')[0].TrimStart('[');
 
-        /// <summary>Picks the named item of the picker whose line contains picker.</summary>
-        static string Pick(Screen s, string page, string picker, string item)
-        {
-            var line = page.Split('\n').First(l => l.StartsWith("[") && l.Contains(picker));
-            var index = Regex.Match(line, @"[(|](\d+) " + Regex.Escape(item) + @"[|)]").Groups[1].Value;
-            return s.Run($"pick {N(page, picker)} {index}");
-        }
 
         static Battery Bat(string name) => Data.GetBatteries().Single(b => b.Name == name);
         static Model Mdl(string name) => Data.GetModels().Single(m => m.Name == name);

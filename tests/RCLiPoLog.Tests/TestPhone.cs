@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using AndroidDevice;
 using RCLiPoLog;
 using Xunit;
@@ -33,6 +35,18 @@ namespace RCLiPoLog.Tests
                 Data.ReloadData();
             started = true;
             return Phone.Start();
+        }
+
+        /// <summary>The number of the first element line of the page that contains text.</summary>
+        public static string N(string page, string text) =>
+            (page.Split('\n').FirstOrDefault(l => l.StartsWith("[") && l.Contains(text)) ?? throw new Exception(text + " not on\n" + page)).Split(']')[0].TrimStart('[');
+
+        /// <summary>Picks the named item of the picker whose line contains picker.</summary>
+        public static string Pick(Screen s, string page, string picker, string item)
+        {
+            var line = page.Split('\n').First(l => l.StartsWith("[") && l.Contains(picker));
+            var index = Regex.Match(line, @"[(|](\d+) " + Regex.Escape(item) + @"[|)]").Groups[1].Value;
+            return s.Run($"pick {N(page, picker)} {index}");
         }
     }
 }
