@@ -413,7 +413,9 @@ namespace AndroidDevice
 					break;
 				case "tab":
 					var tabbed = Chain().OfType<TabbedPage>().LastOrDefault() ?? throw new CommandException("no tabs");
-					tabbed.CurrentPage = tabbed.Children[int.Parse(arg) - 1];
+					int tab = int.Parse(arg) - 1;
+					if (tab < 0 || tab >= tabbed.Children.Count) throw new CommandException("no tab " + arg);
+					tabbed.CurrentPage = tabbed.Children[tab];
 					return null;
 				case "back":
 					var chain = Chain();
