@@ -153,8 +153,6 @@ namespace Android.Content
             return this;
         }
 
-        public bool HasExtra(string name) => extras.ContainsKey(name);
-
         public byte[] GetByteArrayExtra(string name) => extras.TryGetValue(name, out object v) ? v as byte[] : null;
 
         public IParcelable GetParcelableExtra(string name) => extras.TryGetValue(name, out object v) ? v as IParcelable : null;

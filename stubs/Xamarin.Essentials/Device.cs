@@ -54,8 +54,6 @@ namespace Xamarin.Essentials
             Console.Out.WriteLine("OPEN " + uri);
             return Task.CompletedTask;
         }
-
-        public static Task OpenAsync(string uri) => OpenAsync(new Uri(uri));
     }
 
     public enum NavigationMode { None, Default, Bicycling, Driving, Transit, Walking }
@@ -97,8 +95,6 @@ namespace Xamarin.Essentials
         public double Latitude { get; set; }
 
         public double Longitude { get; set; }
-
-        public DateTimeOffset Timestamp { get; set; }
     }
 
     public enum GeolocationAccuracy { Default, Lowest, Low, Medium, High, Best }
@@ -135,10 +131,6 @@ namespace Xamarin.Essentials
     /// </summary>
     public static class Geolocation
     {
-        public static Task<Location> GetLastKnownLocationAsync() => Fix();
-
-        public static Task<Location> GetLocationAsync() => Fix();
-
         public static Task<Location> GetLocationAsync(GeolocationRequest request) => Fix();
 
         static Task<Location> Fix()
@@ -148,7 +140,7 @@ namespace Xamarin.Essentials
             if (parts.Length == 2
                 && double.TryParse(parts[0].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double lat)
                 && double.TryParse(parts[1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double lon))
-                return Task.FromResult(new Location(lat, lon) { Timestamp = DateTimeOffset.Now });
+                return Task.FromResult(new Location(lat, lon));
             return Task.FromException<Location>(new FeatureNotEnabledException("Location services are not enabled on the device."));
         }
     }
@@ -165,27 +157,14 @@ namespace Xamarin.Essentials
             public virtual Task<PermissionStatus> CheckStatusAsync() => Task.FromResult(PermissionStatus.Granted);
 
             public virtual Task<PermissionStatus> RequestAsync() => Task.FromResult(PermissionStatus.Granted);
-
-            public virtual bool ShouldShowRationale() => false;
         }
 
         public class Camera : BasePermission { }
-
-        public class Photos : BasePermission { }
-
-        public class StorageRead : BasePermission { }
-
-        public class StorageWrite : BasePermission { }
-
-        public class LocationWhenInUse : BasePermission { }
 
         public static Task<PermissionStatus> CheckStatusAsync<TPermission>() where TPermission : BasePermission, new()
             => new TPermission().CheckStatusAsync();
 
         public static Task<PermissionStatus> RequestAsync<TPermission>() where TPermission : BasePermission, new()
             => new TPermission().RequestAsync();
-
-        public static bool ShouldShowRationale<TPermission>() where TPermission : BasePermission, new()
-            => new TPermission().ShouldShowRationale();
     }
 }
