@@ -125,21 +125,16 @@ namespace Android.Content
     /// </summary>
     public class Intent : Java.Lang.Object
     {
-        public const string ActionMain = "android.intent.action.MAIN";
         public const string CategoryDefault = "android.intent.category.DEFAULT";
 
         readonly Dictionary<string, object> extras = new Dictionary<string, object>();
-
-        public Intent()
-        {
-        }
 
         public Intent(string action)
         {
             Action = action;
         }
 
-        public string Action { get; set; }
+        public string Action { get; }
 
         public Intent PutExtra(string name, Java.Lang.Object value)
         {
@@ -174,10 +169,6 @@ namespace Android.App
     /// </summary>
     public class Activity : Context
     {
-        public Intent Intent { get; set; }
-
-        public bool IsFinishing { get; private set; }
-
         protected virtual void OnCreate(Bundle savedInstanceState)
         {
         }
@@ -190,22 +181,11 @@ namespace Android.App
         {
         }
 
-        public virtual void Finish() => IsFinishing = true;
-
         /// <summary>Launcher entry: the activity is created.</summary>
-        public void PerformCreate(Bundle savedInstanceState)
-        {
-            if (Intent == null)
-                Intent = new Intent(Intent.ActionMain);
-            OnCreate(savedInstanceState);
-        }
+        public void PerformCreate(Bundle savedInstanceState) => OnCreate(savedInstanceState);
 
         /// <summary>Launcher entry: an intent (e.g. an NFC tag) arrives at the running activity.</summary>
-        public void PerformNewIntent(Intent intent)
-        {
-            Intent = intent;
-            OnNewIntent(intent);
-        }
+        public void PerformNewIntent(Intent intent) => OnNewIntent(intent);
 
         /// <summary>Launcher entry: the activity comes to the front.</summary>
         public void PerformResume() => OnResume();
@@ -215,8 +195,6 @@ namespace Android.App
     public sealed class ActivityAttribute : Attribute
     {
         public string Label { get; set; }
-        public string Icon { get; set; }
-        public string Theme { get; set; }
         public bool MainLauncher { get; set; }
         public LaunchMode LaunchMode { get; set; }
         public ConfigChanges ConfigurationChanges { get; set; }
@@ -228,8 +206,7 @@ namespace Android.App
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class IntentFilterAttribute : Attribute
     {
-        public IntentFilterAttribute(string[] actions) { Actions = actions; }
-        public string[] Actions { get; }
+        public IntentFilterAttribute(string[] actions) { }
         public string[] Categories { get; set; }
     }
 }

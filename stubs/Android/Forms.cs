@@ -27,14 +27,8 @@ namespace Xamarin.Forms
     {
         public static bool IsInitialized { get; private set; }
 
-        /// <summary>
-        /// The activity Forms was started from.
-        /// </summary>
-        public static Context Context { get; private set; }
-
         public static void Init(Context activity, Bundle bundle)
         {
-            Context = activity;
             Device.PlatformServices = new AndroidPlatformServices();
             Device.Info = new AndroidDeviceInfo();
             Device.SetIdiom(TargetIdiom.Phone);
@@ -184,7 +178,6 @@ namespace Xamarin.Forms
         public void QuitApplication()
         {
             Console.Out.WriteLine("QUIT");
-            (Forms.Context as Android.App.Activity)?.Finish();
         }
 
         /// <summary>
@@ -301,12 +294,6 @@ namespace Xamarin.Forms.Platform.Android
     {
         static readonly ConcurrentQueue<Action> queue = new ConcurrentQueue<Action>();
 
-        /// <summary>
-        /// A context that posts to this queue; install it on the pumping thread so that awaits in
-        /// UI code resume there, as on the phone's main looper.
-        /// </summary>
-        public static SynchronizationContext SynchronizationContext { get; } = new QueueContext();
-
         public static void Post(Action action) => queue.Enqueue(action);
 
         /// <summary>
@@ -322,13 +309,6 @@ namespace Xamarin.Forms.Platform.Android
             }
             return ran;
         }
-
-        sealed class QueueContext : SynchronizationContext
-        {
-            public override void Post(SendOrPostCallback d, object state) => MainThread.Post(() => d(state));
-
-            public override SynchronizationContext CreateCopy() => this;
-        }
     }
 
     /// <summary>
@@ -338,13 +318,10 @@ namespace Xamarin.Forms.Platform.Android
     {
         public static Application LoadedApplication { get; private set; }
 
-        public static event Action<Application> ApplicationLoaded;
-
         protected void LoadApplication(Application application)
         {
             LoadedApplication = application ?? throw new ArgumentNullException(nameof(application));
             Application.Current = application;
-            ApplicationLoaded?.Invoke(application);
             application.SendStart();
         }
 

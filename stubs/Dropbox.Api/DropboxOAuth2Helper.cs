@@ -13,7 +13,6 @@ namespace Dropbox.Api
     public class OAuth2Response
     {
         public string AccessToken { get; internal set; }
-        public string Uid { get; internal set; }
         public string State { get; internal set; }
     }
 
@@ -33,7 +32,7 @@ namespace Dropbox.Api
         }
 
         /// <summary>
-        /// Reads access_token, uid and state from the fragment of the redirect address; ArgumentException when it
+        /// Reads access_token and state from the fragment of the redirect address; ArgumentException when it
         /// holds no token.
         /// </summary>
         public static OAuth2Response ParseTokenFragment(Uri redirectedUri)
@@ -47,9 +46,8 @@ namespace Dropbox.Api
             }
             if (!values.TryGetValue("access_token", out string token) || token.Length == 0)
                 throw new ArgumentException("The redirect address holds no access token.", nameof(redirectedUri));
-            values.TryGetValue("uid", out string uid);
             values.TryGetValue("state", out string state);
-            return new OAuth2Response { AccessToken = token, Uid = uid, State = state };
+            return new OAuth2Response { AccessToken = token, State = state };
         }
     }
 }

@@ -18,7 +18,6 @@ namespace Plugin.InAppBilling
     /// </summary>
     public class InAppBillingPurchase
     {
-        public string ProductId { get; set; }
         public string PurchaseToken { get; set; }
         public PurchaseState State { get; set; }
     }
@@ -45,7 +44,6 @@ namespace Plugin.InAppBilling
         Task DisconnectAsync();
         Task<InAppBillingPurchase> PurchaseAsync(string productId, ItemType itemType, string obfuscatedAccountId = null, string obfuscatedProfileId = null, string subOfferToken = null);
         Task<IEnumerable<(string Id, bool Success)>> FinalizePurchaseAsync(params string[] transactionIdentifier);
-        Task<IEnumerable<InAppBillingPurchase>> GetPurchasesAsync(ItemType itemType);
     }
 
     /// <summary>
@@ -87,7 +85,7 @@ namespace Plugin.InAppBilling
         {
             if (AlreadyOwned.Contains(productId))
                 throw new InAppBillingPurchaseException(PurchaseError.AlreadyOwned);
-            return Task.FromResult(Owned.Contains(productId) ? NewPurchase(productId) : null);
+            return Task.FromResult(Owned.Contains(productId) ? NewPurchase() : null);
         }
 
         public Task<IEnumerable<(string Id, bool Success)>> FinalizePurchaseAsync(params string[] transactionIdentifier)
@@ -95,14 +93,9 @@ namespace Plugin.InAppBilling
             return Task.FromResult(transactionIdentifier.Select(t => (t, true)));
         }
 
-        public Task<IEnumerable<InAppBillingPurchase>> GetPurchasesAsync(ItemType itemType)
+        static InAppBillingPurchase NewPurchase()
         {
-            return Task.FromResult(Owned.Union(AlreadyOwned).Select(NewPurchase).ToList().AsEnumerable());
-        }
-
-        static InAppBillingPurchase NewPurchase(string productId)
-        {
-            return new InAppBillingPurchase { ProductId = productId, PurchaseToken = Guid.NewGuid().ToString("N"), State = PurchaseState.Purchased };
+            return new InAppBillingPurchase { PurchaseToken = Guid.NewGuid().ToString("N"), State = PurchaseState.Purchased };
         }
 
         public void Dispose()

@@ -41,13 +41,11 @@ namespace Syncfusion.SfCalendar.XForms
 
     public class MonthChangedEventArgs : EventArgs
     {
-        public MonthChangedEventArgs(DateTime previousValue, DateTime currentValue)
+        public MonthChangedEventArgs(DateTime currentValue)
         {
-            PreviousValue = previousValue;
             CurrentValue = currentValue;
         }
 
-        public DateTime PreviousValue { get; }
         public DateTime CurrentValue { get; }
     }
 
@@ -106,9 +104,8 @@ namespace Syncfusion.SfCalendar.XForms
             var month = new DateTime(date.Year, date.Month, 1);
             if (month != DisplayDate)
             {
-                var previous = DisplayDate;
                 DisplayDate = month;
-                MonthChanged?.Invoke(this, new MonthChangedEventArgs(previous, month));
+                MonthChanged?.Invoke(this, new MonthChangedEventArgs(month));
             }
             OnCalendarTapped?.Invoke(this, new CalendarTappedEventArgs(date));
         }

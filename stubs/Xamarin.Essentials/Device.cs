@@ -8,30 +8,24 @@ using System.Threading.Tasks;
 namespace Xamarin.Essentials
 {
     /// <summary>
-    /// Size and density of a display.
+    /// Height of a display.
     /// </summary>
     public readonly struct DisplayInfo
     {
-        public DisplayInfo(double width, double height, double density)
+        public DisplayInfo(double height)
         {
-            Width = width;
             Height = height;
-            Density = density;
         }
 
-        public double Width { get; }
-
         public double Height { get; }
-
-        public double Density { get; }
     }
 
     /// <summary>
-    /// The phone's screen: 1080x1920 pixels at density 2.625.
+    /// The phone's screen: 1920 pixels high.
     /// </summary>
     public static class DeviceDisplay
     {
-        public static DisplayInfo MainDisplayInfo => new DisplayInfo(1080, 1920, 2.625);
+        public static DisplayInfo MainDisplayInfo => new DisplayInfo(1920);
     }
 
     /// <summary>
@@ -60,8 +54,6 @@ namespace Xamarin.Essentials
 
     public class MapLaunchOptions
     {
-        public string Name { get; set; }
-
         public NavigationMode NavigationMode { get; set; }
     }
 
@@ -99,21 +91,14 @@ namespace Xamarin.Essentials
 
     public enum GeolocationAccuracy { Default, Lowest, Low, Medium, High, Best }
 
+    /// <summary>
+    /// How the position is asked for; the stand-in's position does not depend on it.
+    /// </summary>
     public class GeolocationRequest
     {
-        public GeolocationRequest()
-        {
-        }
-
         public GeolocationRequest(GeolocationAccuracy accuracy, TimeSpan timeout)
         {
-            DesiredAccuracy = accuracy;
-            Timeout = timeout;
         }
-
-        public GeolocationAccuracy DesiredAccuracy { get; set; }
-
-        public TimeSpan Timeout { get; set; }
     }
 
     /// <summary>

@@ -31,40 +31,31 @@ namespace Xamarin.Forms.Maps
     }
 
     /// <summary>
-    /// A distance, kept in metres.
+    /// A distance; nothing reads its length, so none is kept.
     /// </summary>
     public struct Distance
     {
-        public Distance(double meters)
-        {
-            Meters = meters;
-        }
-
-        public double Meters { get; }
-
         public static Distance FromMiles(double miles)
         {
-            return new Distance(miles * 1609.344);
+            return new Distance();
         }
     }
 
     /// <summary>
-    /// A region of the map: its centre and radius.
+    /// A region of the map: its centre (the radius is not kept, as nothing reads it).
     /// </summary>
     public sealed class MapSpan
     {
-        public MapSpan(Position center, Distance radius)
+        MapSpan(Position center)
         {
             Center = center;
-            Radius = radius;
         }
 
         public Position Center { get; }
-        public Distance Radius { get; }
 
         public static MapSpan FromCenterAndRadius(Position center, Distance radius)
         {
-            return new MapSpan(center, radius);
+            return new MapSpan(center);
         }
     }
 

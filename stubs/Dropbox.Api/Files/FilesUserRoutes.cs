@@ -28,7 +28,7 @@ namespace Dropbox.Api.Files.Routes
                 if (!Directory.Exists(dir))
                     throw new IOException("path/not_found/ " + path);
                 var entries = Directory.EnumerateFileSystemEntries(dir, "*", recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly)
-                    .OrderBy(e => e, StringComparer.Ordinal).Select(e => Describe(account, e)).ToList();
+                    .OrderBy(e => e, StringComparer.Ordinal).Select(Describe).ToList();
                 return new ListFolderResult { Entries = entries };
             });
         }
@@ -48,12 +48,12 @@ namespace Dropbox.Api.Files.Routes
                 Directory.CreateDirectory(Path.GetDirectoryName(file));
                 using (var stream = File.Create(file))
                     body?.CopyTo(stream);
-                return (FileMetadata)Describe(account, file);
+                return (FileMetadata)Describe(file);
             });
         }
 
         /// <summary>
-        /// The file's metadata and content.
+        /// The file's content.
         /// </summary>
         public Task<Stone.IDownloadResponse<FileMetadata>> DownloadAsync(string path)
         {
@@ -63,16 +63,16 @@ namespace Dropbox.Api.Files.Routes
                 string file = Local(account, path);
                 if (!File.Exists(file))
                     throw new IOException("path/not_found/ " + path);
-                return new Stone.DownloadResponse<FileMetadata>((FileMetadata)Describe(account, file), File.ReadAllBytes(file));
+                return new Stone.DownloadResponse<FileMetadata>(File.ReadAllBytes(file));
             });
         }
 
         /// <summary>
         /// Moves a file or folder to a path that does not exist yet, making the folders on the way.
         /// </summary>
-        public Task<RelocationResult> MoveV2Async(string fromPath, string toPath, bool allowSharedFolder = false, bool autorename = false, bool allowOwnershipTransfer = false)
+        public Task MoveV2Async(string fromPath, string toPath, bool allowSharedFolder = false, bool autorename = false, bool allowOwnershipTransfer = false)
         {
-            return Run(() =>
+            return Run<object>(() =>
             {
                 string account = Account();
                 string from = Local(account, fromPath), to = Local(account, toPath);
@@ -85,7 +85,7 @@ namespace Dropbox.Api.Files.Routes
                     Directory.Move(from, to);
                 else
                     File.Move(from, to);
-                return new RelocationResult { Metadata = Describe(account, to) };
+                return null;
             });
         }
 
@@ -119,17 +119,15 @@ namespace Dropbox.Api.Files.Routes
             return local;
         }
 
-        static Metadata Describe(string account, string local)
+        static Metadata Describe(string local)
         {
-            string pathDisplay = local.Substring(account.Length).Replace(Path.DirectorySeparatorChar, '/');
             if (Directory.Exists(local))
-                return new FolderMetadata { Name = Path.GetFileName(local), PathDisplay = pathDisplay };
+                return new Metadata { Name = Path.GetFileName(local) };
             var info = new FileInfo(local);
             long ticks = info.LastWriteTimeUtc.Ticks;
             return new FileMetadata
             {
                 Name = info.Name,
-                PathDisplay = pathDisplay,
                 Size = (ulong)info.Length,
                 ClientModified = new DateTime(ticks - ticks % TimeSpan.TicksPerSecond, DateTimeKind.Utc)
             };

@@ -10,10 +10,6 @@ namespace Dropbox.Api.Files
     public class Metadata
     {
         public string Name { get; internal set; }
-        /// <summary>
-        /// The path from the account's top, "/Folder/name", as stored.
-        /// </summary>
-        public string PathDisplay { get; internal set; }
         public bool IsFile => this is FileMetadata;
         public FileMetadata AsFile => this as FileMetadata;
     }
@@ -27,18 +23,9 @@ namespace Dropbox.Api.Files
         public DateTime ClientModified { get; internal set; }
     }
 
-    public class FolderMetadata : Metadata
-    {
-    }
-
     public class ListFolderResult
     {
         public IList<Metadata> Entries { get; internal set; }
-    }
-
-    public class RelocationResult
-    {
-        public Metadata Metadata { get; internal set; }
     }
 
     /// <summary>
