@@ -284,20 +284,29 @@ namespace RCLiPoLog
         public static bool NFCEnabled { get { return files.IsNFCEnabled(); } }
 
         /// <summary>
-        /// Entry of the platform's NFC code with a tag's hex id. Ignored while disableTagCallback;
-        /// a page's own handler comes first; else the battery and model tabs handle a tag they
-        /// hold, and the NFC page opens for any other tag or while tagging is not bought.
+        /// Entry of the platform's NFC code with a tag's hex id. Ignored while disableTagCallback.
+        /// While tagging is not bought a tag reaches only the NFC page: its own handler while it is
+        /// open, else it opens. Once bought, a page's own handler comes first; else the battery and
+        /// model tabs handle a tag they hold, and the NFC page opens for any other tag.
         /// </summary>
         public static void ProcessTagID(string tagId)
         {
             if (disableTagCallback)
                 return;
+            if (!tagsActivated)
+            {
+                if (NFCPageOpen)
+                    tempTagCallback?.Invoke(tagId);
+                else
+                    showNFCPageCallback?.Invoke(tagId);
+                return;
+            }
             if (tempTagCallback != null)
             {
                 tempTagCallback(tagId);
                 return;
             }
-            if (tagsActivated && (GetBatteries().Any(b => b.TagID == tagId) || GetModels().Any(m => m.TagID == tagId)))
+            if (GetBatteries().Any(b => b.TagID == tagId) || GetModels().Any(m => m.TagID == tagId))
             {
                 batteryTagCallback?.Invoke(tagId);
                 modelTagCallback?.Invoke(tagId);

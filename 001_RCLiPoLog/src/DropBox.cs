@@ -14,7 +14,21 @@ namespace RCLiPoLog
         private static DropboxClient dbx = null;
         private static string DBBackupFolder = "/RCLiPoLogBackup";		// this is where we look to see if there is a backup from another app device
         private static string DBPreviousFolder = "/RCLiPoLogPrevious ";  // this gets the backup when the next backup is made
-        private static string DBAccessToken = string.Empty;
+        private static string dbAccessToken = string.Empty;
+        /// <summary>
+        /// The token signed in now. The client follows it: another token drops the client built
+        /// for the old one.
+        /// </summary>
+        private static string DBAccessToken
+        {
+            get { return dbAccessToken; }
+            set
+            {
+                if (value != dbAccessToken)
+                    dbx = null;
+                dbAccessToken = value;
+            }
+        }
         private static ListFolderResult dbFileList = null;
 
         public static bool BackupFiles(string accessToken, DateTime date, ProgressBar progressBar)
@@ -53,8 +67,7 @@ namespace RCLiPoLog
             if (Device.RuntimePlatform == Device.iOS)
                 ResizeAllPhotos();
 
-            // The client is built once and kept. A different token passed later does not replace
-            // it.
+            // The client is built for the token in use and kept until another token is set.
             if (dbx == null)
                 dbx = new Dropbox.Api.DropboxClient(DBAccessToken);
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Android.Graphics;
 using Android.Nfc;
 using Xamarin.Essentials;
 
@@ -79,10 +80,26 @@ namespace RCLiPoLog.Droid
         }
 
         /// <summary>
-        /// No image library on this device: nothing is resized, and callers keep the picture as it
-        /// is.
+        /// The longest side, in pixels, that a stored photo keeps.
         /// </summary>
-        public bool ResizeImage(string srcpath, string dstpath) => false;
+        const int MaxPhotoSize = 1024;
+
+        /// <summary>
+        /// Writes the picture as a JPEG to dstpath, which may be srcpath, scaled down when its longer
+        /// side is over MaxPhotoSize. False when the picture can't be read or decoded.
+        /// </summary>
+        public bool ResizeImage(string srcpath, string dstpath)
+        {
+            Bitmap bitmap = BitmapFactory.DecodeFile(InData(srcpath));
+            if (bitmap == null)
+                return false;
+            int longer = Math.Max(bitmap.Width, bitmap.Height);
+            if (longer > MaxPhotoSize)
+                bitmap = Bitmap.CreateScaledBitmap(bitmap, bitmap.Width * MaxPhotoSize / longer, bitmap.Height * MaxPhotoSize / longer, true);
+            using (var stream = File.Create(InData(dstpath)))
+                bitmap.Compress(Bitmap.CompressFormat.Jpeg, 90, stream);
+            return true;
+        }
 
         public Stream OpenStream(string path) => File.OpenRead(InData(path));
 

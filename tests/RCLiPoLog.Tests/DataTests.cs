@@ -137,7 +137,20 @@ namespace RCLiPoLog.Tests
                 Data.SaveBatteries(new List<Battery> { new Battery { Name = "Pack", TagID = "04A1" } });
                 Data.SaveModels(new List<Model> { new Model { Name = "Plane", TagID = "05B2" } });
 
-                // Tagging not bought: even a known tag opens the NFC page, which then ignores tags.
+                // Tagging not bought: a page's own handler gets no tag, the NFC page opens instead.
+                screen.Run("tab 4");
+                screen.Run("tap 3");
+                screen.Run("tap 2");
+                Assert.Contains("Tag unassigned.", screen.Run("nfc 0B0C"));
+                screen.Run("back");
+                screen.Run("back");
+                screen.Run("back");
+                Assert.Equal("04A1", Data.GetBatteries().Single().TagID);
+                // The NFC page opened without a tag shows each tag read; opened by a known tag, it then ignores tags.
+                screen.Run("tab 1");
+                Assert.Contains("== NFC ==", Tap(screen, "NFC Tag Information"));
+                Assert.Contains("Label: 0B0D", screen.Run("nfc 0B0D"));
+                screen.Run("back");
                 var nfc = screen.Run("nfc 04A1");
                 Assert.Contains("== NFC ==", nfc);
                 Assert.Contains("Assigned to battery: Pack", nfc);

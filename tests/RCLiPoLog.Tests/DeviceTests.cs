@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using AndroidDevice;
 using Plugin.InAppBilling;
+using SkiaSharp;
 using Xunit;
 
 namespace RCLiPoLog.Tests
@@ -176,23 +177,28 @@ namespace RCLiPoLog.Tests
         }
 
         [Fact]
-        public void PhotosAreCopiedIntoTheDataFolderRotatedAndDeletedWithTheirLastUser()
+        public void PhotosAreResizedOrCopiedIntoTheDataFolderRotatedAndDeletedWithTheirLastUser()
         {
             var screen = TestPhone.Start();
-            string picture = Path.Combine(TestPhone.DeviceDir, "p.png");
+            string big = Path.Combine(TestPhone.DeviceDir, "big.png");
+            using (var bitmap = new SKBitmap(2048, 1536))
+            using (var file = File.Create(big))
+                bitmap.Encode(file, SKEncodedImageFormat.Png, 100);
+            string picture = Path.Combine(TestPhone.DeviceDir, "p.png");   // not a picture: copied as it is
             File.WriteAllBytes(picture, new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A });
             Data.SaveBatteries(new List<Battery> { Pack("B1") });
             Data.SaveModels(new List<Model> { Plane("M1") });
             screen.Run("tab 4");
             On(screen, "Model setup");
             On(screen, "- M1");
-            screen.Run("photo " + picture);
+            screen.Run("photo " + big);
             On(screen, "Take photo");
             On(screen, "Save");
             screen.Run("back");
             string taken = Data.GetModels()[0].PhotoPath;
-            Assert.Equal(Path.Combine(TestPhone.DataDir, "p.png"), taken);
-            Assert.True(File.Exists(taken));
+            Assert.Equal(Path.Combine(TestPhone.DataDir, "big.png"), taken);
+            using (var resized = SKBitmap.Decode(taken))
+                Assert.Equal((1024, 768), (resized.Width, resized.Height));
             Assert.Empty(Directory.GetFiles(Path.Combine(TestPhone.DeviceDir, "cache")));
 
             On(screen, "Battery setup");
@@ -203,7 +209,7 @@ namespace RCLiPoLog.Tests
             On(screen, "Save");
             var b1 = Data.GetBatteries()[0];
             string picked = b1.PhotoPath;
-            Assert.Equal((Path.Combine(TestPhone.DataDir, "p_1.png"), 90.0), (picked, b1.PhotoRotation));
+            Assert.Equal((Path.Combine(TestPhone.DataDir, "p.png"), 90.0), (picked, b1.PhotoRotation));
             Assert.True(File.Exists(picture));
             On(screen, "- B1");
             On(screen, "Clone");

@@ -12,8 +12,7 @@ using Xunit;
 namespace RCLiPoLog.Tests
 {
     /// <summary>
-    /// The Dropbox page against the Dropbox stand-in. DropBox keeps the first client it builds for the whole
-    /// process, so every test signs in with the same token; each test makes (or leaves out) that account's folder.
+    /// The Dropbox page against the Dropbox stand-in; each test makes (or leaves out) its account's folder.
     /// </summary>
     public class DropboxTests
     {
@@ -28,12 +27,12 @@ namespace RCLiPoLog.Tests
         }
 
         /// <summary>Login, then the web view is redirected with the token and the state it was sent.</summary>
-        static string LogIn(Screen screen)
+        static string LogIn(Screen screen, string token = Token)
         {
             string web = screen.Run("tap 1");
             string redirect = Uri.UnescapeDataString(Regex.Match(web, "redirect_uri=([^&]+)").Groups[1].Value);
             string state = Regex.Match(web, "state=(\\w+)").Groups[1].Value;
-            return screen.Run($"go 1 {redirect}#access_token={Token}&state={state}");
+            return screen.Run($"go 1 {redirect}#access_token={token}&state={state}");
         }
 
         /// <summary>Battery setup > New battery with a photo, saved; ends on the setup tab.</summary>
@@ -84,7 +83,7 @@ namespace RCLiPoLog.Tests
         {
             var screen = TestPhone.Start();
             OpenDropbox(screen);
-            string page = LogIn(screen);
+            string page = LogIn(screen, "nobody");
             Assert.Contains("[1] Button: Log in\n", page);
             Assert.Contains("[2] Button: Log out (disabled)", page);
             Assert.Equal("", Data.options.DropboxToken);
@@ -104,6 +103,14 @@ namespace RCLiPoLog.Tests
             page = screen.Run("tap 2");
             Assert.Contains("[2] Button: Log out (disabled)", page);
             Assert.Equal("", Data.options.DropboxToken);
+
+            // A second account, which holds a backup, shows its own state.
+            string second = Path.Combine(TestPhone.DeviceDir, "dropbox", "acct2", "RCLiPoLogBackup");
+            Directory.CreateDirectory(second);
+            File.WriteAllText(Path.Combine(second, Data.OptionsFile), "{}");
+            page = LogIn(screen, "acct2");
+            Assert.Contains("[6] Button: Restore data\n", page);
+            Assert.Equal("acct2", Data.options.DropboxToken);
             Assert.Empty(screen.Errors);
         }
 
