@@ -180,8 +180,8 @@ namespace RCLiPoLog
 					break;
 			}
 
-			// Last - Retired archives
-			displayBats = displayBats.Where(b => (!b.Retired || !Data.options.HideRetiredBatteries)).OrderBy(b => b.Retired);
+			// Last - Retired archives, also in reverse order, which is applied first
+			displayBats = (sortAscending ? displayBats : displayBats.Reverse()).Where(b => (!b.Retired || !Data.options.HideRetiredBatteries)).OrderBy(b => b.Retired);
 
 			// Update the list
 			dontRefresh = true;
@@ -189,10 +189,7 @@ namespace RCLiPoLog
 			// CheckedChanged events the checkboxes raise as the cells are rebuilt.
 			batteryList.ItemsSource = null;
 			dontRefresh = false;
-			if (sortAscending)
-				batteryList.ItemsSource = displayBats;
-			else
-				batteryList.ItemsSource = displayBats.Reverse();
+			batteryList.ItemsSource = displayBats;
 		}
 
 		// Show the details of the tapped battery.

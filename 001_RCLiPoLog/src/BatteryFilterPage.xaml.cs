@@ -176,9 +176,8 @@ namespace RCLiPoLog
             minmAh.Value = 0;
             maxmAh.Value = maximumMAH;
             sortOrder.SelectedIndex = 0;
-            // Reset makes the sort descending, while a new page starts with the field set to
-            // ascending until the saved options are loaded.
-            sortAscending = false;
+            // Reset makes the sort ascending, as the default options and a new page have it.
+            sortAscending = true;
             sortReverse.ImageSource = sortAscending ? "Down" : "Up";
             lipo.IsToggled = true;
             lipohv.IsToggled = true;

@@ -157,6 +157,8 @@ namespace RCLiPoLog
 
             // Tag reads arriving while the page is shown go to OnTagID.
             Data.tempTagCallback = OnTagID;
+            // The scanner page, if it was open, is closed now.
+            scanningQRCode = false;
 
             OnChanged(null, null);
         }
@@ -319,9 +321,6 @@ namespace RCLiPoLog
                 catch
                 {
                 }
-                // This runs right after the scanner page is pushed and not after scanning ends, so
-                // the guard in OnDisappearing mainly covers the push itself.
-                scanningQRCode = false;
             }
             else
             {
@@ -417,6 +416,7 @@ namespace RCLiPoLog
                     // The name is captured before SaveForm may change it. Flights, charges, models
                     // and transmitters refer to packs by name, so they have to follow a rename.
                     RenameInLogs(oldName, batArray[index]);
+                    CheckFilters(batArray[index]);
                 }
                 else if (cloneClicked)
                 {
@@ -691,8 +691,10 @@ namespace RCLiPoLog
                 // The pack is saved before the camera opens, and from then on it counts as an
                 // existing pack. If the app is stopped while the camera is open, the entry still
                 // exists, and a later save updates that record rather than adding a second one.
+                // The edit goes on, so leaving by Back still saves it.
                 oldBattery = SaveData();
                 NewBattery = false;
+                savedData = false;
 
                 takingPhoto = true;
                 FileResult photo = await MediaPicker.CapturePhotoAsync();
@@ -750,6 +752,7 @@ namespace RCLiPoLog
             // a stored pack.
             oldBattery = SaveData();
             NewBattery = false;
+            savedData = false;
 
             takingPhoto = true;
             FileResult photo = await MediaPicker.PickPhotoAsync();
@@ -865,8 +868,8 @@ namespace RCLiPoLog
         }
 
         /// <summary>
-        /// This returns true when another pack has this code. It never returns true while
-        /// oldBattery is null, which is the case for a pack that has not been saved yet.
+        /// This returns true when another pack has this code. While oldBattery is null, which is
+        /// the case for a pack that has not been saved yet, every stored pack is another pack.
         /// </summary>
         private bool IsDuplicateBarcode(string qrcode)
         {
@@ -875,6 +878,7 @@ namespace RCLiPoLog
             {
                 if (b.QRCode == qrcode)
                 {
+                    if (oldBattery == null) { return true; }
                     if( oldBattery != null)
                     {
                         if(b.Name != oldBattery.Name)
@@ -888,8 +892,8 @@ namespace RCLiPoLog
         }
 
         /// <summary>
-        /// Tags are unique across packs and models. The model check runs even when oldBattery is
-        /// null.
+        /// Tags are unique across packs and models. While oldBattery is null, every stored pack
+        /// counts as another pack.
         /// </summary>
         private bool IsDuplicateTagID(string id)
         {
@@ -898,6 +902,7 @@ namespace RCLiPoLog
             {
                 if (b.TagID == id)
                 {
+                    if (oldBattery == null) { return true; }
                     if (oldBattery != null)
                     {
                         if (b.Name != oldBattery.Name)

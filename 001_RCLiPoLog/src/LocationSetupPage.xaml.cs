@@ -161,6 +161,8 @@ namespace RCLiPoLog
             if (await DisplayAlert(Data.Translate("Delete"), Data.Translate("AreYouSure"), Data.Translate("Yes"), Data.Translate("No")))
             {
                 deleteClicked = true;
+                // Done here, as OnDisappearing saves only a form that Save would allow.
+                SaveData();
 
                 await Navigation.PopAsync();
             }

@@ -186,9 +186,9 @@ namespace RCLiPoLog
 					mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 				}
 
-				// The button is set back to "Maintenance" only in the constructor, so after a
-				// repair it keeps the "Repair" text until the page is recreated.
-				if (model.State == Model.state.Crashed) buttonRepair.Text = Data.Translate("Repair");
+				// The button follows the condition on every refresh, so after a repair it reads
+				// "Maintenance" again.
+				buttonRepair.Text = Data.Translate(model.State == Model.state.Crashed ? "Repair" : "Maintenance");
 				ForceLayout();
 			} else
 			{

@@ -293,9 +293,6 @@ namespace RCLiPoLog
                     await Navigation.PushAsync(scanPage);
                 }
                 catch { }
-                // PushAsync returns once the scanner page is shown, so this runs before any result
-                // arrives.
-                scanningQRCode = false;
             }
             else
             {
@@ -318,9 +315,9 @@ namespace RCLiPoLog
             List<Model> allModels = Data.GetModels();
             foreach (Model m in allModels)
             {
-                // A match counts only when oldModel exists and has another name. With oldModel
-                // null, nothing is ever a duplicate.
-                if (m.QRCode == qrcode && oldModel != null && m.Name != oldModel.Name)
+                // A match counts unless it is oldModel itself. With oldModel null, every stored
+                // model is another one.
+                if (m.QRCode == qrcode && (oldModel == null || m.Name != oldModel.Name))
                 {
                     return true;
                 }
@@ -333,7 +330,7 @@ namespace RCLiPoLog
             List<Model> allModels = Data.GetModels();
             foreach (Model m in allModels)
             {
-                if (m.QRCode == id && oldModel != null && m.Name != oldModel.Name)
+                if (m.TagID == id && (oldModel == null || m.Name != oldModel.Name))
                 {
                     return true;
                 }

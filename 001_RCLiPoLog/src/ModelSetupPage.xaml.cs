@@ -21,8 +21,8 @@ namespace RCLiPoLog
         private Model oldModel;
 
         /// <summary>
-        /// Name as it was on entry; the form may rename the model, and RenameInLogs needs the old
-        /// name to find existing log entries.
+        /// Name as it was on entry or last saved; the form may rename the model, and RenameInLogs
+        /// needs the old name to find existing log entries.
         /// </summary>
         private string oldModelName;
         private string newPhotoPath;
@@ -359,6 +359,8 @@ namespace RCLiPoLog
             // Point the shared tag callback at this page each time it appears, so tags read while
             // a child page was on top still reach this form.
             Data.tempTagCallback = new Data.ProcessTag(OnTagID);
+            // The scanner page, if it was open, is closed now.
+            scanningQRCode = false;
             // Recompute the save and photo states after returning from child pages such as the
             // photo, QR or favourite battery screens.
             OnChanged(null, null);
@@ -572,9 +574,10 @@ namespace RCLiPoLog
                     // cover.
                     models[index] = SaveForm(models[index]);
                     models[index].EnsureUniqueName(models, index);
-                    // Renames log entries from the name held on entry to the possibly changed name
-                    // that EnsureUniqueName produced.
+                    // Renames log entries from the name held on entry or last saved to the possibly
+                    // changed name that EnsureUniqueName produced.
                     RenameInLogs(oldModelName, models[index]);
+                    oldModelName = models[index].Name;
                 }
 
                 else // not found so insert as new model

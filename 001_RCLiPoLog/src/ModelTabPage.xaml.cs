@@ -184,16 +184,14 @@ namespace RCLiPoLog
                     modelQuery = modelQuery.OrderBy(m => m.TaskList?.Count);
                     break;
             }
-            // Retired go at the end of the list, favourites before the others
-            modelQuery = modelQuery.OrderBy(m => m.State == Model.state.Retired).ThenBy(m => !m.Favourite);
+            // Retired go at the end of the list, favourites before the others; a reverse order is
+            // applied first, so it keeps them there.
+            modelQuery = (sortAscending ? modelQuery : modelQuery.Reverse()).OrderBy(m => m.State == Model.state.Retired).ThenBy(m => !m.Favourite);
 
             // The source is cleared before the new query is assigned, so the ListView drops the
             // old source before binding the new query.
             modelList.ItemsSource = null;
-            if (sortAscending)
-                modelList.ItemsSource = modelQuery;
-            else
-                modelList.ItemsSource = modelQuery.Reverse();
+            modelList.ItemsSource = modelQuery;
         }
 
         protected async void OnLogAllModels(object sender, EventArgs e)

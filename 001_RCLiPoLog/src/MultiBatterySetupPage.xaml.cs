@@ -95,6 +95,8 @@ namespace RCLiPoLog
 
             // Tags read while this page is showing are sent to OnTagID.
             Data.tempTagCallback = new Data.ProcessTag(OnTagID);
+            // The scanner page, if it was open, is closed now.
+            scanningQRCode = false;
 
             // This runs once so the Save state and pack visibility match the preloaded values.
             OnChanged(null, null);
@@ -284,9 +286,10 @@ namespace RCLiPoLog
             b.ParallelCount = 0;
             b.Capacity = 0;
 
+            // Only the packs shown count: a hidden picker may still hold a choice.
             foreach (Picker pack in selectPack)
             {
-                if (pack.SelectedIndex > 0)
+                if (pack.IsVisible && pack.SelectedIndex > 0)
                 {
                     string batName = (string)pack.SelectedItem;
                     b.SubBatteries.Add(batName);
@@ -335,8 +338,8 @@ namespace RCLiPoLog
             b.TagID = tagID.Text;
 
             // A null path means no new photo, so the stored photo is kept. OnDeletePhoto sets an
-            // empty string instead, which also leaves PhotoPath as it was.
-            if (!string.IsNullOrEmpty(newPhotoPath))
+            // empty string instead, which clears PhotoPath.
+            if (newPhotoPath != null)
             {
                 b.PhotoPath = newPhotoPath;
             }
@@ -380,10 +383,10 @@ namespace RCLiPoLog
             if (await Data.GetCameraPermission(this))
             {
                 // Need to save current picture if no permissions given.
-                oldBattery = SaveForm(null);
-
+                // An existing pack keeps oldBattery, the stored entry that Save and Delete find.
                 if (NewBattery)
                 {
+                    oldBattery = SaveForm(null);
                     // This is only checked against the list loaded when the page opened. Nothing
                     // is added to storage here.
                     oldBattery.EnsureUniqueName(batteries, -1);
@@ -449,10 +452,9 @@ namespace RCLiPoLog
                 return;
             }
 
-            oldBattery = SaveForm(null);
-
             if (NewBattery)
             { 
+                oldBattery = SaveForm(null);
                 oldBattery.EnsureUniqueName(batteries, -1);
                 NewBattery = false;
             }
@@ -572,13 +574,11 @@ namespace RCLiPoLog
                     };
 
                     // PushAsync returns once the scanner page is shown, not when the scan
-                    // finishes. Clearing the flag below can therefore happen while scanning is
-                    // still going on.
+                    // finishes, so OnAppearing clears the flag.
                     await this.Navigation.PushAsync(scanPage);
                 }
                 catch { }
 
-                scanningQRCode = false;
                 return;
             }
 
@@ -615,9 +615,9 @@ namespace RCLiPoLog
             {
                 if (bat.QRCode == qrcode)
                 {
-                    // Until the form is captured, oldBattery is null for a new battery, so no QR
-                    // code counts as a duplicate.
-                    if (oldBattery != null && bat.Name != oldBattery.Name)    // avoid all but this one's name.
+                    // Until the form is captured, oldBattery is null for a new battery, so every
+                    // stored pack is another one.
+                    if (oldBattery == null || bat.Name != oldBattery.Name)    // avoid all but this one's name.
                         return true;
                 }
             }
@@ -633,7 +633,7 @@ namespace RCLiPoLog
             {
                 if (bat.TagID == id)
                 {
-                    if (oldBattery != null && bat.Name != oldBattery.Name)    // avoid all but this one's name.
+                    if (oldBattery == null || bat.Name != oldBattery.Name)    // avoid all but this one's name.
                         return true;
                 }
             }

@@ -76,8 +76,8 @@ namespace RCLiPoLog
 			
 			tx.Make = manufacturer.Text;
 			tx.Name = type.Text;
-			// Throws if nothing is selected in the picker.
-			tx.DefaultPack = txPack.SelectedItem.ToString();
+			// Stays null if nothing is selected in the picker.
+			tx.DefaultPack = txPack.SelectedItem?.ToString();
 			tx.PhotoPath = newPhotoPath;
 			tx.PhotoRotation = photoRotation;
 		}

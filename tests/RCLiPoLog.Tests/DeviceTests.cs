@@ -186,15 +186,19 @@ namespace RCLiPoLog.Tests
                 bitmap.Encode(file, SKEncodedImageFormat.Png, 100);
             string picture = Path.Combine(TestPhone.DeviceDir, "p.png");   // not a picture: copied as it is
             File.WriteAllBytes(picture, new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A });
-            Data.SaveBatteries(new List<Battery> { Pack("B1") });
+            Data.SaveBatteries(new List<Battery> { Pack("B1"), new Battery { Name = "MP", SubBatteries = new List<string> { "B1", "B1" } } });
             Data.SaveModels(new List<Model> { Plane("M1") });
+            Data.SaveFlights(new List<Flight> { new Flight(0) { ModelName = "M1" } });
             screen.Run("tab 4");
             On(screen, "Model setup");
             On(screen, "- M1");
+            On(screen, "hint: Name", "type", "M2");                     // renamed before and after the photo
             screen.Run("photo " + big);
             On(screen, "Take photo");
+            On(screen, "hint: Name", "type", "M3");
             On(screen, "Save");
             screen.Run("back");
+            Assert.Equal("M3", Data.GetFlights()[0].ModelName);
             string taken = Data.GetModels()[0].PhotoPath;
             Assert.Equal(Path.Combine(TestPhone.DataDir, "big.png"), taken);
             using (var resized = SKBitmap.Decode(taken))
@@ -206,11 +210,28 @@ namespace RCLiPoLog.Tests
             screen.Run("photo " + picture);
             On(screen, "Pick photo");
             On(screen, "(RotRight.png)");
-            On(screen, "Save");
+            screen.Run("back");                                            // Back keeps the photo and what came after it
             var b1 = Data.GetBatteries()[0];
             string picked = b1.PhotoPath;
             Assert.Equal((Path.Combine(TestPhone.DataDir, "p.png"), 90.0), (picked, b1.PhotoRotation));
             Assert.True(File.Exists(picture));
+
+            On(screen, "- MP");                                            // a multi-pack renamed with a photo stays one
+            On(screen, "hint: Name", "type", "MP2");
+            screen.Run("photo " + picture);
+            On(screen, "Pick photo");
+            On(screen, "Save");
+            Assert.Equal("MP2", Data.GetBatteries().Single(b => b.IsMultiPack).Name);
+            On(screen, "- MP2");
+            On(screen, "(RotRight.png)", next: 1);                         // its photo deleted
+            screen.Run("answer Yes");
+            On(screen, "Save");
+            Assert.Equal("", Data.GetBatteries()[1].PhotoPath);
+            On(screen, "- MP2");
+            screen.Run("photo " + picture);
+            On(screen, "Pick photo");
+            On(screen, "Button: Delete");
+            Assert.Single(Data.GetBatteries());
             On(screen, "- B1");
             On(screen, "Clone");
             Assert.Equal(picked, Data.GetBatteries()[1].PhotoPath);
@@ -322,7 +343,7 @@ namespace RCLiPoLog.Tests
         {
             var screen = TestPhone.Start();
             Data.SaveBatteries(new List<Battery> { Pack("B1"), Pack("B2", "Q2") });
-            Data.SaveModels(new List<Model> { Plane("M1", tag: "0A0B") });
+            Data.SaveModels(new List<Model> { Plane("M1", "MQ", "0A0B") });
             Data.GenerateNFCActiveString();
             screen.Run("tab 4");
             On(screen, "Battery setup");
@@ -337,6 +358,21 @@ namespace RCLiPoLog.Tests
             Assert.Contains("Label: 0C0D", screen.Run("nfc 0C0D"));
             On(screen, "Button: Save");
             Assert.Equal(("Q3", "0C0D"), (Data.GetBatteries()[0].QRCode, Data.GetBatteries()[0].TagID));
+            // So does a record not yet saved: none of the others is its own.
+            foreach (var (setup, button, qr, tag) in new[] { ("Battery setup", "New battery", "Q2", "0C0D"),
+                ("Battery setup", "New multi-pack", "Q3", "0C0D"), ("Model setup", "New model", "MQ", "0A0B") })
+            {
+                screen.Run("back");
+                On(screen, setup);
+                On(screen, button);
+                On(screen, "(Barcode)");
+                Assert.Contains("alert: QR Code:" + qr + " |", screen.Run("scan " + qr));
+                screen.Run("answer OK");
+                Assert.Contains("alert: Tag ID:" + tag + " |", screen.Run("nfc " + tag));
+                screen.Run("answer OK");
+                On(screen, "Button: Cancel");
+            }
+            Assert.Equal(2, Data.GetBatteries().Count);
             Assert.Empty(screen.Errors);
         }
     }

@@ -162,6 +162,7 @@ namespace RCLiPoLog.Tests
             page = s.Run($"type {N(page, "Entry:")} 12.50");
             page = s.Run("tap " + N(page, "Button: Save"));
             Assert.Matches(@"Label: Condition\n\[\d+\] Label: Working", page);
+            Assert.Contains("Button: Maintenance", page);
             var repair = Data.GetFlights()[1];
             Assert.Equal((Flight.LogReason.Repaired, "new prop", 12.5), (repair.Reason, repair.Details, repair.RepairCost));
 

@@ -53,7 +53,7 @@ namespace RCLiPoLog.Tests
             Buy(s);
             Do(s, "back", "tap 4");
             Assert.Equal("ModelSetupPage", s.Top.GetType().Name);
-            t = Do(s, "tap 41", "back", "tab 2");                            // cancel the new one
+            t = Do(s, "type 2 X", "pick 6 0", "pick 9 7", "tap 35", "back", "tap 41", "back", "tab 2");   // scanner opened, then cancel
             Assert.Contains("- Acro2 | Working. Flights: 0", t);
             Assert.Contains("- Glider | Working", t);
             t = Do(s, "tab 4", "tap 2", "tap 2", "tap 54", "answer Yes");
@@ -70,13 +70,15 @@ namespace RCLiPoLog.Tests
             Assert.Contains("New multi-pack (disabled)", s.Show());   // a multi-pack needs two packs first
             Do(s, "tap 2", "type 2 P1", "pick 4 0", "type 6 2200", "pick 8 2", "type 11 25", "date 19 2025-03-01",
                 "type 21 30", "type 23 0.18", "tap 37");
+            Do(s, "tap 3", "type 2 X", "pick 4 0", "type 6 1000", "pick 8 0", "type 11 5", "tap 30", "back", "tap 36");   // scanner opened, then cancel
             var p = Data.GetBatteries().Single();
             Assert.Equal((Battery.chemistry.LiPo, 2200, 3, 25.0, new DateTime(2025, 3, 1), 30.0, 180),
                 (p.Chemistry, p.Capacity, p.CellCount, p.DischargeRate, p.PurchaseDate, p.Cost, p.WeightGrams));
             Do(s, "tap 2", "tap 38");                                        // clone
             var t = Do(s, "tap 3", "type 2 P2", "tap 37");                   // edit the clone
             Assert.Contains("- P2 | Storage. LiPo 2200mAh 3S", t);
-            Do(s, "tap 5", "type 2 Twin", "pick 4 0", "pick 6 1", "pick 7 2", "tap 24");
+            Do(s, "tap 5", "pick 4 0", "pick 6 1", "pick 7 2", "tap 17", "back", "tap 23");               // scanner opened, then cancel
+            Do(s, "tap 5", "type 2 Twin", "pick 4 0", "pick 6 1", "pick 7 2", "pick 8 1", "pick 9 1", "pick 8 0", "tap 25");   // pack 4 hidden again
             var twin = Data.GetBatteries().Single(b => b.Name == "Twin");
             Assert.Equal(new[] { "P1", "P2" }, twin.SubBatteries);
             Assert.Equal((6, 2200, false), (twin.CellCount, twin.Capacity, twin.SubsInParallel));
@@ -121,10 +123,10 @@ namespace RCLiPoLog.Tests
             var s = TestPhone.Start();
             Do(s, "tab 4", "tap 3", "tap 2", "type 2 TxB", "pick 4 0", "type 6 2000", "pick 8 1", "type 11 5",
                 "toggle 17", "type 19 10", "tap 39", "back");
-            var t = Do(s, "tap 4", "tap 2", "type 2 Spektrum", "type 4 DX9", "pick 6 1", "tap 12", "answer No");
+            var t = Do(s, "tap 4", "tap 2", "type 2 Spektrum", "type 4 DX9", "tap 12", "answer No");   // no default pack yet
             Assert.Contains("- DX9 | Spektrum DX9", t);
+            Assert.Contains("- DX8 | Spektrum DX8", Do(s, "tap 2", "type 4 DX8", "pick 6 1", "back"));
             Assert.Equal("TxB", Data.GetTransmitters().Single().DefaultPack);
-            Assert.Contains("- DX8 | Spektrum DX8", Do(s, "tap 2", "type 4 DX8", "back"));
             Do(s, "tap 3");
             Assert.Equal("UnlockHelpPage", s.Top.GetType().Name);
             Assert.Contains("ListView: 0 items", Do(s, "back", "tap 2", "tap 13"));
@@ -156,7 +158,7 @@ namespace RCLiPoLog.Tests
                 Assert.Contains("- Field2 | Club field", Do(s, "tap 12"));
                 site = Data.GetLocations().Single();
                 Assert.Equal((52.1, 1.5), (site.Lat, site.Long));
-                Assert.Contains("ListView: 0 items", Do(s, "tap 2", "tap 13", "answer Yes"));
+                Assert.Contains("ListView: 0 items", Do(s, "tap 2", "type 5 1", "tap 13", "answer Yes"));   // Save disabled meanwhile
                 Assert.Empty(s.Errors);
             }
             finally { Environment.SetEnvironmentVariable("RCLIPOLOG_GPS", old); }
@@ -209,10 +211,14 @@ namespace RCLiPoLog.Tests
             AddModel(s, 2, "E1");
             AddModel(s, 3, "G1", 1);
             Do(s, "back");
+            Data.GetBatteries().Single(b => b.Name == "A").Retired = true;       // retired ones stay last when reversed
+            Data.GetModels().Single(m => m.Name == "E1").State = Model.state.Retired;
+            Data.SaveModels(Data.GetModels());
             var t = Do(s, "tab 3", "tap t1", "toggle 13", "pick 3 3", "tap 4", "back");   // no LiFe, capacity, reversed
             Assert.DoesNotContain("| B |", t);
             Assert.True(t.IndexOf("| C |") < t.IndexOf("| A |"));
             Assert.DoesNotContain("| C |", Do(s, "tap t1", "type 36 3", "back"));        // at most 3 cells
+            Assert.Contains("| A |", Do(s, "tab 4", "tap 3", "tap 2", "type 6 6000", "tap 37", "back", "tab 3"));   // past the saved 5000
             t = Do(s, "tab 2", "tap t1", "toggle 7", "back");                              // no planes
             Assert.Contains("- G1 |", t);
             Assert.DoesNotContain("- E1 |", t);
@@ -224,7 +230,9 @@ namespace RCLiPoLog.Tests
             Assert.DoesNotContain("- E1 |", Do(s, "tab 2"));
             t = Do(s, "tap t1", "tap 1", "pick 3 0", "tap 4", "back");                     // reset, then names reversed
             Assert.True(t.IndexOf("- G1 |") < t.IndexOf("- E1 |"));
-            Assert.Contains("ListView: 3 items", Do(s, "tab 3", "tap t1", "tap 1", "back"));
+            t = Do(s, "tab 3", "tap t1", "tap 1", "back");                                 // reset: ascending
+            Assert.Contains("ListView: 3 items", t);
+            Assert.True(t.IndexOf("| B |") < t.IndexOf("| C |"));
             Assert.Empty(s.Errors);
         }
     }
