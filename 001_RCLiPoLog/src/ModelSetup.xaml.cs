@@ -81,9 +81,11 @@ namespace RCLiPoLog
             if (await Data.GetCameraPermission(this))
             {
                 // Current edits are saved before leaving for the camera, and the model is no
-                // longer new, so a later save updates it.
+                // longer new, so a later save updates it. The edit goes on, so leaving by Back
+                // still saves it.
                 oldModel = SaveData();
                 NewModel = false;
+                savedData = false;
                 takingPhoto = true;
                 FileResult photo = await MediaPicker.CapturePhotoAsync();
                 takingPhoto = false;
@@ -127,6 +129,7 @@ namespace RCLiPoLog
 
             oldModel = SaveData();
             NewModel = false;
+            savedData = false;
             takingPhoto = true;
             FileResult photo = await MediaPicker.PickPhotoAsync();
             takingPhoto = false;

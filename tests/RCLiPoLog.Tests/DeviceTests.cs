@@ -196,7 +196,7 @@ namespace RCLiPoLog.Tests
             screen.Run("photo " + big);
             On(screen, "Take photo");
             On(screen, "hint: Name", "type", "M3");
-            On(screen, "Save");
+            screen.Run("back");                                            // Back keeps the photo and what came after it
             screen.Run("back");
             Assert.Equal("M3", Data.GetFlights()[0].ModelName);
             string taken = Data.GetModels()[0].PhotoPath;
