@@ -505,7 +505,7 @@ namespace RCLiPoLog
                     try
                     {
                         chrg.mAH = Convert.ToInt32(mAH.Text);
-                        if (mahPerPack.IsToggled)
+                        if (mahPerPack.IsToggled && !inSeries)
                             chrg.mAH *= batteries.Count;
                     }
                     catch (Exception)
@@ -725,7 +725,7 @@ namespace RCLiPoLog
                         good = false;
                 }
             }
-            else if (logIR.IsToggled && String.IsNullOrEmpty(IR.Text))
+            else if ((logIRTest || logIR.IsToggled) && String.IsNullOrEmpty(IR.Text))
                 good = false;
 
             saveButton.IsEnabled = good;

@@ -243,6 +243,9 @@ namespace RCLiPoLog
                         // The list is reloaded and saved for each accepted task, so each
                         // maintenance entry is written on its own.
                         Data.SaveFlights (flights);
+                        // The models are saved again for the reset counters, as SaveNewFlight
+                        // saved them before this answer came.
+                        Data.SaveModels (Data.GetModels ());
                     }
                 }
             }
@@ -258,9 +261,7 @@ namespace RCLiPoLog
 
         protected string GetBatteryFromTag(string id)
         {
-            // batteries is only loaded by GetBatteryFromBarcode, so a tag read before any scan
-            // depends on it being set elsewhere.
-            foreach (Battery battery in batteries) {
+            foreach (Battery battery in batteries ?? Data.GetBatteries()) {
                 if (battery.TagID == id) {
                     return battery.Name;
                 }

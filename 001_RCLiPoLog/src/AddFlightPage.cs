@@ -23,10 +23,11 @@ namespace RCLiPoLog
                 totalPackmAh = 0;
                 int count = 0;
 
-                // totalPackmAh and count are not reset per flight, so with more than one flight
-                // the total carries forward into the next pass of this loop.
                 for (int flights = 0; flights < fCount; flights++)
                 {
+                    // Each flight's packs are totalled on their own.
+                    totalPackmAh = 0;
+                    count = 0;
                     for (int i = 0; i < packCount; i++)
                     {
                         blank |= (selectPack[flights, i]).SelectedIndex < 0;
@@ -678,9 +679,9 @@ namespace RCLiPoLog
                     mdl.ElementAt(0).CrashCount++;
                     countCrashes = true;
                 }
-                // The last crash date is rebuilt only when the crash state changed. A date edit on
-                // a crash alone leaves it as is.
-                if (countCrashes)
+                // The last crash date is rebuilt when the entry is or was a crash, so a crash
+                // moved to another date moves it too.
+                if (countCrashes || originalFlightCrashType)
                 {
                     // Update last crash date for the model
                     var sortedFlights = from Flight f in flights
@@ -870,9 +871,7 @@ namespace RCLiPoLog
                     batteriesCharged.Add(b.Name);
                     b.ChargeCount++;
                 }
-                // This tests whether the switch is enabled, not toggled, so the last-charged date
-                // changes even when charge-and-fly is off.
-                if (chargeAndFly.IsEnabled && (b.ChargeState != Battery.chargeState.Full))
+                if (chargeAndFly.IsToggled && (b.ChargeState != Battery.chargeState.Full))
                 {
                     b.DateLastCharged = date;
                 }

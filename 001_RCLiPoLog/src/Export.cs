@@ -282,12 +282,13 @@ namespace RCLiPoLog
 				{
 					// One row per battery in the charge. The loop body only runs when Count is at
 					// least 1, so the division below never divides by zero. The recorded mAh is
-					// split by the pack count: 4000 over 2 packs gives 2000 each.
+					// split by the pack count: 4000 over 2 packs gives 2000 each. A series charge
+					// already records mAh per pack and is not in parallel.
 					foreach (string s in c.Batteries)
 					{
 						csv += s + "\t" + c.State.ToString() + "\t" + c.Date.ToString("d") + "\t" + c.Date.ToString("T") + "\t";
-						csv += (c.Batteries.Count > 1) ? "Yes" : "No";
-						csv += "\t" + c.FlownModel + "\t" + (c.mAH / c.Batteries.Count).ToString() + "\t" + c.Details;
+						csv += (c.Batteries.Count > 1 && !c.InSeries) ? "Yes" : "No";
+						csv += "\t" + c.FlownModel + "\t" + (c.InSeries ? c.mAH : c.mAH / c.Batteries.Count).ToString() + "\t" + c.Details;
 						csv += NWLN;
 					}
 				}

@@ -122,6 +122,7 @@ namespace RCLiPoLog
 				string mon = new DateTime(currentYear, m, 1).ToString("MMM");
 				month.Items.Add(mon);
 			}
+			month.SelectedIndex = selectedMonth;
 
 			appearing = false;
 
@@ -280,9 +281,9 @@ namespace RCLiPoLog
 			int maxY = 0;
 			foreach (Flight f in list)
 			{
-				// Flights dated before oldestYear are skipped, since they have no slot in the
-				// arrays.
-				if (f.Date.Year >= oldestYear)
+				// Flights dated before oldestYear or after currentYear are skipped, since they
+				// have no slot in the arrays.
+				if (f.Date.Year >= oldestYear && f.Date.Year <= currentYear)
 				{
 					big[f.Date.Year - oldestYear]++;
 					if (f.Reason == Flight.LogReason.Crash) small[f.Date.Year - oldestYear]++;
@@ -769,7 +770,8 @@ namespace RCLiPoLog
 			foreach (Flight f in list)
 			{
 				// Only crashes are counted here. Logged flights pass the filter but add nothing.
-				if (f.Reason == Flight.LogReason.Crash)
+				// Crashes dated outside oldestYear to currentYear have no slot and are skipped.
+				if (f.Reason == Flight.LogReason.Crash && f.Date.Year >= oldestYear && f.Date.Year <= currentYear)
 				{
 					monthly[f.Date.Year - oldestYear, (int)f.CrashReason]++;
 				}

@@ -105,8 +105,8 @@ namespace RCLiPoLog
                 flights = flights.Where(f => f.Reason == Flight.LogReason.Maintenance || f.Reason == Flight.LogReason.Repaired);
 
             // The list is sorted oldest first and then reversed so that the newest entry is at the
-            // top. ID is the primary key and Date only breaks ties.
-            flights = flights.OrderBy(f => f.ID).ThenBy(f => f.Date);
+            // top. Date is the primary key and ID only breaks ties.
+            flights = flights.OrderBy(f => f.Date).ThenBy(f => f.ID);
 
             // Setting the source to null first makes the ListView rebuild its rows even when the
             // new query yields equal items.

@@ -153,10 +153,10 @@ namespace RCLiPoLog
                 // example, IDs 3 and 7 give 8. Gaps left by deletions are never reused.
                 i = (from fl in flL orderby fl.ID descending select fl).ElementAt(0).ID + 1;
             }
-            Flight flight = new Flight(i) { ModelName = model.Name, Date = pickerDate.Date + pickerTime.Time, Details = Details.Text, Reason = Reason };
-            // This runs after the flight's Details were copied from the editor, so the spares line
-            // it appends to the editor text is not part of that copy.
+            // This runs before the flight's Details are copied from the editor, so the spares line
+            // it appends to the editor text is part of that copy.
             AdjustStock(Data.options.CountSparesStock);
+            Flight flight = new Flight(i) { ModelName = model.Name, Date = pickerDate.Date + pickerTime.Time, Details = Details.Text, Reason = Reason };
             // An empty cost field leaves RepairCost at its default.
             if (!string.IsNullOrEmpty(Cost.Text)) flight.RepairCost = Util.ParseDouble(Cost.Text);
             flL.Add(flight);

@@ -30,6 +30,7 @@ namespace RCLiPoLog
             // Sentinel for "no crash seen"; the check before the last-crash label treats any year
             // up to 1900 as unset, so a crash logged on or before that date would show as N/A.
             DateTime lastcras = new DateTime(1900, 1, 1);
+            DateTime lastflt = new DateTime(1900, 1, 1);
             // Only models below Data.ModelLimit are counted, and retired ones are dropped when the
             // option says to hide them. The same filtered, name-sorted list drives both the totals
             // and the per-model table, so the two agree.
@@ -59,6 +60,8 @@ namespace RCLiPoLog
                     {
                         flights++;
                         duration = duration.Add(flight.Duration);
+                        if (flight.Date > lastflt)
+                            lastflt = flight.Date;
                     }
                     // Fuel is summed as whole units per type and handed to UpdateFuel, which
                     // treats the values as millilitres. Fuel types not listed here are not shown.
@@ -79,6 +82,12 @@ namespace RCLiPoLog
             Flights.Text = flights.ToString();
             Duration.Text = Util.TimeSpanToString(duration);
             Crashes.Text = crashes.ToString();
+            if (lastflt.Year <= 1900)
+                lastFlight.Text = "N/A";
+            else if (Data.options.LogTime)
+                lastFlight.Text = lastflt.ToString();
+            else
+                lastFlight.Text = lastflt.ToString("D");
             // Also true when no crash fell in the period, because lastcras still holds the 1900
             // sentinel.
             if (lastcras.Year <= 1900)
@@ -182,6 +191,7 @@ namespace RCLiPoLog
             // The pilot section stays hidden when no pilots exist. Unlike the model and battery
             // tables, every pilot gets a row even with zero flights.
             pilotLabel.IsVisible = pilotGrid.IsVisible = pilots.Count > 0;
+            pilotGrid.IsVisible &= pilotSwitch.IsToggled;
             if (pilots.Count > 0)
             {
                 pilotGrid.Children.Clear();
@@ -191,9 +201,9 @@ namespace RCLiPoLog
                 foreach (Pilot pilot in pilots)
                 {
                     pilotGrid.Children.Add(new Label { Text = pilot.Name, TextColor = Color.Gray }, 0, row);
-                    // Unlike the model totals, this matches any log reason and ignores the model
-                    // filter, so per-pilot numbers can differ from the overall flight count.
-                    IEnumerable<Flight> flighthour = from f in flightslist where f.PilotID == pilot.ID && f.Date.Year == year && (mnth == 0 || f.Date.Month == mnth) && (day == 0 || f.Date.Day == day) select f;
+                    // Unlike the model totals, this ignores the model filter, so per-pilot numbers
+                    // can differ from the overall flight count.
+                    IEnumerable<Flight> flighthour = from f in flightslist where f.PilotID == pilot.ID && f.FlightOrCrash && f.Date.Year == year && (mnth == 0 || f.Date.Month == mnth) && (day == 0 || f.Date.Day == day) select f;
                     TimeSpan totalflighttime = new TimeSpan();
                     foreach (Flight flight in flighthour)
                     {
@@ -211,8 +221,9 @@ namespace RCLiPoLog
             //Transmitters
             List<Transmitter> transmitters = Data.GetTransmitters();
             // The transmitter table follows the same rules as the pilot table: every transmitter
-            // is listed and all log reasons count.
+            // is listed and only flights and crashes count.
             txHeader.IsVisible = txGrid.IsVisible = transmitters.Count > 0;
+            txGrid.IsVisible &= txSwitch.IsToggled;
             if (transmitters.Count > 0)
             {
                 txGrid.Children.Clear();
@@ -222,7 +233,7 @@ namespace RCLiPoLog
                 foreach (Transmitter transmitter in transmitters)
                 {
                     txGrid.Children.Add(new Label { Text = transmitter.Name, TextColor = Color.Gray }, 0, row);
-                    IEnumerable<Flight> flighthour = from f in flightslist where f.TransmitterID == transmitter.ID && f.Date.Year == year && (mnth == 0 || f.Date.Month == mnth) && (day == 0 || f.Date.Day == day) select f;
+                    IEnumerable<Flight> flighthour = from f in flightslist where f.TransmitterID == transmitter.ID && f.FlightOrCrash && f.Date.Year == year && (mnth == 0 || f.Date.Month == mnth) && (day == 0 || f.Date.Day == day) select f;
                     TimeSpan totalflighttime = new TimeSpan();
                     foreach (Flight flight in flighthour)
                     {
@@ -240,6 +251,7 @@ namespace RCLiPoLog
             List<Location> locations = Data.GetLocations();
             // The location switch is hidden along with the table when no locations exist.
             locationLabel.IsVisible = locationGrid.IsVisible = locationSwitch.IsVisible = locations.Count > 0;
+            locationGrid.IsVisible &= locationSwitch.IsToggled;
             if (locations.Count > 0)
             {
                 locationGrid.Children.Clear();
@@ -252,7 +264,7 @@ namespace RCLiPoLog
                     locationGrid.Children.Add(new Label { Text = location.Name, TextColor = Color.Gray }, 0, row);
                     // Flights are matched to locations by name, so renaming a location separates
                     // it from earlier flights.
-                    IEnumerable<Flight> flighthour = from f in flightslist where f.LocationName == location.Name && f.Date.Year == year && (mnth == 0 || f.Date.Month == mnth) && (day == 0 || f.Date.Day == day) select f;
+                    IEnumerable<Flight> flighthour = from f in flightslist where f.LocationName == location.Name && f.FlightOrCrash && f.Date.Year == year && (mnth == 0 || f.Date.Month == mnth) && (day == 0 || f.Date.Day == day) select f;
                     TimeSpan totalflighttime = new TimeSpan();
                     foreach (Flight flight in flighthour)
                     {

@@ -212,6 +212,7 @@ namespace RCLiPoLog
             // With no pilots, the label, the grid and the switch are all hidden, and the grid is
             // left unchanged.
             pilotLabel.IsVisible = pilotGrid.IsVisible = pilotSwitch.IsVisible = pilots.Count > 0;
+            pilotGrid.IsVisible &= pilotSwitch.IsToggled;
             if (pilots.Count > 0)
             {
                 pilotGrid.Children.Clear();
@@ -242,6 +243,7 @@ namespace RCLiPoLog
             // The transmitter section has no switch of its own to hide, only the header and the
             // grid.
             txHeader.IsVisible = txGrid.IsVisible = transmitters.Count > 0;
+            txGrid.IsVisible &= txSwitch.IsToggled;
             if (transmitters.Count > 0)
             {
                 txGrid.Children.Clear();
@@ -265,6 +267,7 @@ namespace RCLiPoLog
 
             var locations = Data.GetLocations();
             locationLabel.IsVisible = locationGrid.IsVisible = locationSwitch.IsVisible = locations.Count > 0;
+            locationGrid.IsVisible &= locationSwitch.IsToggled;
             if (locations.Count > 0)
             {
                 locationGrid.Children.Clear();

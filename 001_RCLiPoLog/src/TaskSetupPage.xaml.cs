@@ -256,7 +256,7 @@ namespace RCLiPoLog
             List<Flight> flightList = Data.GetFlights();
 
             Flight additionalFlight = new Flight(flightList.Count);
-            additionalFlight.Date = date.Date.Date;
+            additionalFlight.Date = DateTime.Today;
             additionalFlight.Reason = Flight.LogReason.Maintenance;
             additionalFlight.ModelName = model.Name;
             additionalFlight.Details = task.text;

@@ -34,10 +34,10 @@ namespace RCLiPoLog.Tests
             var s = TestPhone.Start();
             var a = Pack("A");
             a.Cost = 25.5; a.ChargeCount = 3; a.DateLastUsed = Day1; a.LastIR = 12.5; a.IRTestDate = Day8;
-            Data.SaveBatteries(new List<Battery> { a });
+            Data.SaveBatteries(new List<Battery> { a, Pack("B") });
             Data.SaveCharges(new List<Charge>
             {
-                new Charge { Batteries = { "A" }, Date = Day1, State = Battery.chargeState.Full, mAH = 1800 },
+                new Charge { Batteries = { "A", "B" }, Date = Day1, State = Battery.chargeState.Empty, mAH = 1800, InSeries = true, FlownModel = "Cub" },
                 new Charge { Batteries = { "A" }, Date = Day1.AddDays(2), State = Battery.chargeState.IRTest, IR = 11, cellIRs = new List<double> { 3.5, 3.6, 3.9 } },
                 new Charge { Batteries = { "A" }, Date = Day8, State = Battery.chargeState.IRTest, IR = 12.5, cellIRs = new List<double> { 4, 4.1, 4.4 } },
             });
@@ -49,6 +49,10 @@ namespace RCLiPoLog.Tests
 
             page = Tap(s, page, "Button: Log");
             Assert.Contains("ListView: 3 items", page);
+            // A series flight entry, whose mAh is per pack, saved unchanged with mAh per pack on keeps its mAh.
+            Data.options.mAhPerPack = true;
+            page = Tap(s, Tap(s, page, "In Series."), "Button: Save");
+            Assert.Equal(1800, Data.GetCharges()[0].mAH);
             Assert.Contains("ListView: 2 items", Pick(s, page, "Select contents", "IR tests"));
             Assert.Contains("SfChart: 1: 2026-03-03=3.5, 2026-03-08=4; 2: 2026-03-03=3.6, 2026-03-08=4.1; 3: 2026-03-03=3.9, 2026-03-08=4.4; Packs: 2026-03-03=11, 2026-03-08=12.5", s.Run("tab 2"));
             // Adding up the cells stacks them: the last line is the sum of the three cells.
@@ -90,6 +94,9 @@ namespace RCLiPoLog.Tests
             s.Run("back");
             Assert.Equal(("Elevator", "5mm up"), (Cub.Configuration.Single().Name, Cub.Configuration.Single().Description));
             Assert.Equal(("Prop", 3, 4.5), (Cub.SpareParts.Single().Name, Cub.SpareParts.Single().Stock, Cub.SpareParts.Single().Price));
+            // A maintenance entry with a spare used names it and takes it from the stock.
+            Tap(s, Pick(s, Tap(s, Tap(s, s.Show(), "Button: Maintenance"), "Button: Spares"), "Select spare part", "Prop"), "Button: Save");
+            Assert.Equal(("Spares:Prop", 2), (Data.GetFlights().Single().Details, Cub.SpareParts.Single().Stock));
 
             // Favourites are ticked in the model's setup; the flight page then offers them first.
             s.Run("tap t1");
@@ -110,7 +117,7 @@ namespace RCLiPoLog.Tests
         {
             var s = TestPhone.Start();
             Data.SaveModels(new List<Model> { new Model { Name = "Cub", CellsPerPack = 3 } });
-            Data.SaveBatteries(new List<Battery> { Pack("A") });
+            Data.SaveBatteries(new List<Battery> { Pack("A"), Pack("B") });
             Data.SaveLocations(new List<Location> { new Location { Name = "Field" } });
 
             var page = Tap(s, Tap(s, s.Run("tab 2"), "- Cub |"), "Button: Tasks");
@@ -127,6 +134,10 @@ namespace RCLiPoLog.Tests
             Assert.Contains("alert: Task due | Check prop | [Accept] [Ignore]", Tap(s, page, "Button: Save"));
             s.Run("answer Ignore");
             Assert.Contains("- Cub | Task due", s.Run("tap t1"));
+            // The next flight asks again; accepted, the reset task is saved for a restart.
+            Assert.Contains("alert: Task due", Tap(s, Pick(s, Tap(s, Tap(s, s.Run("tab 2"), "- Cub |"), "Button: Flight"), "Flight 1: select pack", "B"), "Button: Save"));
+            s.Run("answer Accept");
+            Assert.Equal(-1, Data.LoadModelList().Single().TaskList.Single().RemainingFlights);
 
             // At start only tasks past their due date are asked about, and only with the option on.
             Cub.TaskList = new List<ModelTask> { new ModelTask("Glue wing") { DueDate = DateTime.Today.AddDays(-1) } };
@@ -141,6 +152,10 @@ namespace RCLiPoLog.Tests
             s.Run("answer Accept");
             Assert.Equal(1900, Cub.TaskList.Single().DueDate.Year);
             Assert.Equal((Flight.LogReason.Maintenance, "Glue wing"), (Data.GetFlights().Last().Reason, Data.GetFlights().Last().Details));
+            // A task done before its due date, and kept, is logged today.
+            Cub.TaskList.Single().DueDate = DateTime.Today.AddDays(9);
+            Tap(s, Tap(s, Tap(s, Tap(s, s.Run("tab 2"), "- Cub |"), "Button: Tasks"), "Glue wing"), "Button: Done, keep the task");
+            Assert.Equal(DateTime.Today, Data.GetFlights().Last().Date);
             Assert.Empty(s.Errors);
         }
 
@@ -161,6 +176,7 @@ namespace RCLiPoLog.Tests
                 Fly("Cub", 1, "Field", "Sport", Day1, 6, "A"),
                 Fly("Cub", 2, "Park", "3D", Day1.AddHours(1), 6, "B"),
                 Fly("Heli", 1, "Field", "Sport", Day8, 5, "C"),
+                new Flight(0) { ModelName = "Heli", PilotID = 2, LocationName = "Field", Date = Day1.AddHours(2), Reason = Flight.LogReason.Maintenance },
             });
             return s;
         }
@@ -173,14 +189,25 @@ namespace RCLiPoLog.Tests
             Assert.Matches(@"Label: Flights\n\[\d+\] Label: 3\n\[\d+\] Label: Total flight time\n\[\d+\] Label: 00:17:00", page);
             page = Pick(s, Pick(s, Pick(s, page, "Select year", "2026"), "Select month", "March"), "Select day", "8");
             Assert.Matches(@"Label: Flights\n\[\d+\] Label: 1\n\[\d+\] Label: Total flight time\n\[\d+\] Label: 00:05:00", page);
+            // In a period: the last flight is the period's, pilots count flights only, and a section switched off stays off.
+            page = Pick(s, page, "Select day", "1");
+            Assert.Matches(@"Label: Last flight\n\[\d+\] Label: Sunday, March 1, 2026\n", page);
+            Assert.Matches(@"Label: Bob\n\[\d+\] Label: 00:06:00\n\[\d+\] Label: 1\n", page);
+            page = s.Run($"toggle {int.Parse(N(page, "Label: Pilots")) + 1}");
+            Assert.DoesNotContain("Label: Bob", Pick(s, page, "Select month", "All months"));
+            Assert.DoesNotContain("Label: Bob", Pick(s, s.Show(), "Select year", "All years"));
 
             page = s.Run("tab 3");
+            // The month chosen for a chart is kept on coming back to the tab.
+            Pick(s, Pick(s, Pick(s, page, "Select Graph", "Flight/Month"), "Picker: Year", "2026"), "Picker: Month", "Mar");
+            s.Run("tab 4");
+            Assert.Contains("Picker: Month = Mar", page = s.Run("tab 3"));
             var charts = new[] { ("Flights per location", "Flight: Field=2, Park=1, Other=0"), ("Flight styles", "Flight: Sport=2, 3D=1, Other=0"),
                 ("Pilots", "Flight: Ann=2, Bob=1, Other=0"), ("Flights per model", "Flight: Cub=2, Heli=1;") };
             foreach (var (graph, series) in charts)
                 Assert.Contains("SfChart: " + series, page = Pick(s, page, "Select Graph", graph));
 
-            Assert.Contains("ListView: 3 items", s.Run("tab 4"));
+            Assert.Matches(@"ListView: 4 items\n\[\d+\]   - 3/8/2026 @ Field \| Heli", s.Run("tab 4"));
             page = s.Run("tab 2");
             Assert.Contains("SfCalendar: MonthView 2026-03, 2 marked days (1, 8)", s.Run("date " + N(page, "SfCalendar") + " 2026-03-08"));
             page = s.Run("tab 4");
@@ -209,6 +236,11 @@ namespace RCLiPoLog.Tests
             Assert.DoesNotContain("Heli", page);
             page = s.Run("tab 1");
             Assert.Contains("SfCalendar: MonthView 2026-02, 1 marked days (9)", s.Run("date " + N(page, "SfCalendar") + " 2026-02-09"));
+            // A flight dated next year and a crash dated before the charts' first year have no slot and are left out.
+            Data.GetFlights().Add(Fly("Cub", 1, "Field", "Sport", DateTime.Today.AddYears(1), 6, "A"));
+            Data.GetFlights().Add(new Flight(0) { ModelName = "Cub", Reason = Flight.LogReason.Crash, Date = new DateTime(1985, 5, 5) });
+            Assert.Contains("SfChart: Flight: 1990=0", s.Run("tab 2"));
+            Assert.Contains("Pwr: 1990=0", Pick(s, s.Show(), "Select Graph", "Crash/Year"));
             Assert.Empty(s.Errors);
         }
 

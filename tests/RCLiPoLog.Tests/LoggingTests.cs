@@ -80,6 +80,7 @@ namespace RCLiPoLog.Tests
             Assert.Contains("@ Field | Cub (A)", page);
             page = s.Run("tap " + N(page, "Cub (A)"));
             page = s.Run($"type {int.Parse(N(page, "Label: Duration")) + 1} 9");
+            s.Run("nfc 04A1");
             s.Run("tap " + N(page, "Button: Save"));
             page = s.Run("back");
             Assert.Matches(@"Label: Total flight time\n\[\d+\] Label: 00:09:00", page);
@@ -112,6 +113,12 @@ namespace RCLiPoLog.Tests
             var charge = Data.GetCharges().Single();
             Assert.Equal((Battery.chargeState.Full, "Charged and flown in Cub"), (charge.State, charge.Details));
             Assert.Equal(new[] { "E" }, charge.Batteries);
+            // Charge-and-fly off: a group whose member E is not full leaves E's last charge date as it was.
+            Data.SaveBatteries(Data.GetBatteries().Append(new Battery { Name = "G", Capacity = 2200, CellCount = 3, ChargeState = Battery.chargeState.Full, SubBatteries = new List<string> { "E" } }).ToList());
+            Bat("E").DateLastCharged = new DateTime(2020, 1, 1);
+            s.Run("tap t1");
+            s.Run("tap " + N(Pick(s, Open(s, "Cub", "Flight"), "Flight 1: select pack", "G"), "Button: Save"));
+            Assert.Equal((new DateTime(2020, 1, 1), Battery.chargeState.Empty), (Bat("E").DateLastCharged, Bat("E").ChargeState));
 
             s.Run("tap t1");
             page = Open(s, "Nitro", "Flight");
@@ -139,6 +146,11 @@ namespace RCLiPoLog.Tests
             page = s.Run($"pick {second} 1");
             page = s.Run($"type {int.Parse(N(page, "Label: mAh used")) + 1} 3300");
             Assert.Contains("Entry: 25", page);
+            // A second flight with two packs of its own: the percent is still that of one flight's packs.
+            page = Pick(s, page, "Flights =", "2");
+            s.Run($"pick {N(page, "Flight 2: select pack")} 0");
+            Assert.Contains("Entry: 25", page = s.Run($"pick {int.Parse(N(page, "Flight 2: select pack")) + 1} 1"));
+            page = Pick(s, page, "Flights =", "1");
             s.Run("tap " + N(page, "Button: Save"));
             Assert.Equal(2, Data.GetFlights().Single().Batteries.Count);
             Assert.Equal((3300, false), (Data.GetCharges().Single().mAH, Data.GetCharges().Single().InSeries));
@@ -156,6 +168,13 @@ namespace RCLiPoLog.Tests
             Assert.Matches(@"Label: Condition\n\[\d+\] Label: Crashed", page);
             Assert.Equal((Model.state.Crashed, 1), (Mdl("Cub").State, Mdl("Cub").CrashCount));
             Assert.Equal((Flight.LogReason.Crash, Flight.CrashType.DumbThumb), (Data.GetFlights()[0].Reason, Data.GetFlights()[0].CrashReason));
+            // The crash moved to another day moves the model's last crash date with it.
+            s.Run("tap " + N(page, "Button: Log"));
+            page = s.Run("tap " + N(s.Run("tab 3"), "Cub (A)"));
+            s.Run($"date {N(page, "DatePicker")} 2026-01-10");
+            s.Run("tap " + N(page, "Button: Save"));
+            page = s.Run("back");
+            Assert.Equal(new DateTime(2026, 1, 10), Mdl("Cub").LastCrashDate.Date);
 
             page = s.Run("tap " + N(page, "Button: Repair"));
             page = s.Run($"type {N(page, "Editor:")} new prop");
@@ -220,6 +239,7 @@ namespace RCLiPoLog.Tests
             // IR test with one value a cell, from the battery's details.
             page = s.Run("tap " + N(s.Run("tab 3"), "| E |"));
             page = s.Run("tap " + N(page, "Button: IR test"));
+            Assert.Contains("Button: Save (disabled)", page);
             page = s.Run($"toggle {int.Parse(N(page, "Label: Store cell IRs")) + 1}");
             Assert.Contains("Button: Save (disabled)", page);
             foreach (var (cell, value) in new[] { ("Cell 1", "2.1"), ("Cell 2", "2.5"), ("Cell 3", "3") })
