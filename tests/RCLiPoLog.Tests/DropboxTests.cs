@@ -249,18 +249,20 @@ namespace RCLiPoLog.Tests
         {
             var screen = TestPhone.Start();
             Directory.CreateDirectory(Account);
+            // A series charge stores mAh per pack.
+            Data.SaveCharges(new List<Charge> { new Charge { Batteries = { "A", "B" }, State = Battery.chargeState.Full, mAH = 1800, InSeries = true } });
             OpenDropbox(screen);
             LogIn(screen);
             screen.Run("tap 7");
             Assert.IsType<ExportConfigPage>(screen.Top);
             screen.Run("toggle 3");
-            screen.Run("toggle 13");
+            screen.Run("toggle 11");
 
             Assert.Contains("alert: Export data | The data was exported.", screen.Run("tap 24"));
             string text = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(Account, "RCLiPoLogExport"), "Export *.txt")));
             Assert.Contains("[SECTION]\tModels", text);
-            Assert.Contains("[SECTION]\tFlights", text);
-            Assert.DoesNotContain("[SECTION]\tCharges", text);
+            Assert.DoesNotContain("[SECTION]\tFlights", text);
+            Assert.Matches(@"\nB\tFull\t[^\t]*\t[^\t]*\tNo\t\t1800\t", text);
             Assert.Empty(screen.Errors);
         }
 

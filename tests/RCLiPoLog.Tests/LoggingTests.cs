@@ -80,6 +80,7 @@ namespace RCLiPoLog.Tests
             Assert.Contains("@ Field | Cub (A)", page);
             page = s.Run("tap " + N(page, "Cub (A)"));
             page = s.Run($"type {int.Parse(N(page, "Label: Duration")) + 1} 9");
+            Data.GenerateNFCActiveString();                     // tagging bought, so the tag reaches the flight page
             s.Run("nfc 04A1");
             s.Run("tap " + N(page, "Button: Save"));
             page = s.Run("back");
