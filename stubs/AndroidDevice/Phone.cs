@@ -30,6 +30,7 @@ namespace AndroidDevice
 				typeof(Activity).IsAssignableFrom(t) && t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
 			var activity = (Activity)System.Activator.CreateInstance(type);
 			var previous = SynchronizationContext.Current;
+			UiContext.Instance = new UiContext();
 			SynchronizationContext.SetSynchronizationContext(UiContext.Instance);
 			try { activity.PerformCreate(null); }
 			finally { SynchronizationContext.SetSynchronizationContext(previous); }

@@ -514,7 +514,8 @@ namespace AndroidDevice
 	/// void methods under way are counted so the screen waits for them.</summary>
 	class UiContext : SynchronizationContext
 	{
-		public static readonly UiContext Instance = new UiContext();
+		/// <summary>The started app's context; each start gets a new one, so work an earlier start left waiting is not counted.</summary>
+		public static UiContext Instance = new UiContext();
 		int outstanding;
 		public int Outstanding => Volatile.Read(ref outstanding);
 		public override void Post(SendOrPostCallback d, object state) => MainThread.Post(() => d(state));
