@@ -47,6 +47,7 @@ namespace RCLiPoLog
                 else
                 {
                     IEnumerable<Battery> parBats = allBatteries.Where(bat => (b.SubBatteries).Contains(bat.Name));
+                    inSeries = !b.SubsInParallel;
                     CellCount = 0;
                     foreach (var pb in parBats)
                     {
@@ -57,6 +58,8 @@ namespace RCLiPoLog
             }
             foreach (var b in batteries)
                 totalMah += b.Capacity;
+            if (batteries.Count > 0 && inSeries)
+                totalMah /= batteries.Count;
 
             logIRTest = IRTest;
 
@@ -389,6 +392,7 @@ namespace RCLiPoLog
                 chrg.Date = date.Date;
             chrg.Details = Notes.Text;
             chrg.cellIRs = null;
+            chrg.InSeries = inSeries;
             if (_logIRTest)
             {   // batteries rest & IR check
                 chrg.State = Battery.chargeState.IRTest;
@@ -401,7 +405,7 @@ namespace RCLiPoLog
                 try
                 {
                     chrg.mAH = Convert.ToInt32(mAH.Text);
-                    if (mahPerPack.IsToggled)
+                    if (mahPerPack.IsToggled && !inSeries)
                         chrg.mAH *= batteries.Count;
                 }
                 catch (Exception)

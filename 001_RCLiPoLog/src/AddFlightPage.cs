@@ -679,12 +679,25 @@ namespace RCLiPoLog
                     mdl.ElementAt(0).CrashCount++;
                     countCrashes = true;
                 }
+                // Update last flight date for the model, as the entry may have moved to another date
+                var sortedFlights = from Flight f in flights
+                                    where ((f.Reason == Flight.LogReason.Flight) || (f.Reason == Flight.LogReason.Crash)) && (f.ModelName == mdl.ElementAt(0).Name)
+                                    orderby f.Date descending
+                                    select f;
+                if (sortedFlights.Count() > 0)
+                {
+                    mdl.ElementAt(0).LastFlightDate = sortedFlights.ElementAt(0).Date;
+                }
+                else
+                {
+                    mdl.ElementAt(0).LastFlightDate = new DateTime(1900, 1, 1);
+                }
                 // The last crash date is rebuilt when the entry is or was a crash, so a crash
                 // moved to another date moves it too.
                 if (countCrashes || originalFlightCrashType)
                 {
                     // Update last crash date for the model
-                    var sortedFlights = from Flight f in flights
+                    sortedFlights = from Flight f in flights
                                         where (f.Reason == Flight.LogReason.Crash) && (f.ModelName == mdl.ElementAt(0).Name)
                                         orderby f.Date descending
                                         select f;

@@ -764,7 +764,6 @@ namespace RCLiPoLog
 			int types = Enum.GetNames(typeof(Flight.CrashType)).Length;
 			int[,] monthly = new int[count, types];
 
-			// maxY is never raised in this method, so the watermark strip gets width zero.
 			int maxY = 0;
 
 			foreach (Flight f in list)
@@ -775,6 +774,11 @@ namespace RCLiPoLog
 				{
 					monthly[f.Date.Year - oldestYear, (int)f.CrashReason]++;
 				}
+			}
+			// The tallest column is a year's crashes across the stacked types.
+			for (int y = 0; y < count; y++)
+			{
+				maxY = Math.Max(maxY, Enumerable.Range(0, types).Sum(t => monthly[y, t]));
 			}
 
 			// type/year

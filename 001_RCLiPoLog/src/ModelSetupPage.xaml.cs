@@ -359,8 +359,9 @@ namespace RCLiPoLog
             // Point the shared tag callback at this page each time it appears, so tags read while
             // a child page was on top still reach this form.
             Data.tempTagCallback = new Data.ProcessTag(OnTagID);
-            // The scanner page, if it was open, is closed now.
+            // The scanner or favourite packs page, if it was open, is closed now.
             scanningQRCode = false;
+            setupFavPacks = false;
             // Recompute the save and photo states after returning from child pages such as the
             // photo, QR or favourite battery screens.
             OnChanged(null, null);

@@ -1,5 +1,5 @@
 // Stand-in for the vendor's chart control (Syncfusion.SfChart.XForms): a view holding series, points, axes, legend and
-// strip lines; draws nothing, gives a text summary of its series and saves a blank placeholder image.
+// strip lines; draws nothing, gives a text summary of its series and strip lines and saves a blank placeholder image.
 using System;
 using System.Collections;
 using System.Collections.ObjectModel;
@@ -40,7 +40,8 @@ namespace Syncfusion.SfChart.XForms
         public ChartLegend Legend { get; set; }
 
         /// <summary>
-        /// One line for the text screen: each series label and its points as x=y.
+        /// One line for the text screen: each series label and its points as x=y, then the value
+        /// axis' strip lines as text and span.
         /// </summary>
         public string Summary
         {
@@ -48,8 +49,11 @@ namespace Syncfusion.SfChart.XForms
             {
                 if (Series.Count == 0)
                     return "no series";
+                var strips = (SecondaryAxis as NumericalAxis)?.StripLines.Select(l => " | strip \"" + l.Text + "\" " +
+                    l.Start.ToString(CultureInfo.InvariantCulture) + "-" + (l.Start + l.Width).ToString(CultureInfo.InvariantCulture));
                 return string.Join("; ", Series.Select(s => s.Label + ": " +
-                    string.Join(", ", (s.ItemsSource as IEnumerable ?? new object[0]).OfType<ChartDataPoint>().Select(p => p.ToString()))));
+                    string.Join(", ", (s.ItemsSource as IEnumerable ?? new object[0]).OfType<ChartDataPoint>().Select(p => p.ToString())))) +
+                    string.Concat(strips ?? new string[0]);
             }
         }
 

@@ -101,11 +101,14 @@ namespace RCLiPoLog.Tests
             // Favourites are ticked in the model's setup; the flight page then offers them first.
             s.Run("tap t1");
             page = Tap(s, s.Run("tab 4"), "Button: Model setup");
-            page = Tap(s, Tap(s, page, "- Cub |"), "Button: Favourite");
+            page = Tap(s, page, "- Cub |");
+            page = Tap(s, s.Run($"type {int.Parse(N(page, "Label: Description")) + 1} Yellow"), "Button: Favourite");
             page = s.Run("toggle " + N(page, "| C |"));
             Assert.Contains("- on | C |", page);
-            Tap(s, s.Run("back"), "Button: Save");
-            Assert.Equal(new[] { "C" }, Cub.FavouriteBatteries);
+            // Leaving the model by Back after the favourites page saves the edit as Save does.
+            s.Run("back");
+            s.Run("back");
+            Assert.Equal(("Yellow", "C"), (Cub.Description, string.Join(",", Cub.FavouriteBatteries)));
             s.Run("back");
             page = Tap(s, Tap(s, s.Run("tab 2"), "- Cub |"), "Button: Flight");
             Assert.Contains("Flight 1: select pack =  (0 C|", page);
@@ -240,7 +243,12 @@ namespace RCLiPoLog.Tests
             Data.GetFlights().Add(Fly("Cub", 1, "Field", "Sport", DateTime.Today.AddYears(1), 6, "A"));
             Data.GetFlights().Add(new Flight(0) { ModelName = "Cub", Reason = Flight.LogReason.Crash, Date = new DateTime(1985, 5, 5) });
             Assert.Contains("SfChart: Flight: 1990=0", s.Run("tab 2"));
-            Assert.Contains("Pwr: 1990=0", Pick(s, s.Show(), "Select Graph", "Crash/Year"));
+            // Two crashes of one year, of two types, stack to one column that the watermark spans.
+            Data.GetFlights().Add(new Flight(0) { ModelName = "Cub", Reason = Flight.LogReason.Crash, CrashReason = Flight.CrashType.OutOfPower, Date = Day8 });
+            Data.GetFlights().Add(new Flight(0) { ModelName = "Cub", Reason = Flight.LogReason.Crash, CrashReason = Flight.CrashType.DumbThumb, Date = Day8 });
+            page = Pick(s, s.Show(), "Select Graph", "Crash/Year");
+            Assert.Contains("Pwr: 1990=0", page);
+            Assert.Contains("| strip \"RC LiPo Log\" 0-2", page);
             Assert.Empty(s.Errors);
         }
 

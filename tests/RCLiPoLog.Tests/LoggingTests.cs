@@ -175,7 +175,7 @@ namespace RCLiPoLog.Tests
             s.Run($"date {N(page, "DatePicker")} 2026-01-10");
             s.Run("tap " + N(page, "Button: Save"));
             page = s.Run("back");
-            Assert.Equal(new DateTime(2026, 1, 10), Mdl("Cub").LastCrashDate.Date);
+            Assert.Equal((new DateTime(2026, 1, 10), new DateTime(2026, 1, 10)), (Mdl("Cub").LastFlightDate.Date, Mdl("Cub").LastCrashDate.Date));
 
             page = s.Run("tap " + N(page, "Button: Repair"));
             page = s.Run($"type {N(page, "Editor:")} new prop");
@@ -236,6 +236,16 @@ namespace RCLiPoLog.Tests
             Assert.Equal(new[] { (Battery.chargeState.Full, 1800), (Battery.chargeState.Empty, 0), (Battery.chargeState.Storage, 0) },
                 Data.GetCharges().Select(c => (c.State, c.mAH)));
             Assert.Equal(new[] { "B", "E" }, Data.GetCharges()[2].Batteries);
+            // A stick pack of A and E in series: its percent and its mAh are those of one pack, typed per pack or not.
+            Data.SaveBatteries(Data.GetBatteries().Append(new Battery { Name = "S", Capacity = 2200, CellCount = 6, SubBatteries = new List<string> { "A", "E" } }).ToList());
+            s.Run("tab 1");
+            page = Select("S");
+            Assert.Contains("Label: Charge 2 LiPo packs in series", page);
+            page = s.Run($"toggle {int.Parse(N(page, "Label: mAh per pack")) + 1}");
+            page = s.Run($"type {N(page, "Entry:")} 1800");
+            Assert.Contains("(81%)", page);
+            s.Run("tap " + N(page, "Button: Save"));
+            Assert.Equal((true, 1800), (Data.GetCharges().Last().InSeries, Data.GetCharges().Last().mAH));
 
             // IR test with one value a cell, from the battery's details.
             page = s.Run("tap " + N(s.Run("tab 3"), "| E |"));
