@@ -257,24 +257,10 @@ namespace RCLiPoLog
                     mod.ElementAt(0).CrashCount--;
                 }
 
-                // Update last flight date for the model
-                var sortedFlights = from Flight f in flights
-                    where (((f.Reason == Flight.LogReason.Flight) || (f.Reason == Flight.LogReason.Crash)) && (f.ModelName == mod.ElementAt(0).Name))
-                    orderby f.Date descending
-                    select f;
-                if (sortedFlights.Count() > 0)
-                {
-                    mod.ElementAt(0).LastFlightDate = sortedFlights.ElementAt(0).Date;
-                }
-                else
-                {
-                    // 1 Jan 1900 is the marker for "no date" when the model has no remaining
-                    // flights.
-                    mod.ElementAt(0).LastFlightDate = new DateTime(1900, 1, 1);
-                }
+                UpdateLastFlightDate(mod.ElementAt(0), flights);
 
                 // Update last crash date for the model
-                sortedFlights = from Flight f in flights
+                var sortedFlights = from Flight f in flights
                                     where ((f.Reason == Flight.LogReason.Crash) && (f.ModelName == mod.ElementAt(0).Name))
                                     orderby f.Date descending
                                     select f;
@@ -290,6 +276,27 @@ namespace RCLiPoLog
             }
             // Models are saved even if no model matched the name.
             Data.SaveModels(models);
+        }
+
+        /// <summary>
+        /// Rebuilds the model's last flight date from its flights and crashes in the list.
+        /// </summary>
+        private static void UpdateLastFlightDate(Model model, List<Flight> flights)
+        {
+            var sortedFlights = from Flight f in flights
+                where (((f.Reason == Flight.LogReason.Flight) || (f.Reason == Flight.LogReason.Crash)) && (f.ModelName == model.Name))
+                orderby f.Date descending
+                select f;
+            if (sortedFlights.Count() > 0)
+            {
+                model.LastFlightDate = sortedFlights.ElementAt(0).Date;
+            }
+            else
+            {
+                // 1 Jan 1900 is the marker for "no date" when the model has no remaining
+                // flights.
+                model.LastFlightDate = new DateTime(1900, 1, 1);
+            }
         }
 
         // Save a new flight
@@ -679,25 +686,14 @@ namespace RCLiPoLog
                     mdl.ElementAt(0).CrashCount++;
                     countCrashes = true;
                 }
-                // Update last flight date for the model, as the entry may have moved to another date
-                var sortedFlights = from Flight f in flights
-                                    where ((f.Reason == Flight.LogReason.Flight) || (f.Reason == Flight.LogReason.Crash)) && (f.ModelName == mdl.ElementAt(0).Name)
-                                    orderby f.Date descending
-                                    select f;
-                if (sortedFlights.Count() > 0)
-                {
-                    mdl.ElementAt(0).LastFlightDate = sortedFlights.ElementAt(0).Date;
-                }
-                else
-                {
-                    mdl.ElementAt(0).LastFlightDate = new DateTime(1900, 1, 1);
-                }
+                // The entry may have moved to another date.
+                UpdateLastFlightDate(mdl.ElementAt(0), flights);
                 // The last crash date is rebuilt when the entry is or was a crash, so a crash
                 // moved to another date moves it too.
                 if (countCrashes || originalFlightCrashType)
                 {
                     // Update last crash date for the model
-                    sortedFlights = from Flight f in flights
+                    var sortedFlights = from Flight f in flights
                                         where (f.Reason == Flight.LogReason.Crash) && (f.ModelName == mdl.ElementAt(0).Name)
                                         orderby f.Date descending
                                         select f;
