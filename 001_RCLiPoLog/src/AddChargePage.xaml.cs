@@ -613,7 +613,7 @@ namespace RCLiPoLog
                 Voltage.Text += "N/A";
                 return;
             }
-            Voltage.Text += (vit * batteries[0].CellCount).ToString("N2") + "V (" 
+            Voltage.Text += (vit * (inSeries ? CellCount : batteries[0].CellCount)).ToString("N2") + "V (" 
                                      + vit.ToString("N2") + "V " + Data.Translate("PerCell") + ")";
         }
         protected void SetupControls(bool IRTest)

@@ -236,11 +236,12 @@ namespace RCLiPoLog.Tests
             Assert.Equal(new[] { (Battery.chargeState.Full, 1800), (Battery.chargeState.Empty, 0), (Battery.chargeState.Storage, 0) },
                 Data.GetCharges().Select(c => (c.State, c.mAH)));
             Assert.Equal(new[] { "B", "E" }, Data.GetCharges()[2].Batteries);
-            // A stick pack of A and E in series: its percent and its mAh are those of one pack, typed per pack or not.
+            // A stick pack of A and E in series: its target voltage is that of both packs, its percent and its mAh those of one pack, typed per pack or not.
             Data.SaveBatteries(Data.GetBatteries().Append(new Battery { Name = "S", Capacity = 2200, CellCount = 6, SubBatteries = new List<string> { "A", "E" } }).ToList());
             s.Run("tab 1");
             page = Select("S");
             Assert.Contains("Label: Charge 2 LiPo packs in series", page);
+            Assert.Contains("Label: Target voltage: 25.20V (4.20V per cell)", page);
             page = s.Run($"toggle {int.Parse(N(page, "Label: mAh per pack")) + 1}");
             page = s.Run($"type {N(page, "Entry:")} 1800");
             Assert.Contains("(81%)", page);
