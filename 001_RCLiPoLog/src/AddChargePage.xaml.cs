@@ -329,12 +329,12 @@ namespace RCLiPoLog
                 }
             Data.SaveCharges(charges);
 
-            if (existingCharge.Batteries.Count > 0)  // can't be zero but just in case
+            foreach (string bName in existingCharge.Batteries)  // every pack the entry covered
             {
                 if (existingCharge.State == Battery.chargeState.IRTest)
-                    UpdateLastIRTest(existingCharge.Batteries[0], charges);
+                    UpdateLastIRTest(bName, charges);
                 else
-                    UpdateLastCharge(existingCharge.Batteries[0], charges, (existingCharge.State == Battery.chargeState.Full));
+                    UpdateLastCharge(bName, charges, (existingCharge.State == Battery.chargeState.Full));
             }
             await Navigation.PopAsync();
         }
@@ -557,7 +557,7 @@ namespace RCLiPoLog
         }
         protected void UpdateVoltage()
         {
-            if (existingCharge != null)
+            if (existingCharge != null || batteries.Count == 0)
             {
                 Voltage.IsVisible = false;
                 return;

@@ -99,10 +99,12 @@ namespace RCLiPoLog
                 {
                     model = models.ElementAt(0);
                 }
+                else
+                {   // the model is gone, so the flight is shown under its name alone
+                    model = new Model { Name = editedFlight.ModelName };
+                }
             }
 
-            // model is used here without a null check. If a restored flight names a model that no
-            // longer exists, the lookup above leaves model null.
             packCount = model.PackCount;
             InitPage();
 

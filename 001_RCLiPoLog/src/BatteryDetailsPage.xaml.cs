@@ -65,10 +65,11 @@ namespace RCLiPoLog
 		protected void UpdatePage()
 		{
 			// Lookup is by name, so a battery renamed or deleted elsewhere yields null and the
-			// error branch below.
-			battery = ReloadBattery();
-			if (battery != null)
+			// error branch below; the field keeps the last battery, so a later look finds it again.
+			Battery reloaded = ReloadBattery();
+			if (reloaded != null)
 			{
+				battery = reloaded;
 				Title = battery.Name;
 				batteryDescription.Text = battery.Description;
 
@@ -83,12 +84,11 @@ namespace RCLiPoLog
 
 				if (string.IsNullOrEmpty(battery.Notes))
 				{
-					// Never set back to visible here, so a label hidden once stays hidden if notes
-					// are added while the page is open.
 					batteryNotes.IsVisible = false;
 				}
 				else
 				{
+					batteryNotes.IsVisible = true;
 					batteryNotes.Text = battery.Notes;
 				}
 

@@ -388,7 +388,7 @@ namespace RCLiPoLog
                 bool found = false;
                 foreach (Battery bat in batArray)
                 {
-                    if (oldBattery.Name == bat.Name)
+                    if (oldBattery?.Name == bat.Name)
                     {
                         b = bat;
                         found = true;
@@ -418,7 +418,7 @@ namespace RCLiPoLog
                     RenameInLogs(oldName, batArray[index]);
                     CheckFilters(batArray[index]);
                 }
-                else if (cloneClicked)
+                else if (cloneClicked && found)
                 {
                     // A clone copies the stored pack and not the form, so edits made before
                     // pressing Clone are not carried into the copy.
@@ -567,13 +567,13 @@ namespace RCLiPoLog
 
             try
             {
-                // The weight is entered in the user's units and stored as whole grams, so the cast
-                // drops any fraction of a gram.
-                b.WeightGrams = (int)Util.ConvertUnitsToGrams(Convert.ToDouble(weight.Text), Data.options.WeightUnits);
+                // The weight is entered in the user's units and stored as the nearest whole gram.
+                b.WeightGrams = (int)Math.Round(Util.ConvertUnitsToGrams(Convert.ToDouble(weight.Text), Data.options.WeightUnits));
             }
             catch
             {
-                b.WeightGrams = (int)Util.ConvertUnitsToGrams(Util.ParseDouble(weight.Text, b.WeightGrams), Data.options.WeightUnits);
+                // Text that doesn't parse keeps the stored weight, given in the user's units.
+                b.WeightGrams = (int)Math.Round(Util.ConvertUnitsToGrams(Util.ParseDouble(weight.Text, Util.ConvertGramToUnits(b.WeightGrams, Data.options.WeightUnits)), Data.options.WeightUnits));
             }
 
             try

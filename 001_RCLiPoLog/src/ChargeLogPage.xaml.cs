@@ -92,6 +92,13 @@ namespace RCLiPoLog
             }
 
             filterData.SelectedIndex = selectedData;
+            // The year list starts at the earliest charge, so the chosen year is looked up again;
+            // a year no longer listed goes back to all years.
+            if (selectedYearIdx > 0)
+            {
+                selectedYearIdx = Math.Max(0, year.Items.IndexOf(selectedYear.ToString()));
+                if (selectedYearIdx == 0) selectedYear = 0;
+            }
             year.SelectedIndex = selectedYearIdx;
             month.SelectedIndex = selectedMonth;
             day.SelectedIndex = selectedDay;

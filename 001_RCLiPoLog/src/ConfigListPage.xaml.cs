@@ -105,7 +105,7 @@ namespace RCLiPoLog {
          for (int i = 0; i < items.Count; i++)
             if (items[i].Selected)
                ind = i;
-         if (ind < items.Count - 1) {
+         if (ind >= 0 && ind < items.Count - 1) {
             items.Move(ind, ind + 1);
             ind++;
             configMoveUp.IsEnabled = ind > 0;

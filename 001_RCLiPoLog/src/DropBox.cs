@@ -30,14 +30,18 @@ namespace RCLiPoLog
             }
         }
         private static ListFolderResult dbFileList = null;
+        private static bool transferFailed;     // set when a file could not be uploaded or downloaded
 
         public static bool BackupFiles(string accessToken, DateTime date, ProgressBar progressBar)
         {
             DBAccessToken = accessToken;
 
             // Blocks the caller until every file and photo has been uploaded. The options are then
-            // stamped and saved, and the method returns true in every case.
+            // stamped and saved; a file that could not be uploaded leaves them and returns false.
+            transferFailed = false;
             Task.Run(() => UploadFiles(date, progressBar)).Wait();
+            if (transferFailed)
+                return false;
 
             // The time and flight count are recorded only after the upload finishes.
             Data.options.LastBackup = DateTime.Now;
@@ -51,8 +55,11 @@ namespace RCLiPoLog
             DBAccessToken = accessToken;
 
             // Blocks the caller until the data files and photos are downloaded and the photo paths
-            // rewritten.
+            // rewritten; a file that could not be downloaded leaves the options and returns false.
+            transferFailed = false;
             Task.Run(() => DownloadFiles()).Wait();
+            if (transferFailed)
+                return false;
 
             Data.options.LastBackup = DateTime.Now;
             Data.options.BackupLastFlightCount = Data.LoadFlightList().Count;   // update last backup count so restored data is not backed up on app open
@@ -112,9 +119,9 @@ namespace RCLiPoLog
                     // photos with the same file name would overwrite each other, and restore would
                     // fetch only the surviving one.
                     await Upload(dbx, DBBackupFolder, Path.GetFileName(b.PhotoPath), b.PhotoPath);
-                    // count++ passes the value before the increment, so with 4 photos the bar
-                    // moves to 0, 0.25, 0.5 and 0.75.
-                    UpdateProgress(progressBar, count++, photoCount);
+                    // ++count passes the value after the increment, so with 4 photos the bar
+                    // moves to 0.25, 0.5, 0.75 and 1.
+                    UpdateProgress(progressBar, ++count, photoCount);
                 }
             }
             var models = Data.LoadModelList();
@@ -123,14 +130,14 @@ namespace RCLiPoLog
                 if (!string.IsNullOrEmpty(m.PhotoPath) && files.Exists(m.PhotoPath))
                 {
                     await Upload(dbx, DBBackupFolder, Path.GetFileName(m.PhotoPath), m.PhotoPath);
-                    UpdateProgress(progressBar, count++, photoCount);
+                    UpdateProgress(progressBar, ++count, photoCount);
                 }
                 foreach (var sp in m.SpareParts)
                 {
                     if (!string.IsNullOrEmpty(sp.PhotoPath) && files.Exists(sp.PhotoPath))
                     {
                         await Upload(dbx, DBBackupFolder, Path.GetFileName(sp.PhotoPath), sp.PhotoPath);
-                        UpdateProgress(progressBar, count++, photoCount);
+                        UpdateProgress(progressBar, ++count, photoCount);
                     }
                 }
             }
@@ -140,7 +147,7 @@ namespace RCLiPoLog
                 if (!string.IsNullOrEmpty(p.PhotoPath) && files.Exists(p.PhotoPath))
                 {
                     await Upload(dbx, DBBackupFolder, Path.GetFileName(p.PhotoPath), p.PhotoPath);
-                    UpdateProgress(progressBar, count++, photoCount);
+                    UpdateProgress(progressBar, ++count, photoCount);
                 }
             }
             var transmitters = Data.LoadTransmitterList();
@@ -149,7 +156,7 @@ namespace RCLiPoLog
                 if (!string.IsNullOrEmpty(t.PhotoPath) && files.Exists(t.PhotoPath))
                 {
                     await Upload(dbx, DBBackupFolder, Path.GetFileName(t.PhotoPath), t.PhotoPath);
-                    UpdateProgress(progressBar, count++, photoCount);
+                    UpdateProgress(progressBar, ++count, photoCount);
                 }
             }
             return true;
@@ -185,6 +192,7 @@ namespace RCLiPoLog
                     catch (Exception ex)
                     {
                         var message = ex.Message;
+                        transferFailed = true;
                     }
                 }
             }
@@ -329,6 +337,7 @@ namespace RCLiPoLog
             catch (Exception ex)
             {
                 var message = ex.Message;
+                transferFailed = true;
             }
         }
 

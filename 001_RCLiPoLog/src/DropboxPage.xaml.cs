@@ -97,6 +97,8 @@ namespace RCLiPoLog
 			dropboxLoginButton.Text = Data.Translate("Login");
 			detailsDropbox.Text = string.Empty;
 			detailsImport.Text = string.Empty;
+			detailsRcFlightbook.Text = string.Empty;
+			backupFound = false;
 		}
 
 		async void OnBackup(object sender, EventArgs e)
@@ -143,7 +145,7 @@ namespace RCLiPoLog
 			else
 				detailsDropbox.Text = Data.Translate("BackupNotFound");
 
-			restoreButton.IsEnabled = t.Year > 2000;
+			restoreButton.IsEnabled = backupFound = t.Year > 2000;
 		}
 
 		async void OnRestore(object sender, EventArgs e)

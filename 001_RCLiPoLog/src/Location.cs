@@ -57,7 +57,7 @@ namespace RCLiPoLog
             // becomes 111.19 km.
             double theta = lon1 - lon2;
             double dist = System.Math.Sin(deg2rad(lat1)) * System.Math.Sin(deg2rad(lat2)) + System.Math.Cos(deg2rad(lat1)) * System.Math.Cos(deg2rad(lat2)) * System.Math.Cos(deg2rad(theta));
-            dist = System.Math.Acos(dist);
+            dist = System.Math.Acos(System.Math.Min(1, dist));   // rounding can push a zero arc's cosine just over 1
             dist = rad2deg(dist);
             dist = dist * 60 * 1.1515;
             // Any unit character other than K, N or M leaves the result in statute miles.

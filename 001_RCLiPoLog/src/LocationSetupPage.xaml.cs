@@ -173,11 +173,12 @@ namespace RCLiPoLog
             // Try and Get Location 
             try
             {                                
-                // The page's position object is replaced by the device fix. If this throws, the
-                // old position is kept and only the entries show the error.
-                pos = await Geolocation.GetLocationAsync(new GeolocationRequest(GeolocationAccuracy.Medium, TimeSpan.FromSeconds(10)));
-                latEntry.Text = pos.Latitude.ToString("N6");
-                longEntry.Text = pos.Longitude.ToString("N6");
+                // The page's position object is replaced by the device fix. If this throws, or
+                // there is no fix, the old position is kept and only the entries show the error.
+                var fix = await Geolocation.GetLocationAsync(new GeolocationRequest(GeolocationAccuracy.Medium, TimeSpan.FromSeconds(10)));
+                latEntry.Text = fix.Latitude.ToString("N6");
+                longEntry.Text = fix.Longitude.ToString("N6");
+                pos = fix;
                 // This fix becomes the starting centre the map uses for a new site.
                 Data.options.LastKnownLat = pos.Latitude;
                 Data.options.LastKnownLong = pos.Longitude;

@@ -271,9 +271,8 @@ namespace RCLiPoLog
 					{
 						m.State = newState;
 						model = m;
-						// This label shows the enum name, while UpdatePage shows StateString, so
-						// the text can differ until the page refreshes.
-						ModelCondition.Text = model.State.ToString();
+						// The same translated text as UpdatePage shows.
+						ModelCondition.Text = model.StateString;
 						break;
 					}
 					n++;

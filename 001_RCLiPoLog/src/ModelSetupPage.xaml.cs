@@ -382,6 +382,9 @@ namespace RCLiPoLog
             {
                 return;
             }
+            // The page is left, so its tag handler goes, unless a page below has set its own.
+            if (Data.tempTagCallback?.Target == this)
+                Data.tempTagCallback = null;
 
             // autosave on close down if save button is enabled (otherwise as we are leaving we may have decided to cancel our edits)
             if (!savedData && !cancelClicked && modelSave.IsEnabled)
@@ -831,13 +834,13 @@ namespace RCLiPoLog
             
             try 
             { 
-                // Weight is entered in the user's units and stored as whole grams with the
-                // fraction cut off.
-                m.WeightGrams = (int)Util.ConvertUnitsToGrams(Convert.ToDouble(weight.Text), Data.options.WeightUnits);
+                // Weight is entered in the user's units and stored as the nearest whole gram.
+                m.WeightGrams = (int)Math.Round(Util.ConvertUnitsToGrams(Convert.ToDouble(weight.Text), Data.options.WeightUnits));
             } 
             catch 
             { 
-                m.WeightGrams = (int) Util.ConvertUnitsToGrams(Util.ParseDouble(weight.Text, m.WeightGrams), Data.options.WeightUnits);
+                // Text that doesn't parse keeps the stored weight, given in the user's units.
+                m.WeightGrams = (int)Math.Round(Util.ConvertUnitsToGrams(Util.ParseDouble(weight.Text, Util.ConvertGramToUnits(m.WeightGrams, Data.options.WeightUnits)), Data.options.WeightUnits));
             }
             
             m.OfficialID = officialid.Text;

@@ -210,7 +210,7 @@ namespace RCLiPoLog
             bool maintenancePerformed = false;
             foreach (Model m in listModels)
             {
-                foreach (ModelTask t in m.TaskList)
+                foreach (ModelTask t in m.TaskList ?? new List<ModelTask>())
                 {
                     if (t.HasDueDateElapsed)
                     {
@@ -426,15 +426,15 @@ namespace RCLiPoLog
                 {
                     if (m.Name == modelName)
                     {
-                        bool valid = false;
+                        bool valid = true;
                         // The top of the navigation stack is the page currently shown.
                         int pageIndex = Navigation.NavigationStack.Count - 1;
-                        if (Navigation.NavigationStack[pageIndex].GetType().ToString() == "ModelDetailsPage")
+                        if (Navigation.NavigationStack[pageIndex].GetType().Name == "ModelDetailsPage")
                         { // check we aren't already on the model's details page
                             valid = ((ModelDetailsPage)Navigation.NavigationStack[pageIndex]).ModelName != m.Name;
                         }
 
-                        if (!valid)
+                        if (valid)
                         {
                             await Navigation.PushAsync(new ModelDetailsPage(mainPage, m));
                         }

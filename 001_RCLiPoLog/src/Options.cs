@@ -272,7 +272,7 @@ namespace RCLiPoLog {
 			// ReadStyleData refills it; the old settings are not carried over.
 			Data.options = new Options();
 			try {
-				SQLite.SQLiteConnection flightData = new SQLite.SQLiteConnection(DropBox.GetRcFlightbookDataFile(), true);
+				using SQLite.SQLiteConnection flightData = new SQLite.SQLiteConnection(DropBox.GetRcFlightbookDataFile(), true);
 				// Order matters: ReadFlightData looks up the models, locations, styles and
 				// batteries read before it, and adds to their counters.
 				fResult &= ReadBatteryData(flightData);
@@ -391,7 +391,7 @@ namespace RCLiPoLog {
 						// The file name is the cleaned first and last name, so pilots whose
 						// cleaned names match write to the same file and the later one replaces
 						// the earlier.
-						string szPilotImage = Path.Combine(dataFolder, CleanInput(t.pilot_firstname + t.pilot_lastname) + ".png");
+						string szPilotImage = Path.Combine(dataFolder, CleanInput(t.pilot_firstname + t.pilot_lastname) + "_" + t.pilot_id + ".png");
 						// Without an IFiles service this throws, and the whole pilot read returns
 						// false.
 						files.WriteAllBytes(szPilotImage, t.pilot_imagedata);
@@ -456,7 +456,7 @@ namespace RCLiPoLog {
 					m.CellsPerPack = 0;
 
 					if (mod.model_imagedata != null) {
-						String szModelImage = Path.Combine(dataFolder, CleanInput(mod.model_name) + ".png");
+						String szModelImage = Path.Combine(dataFolder, CleanInput(mod.model_name) + "_" + mod.model_id + ".png");
 						files.WriteAllBytes(szModelImage, mod.model_imagedata);
 						m.PhotoPath = szModelImage;
 						m.PhotoRotation = 0;

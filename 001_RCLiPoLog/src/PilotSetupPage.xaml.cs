@@ -107,6 +107,8 @@ namespace RCLiPoLog
                 // The file is kept if another record still refers to it.
                 if(!Data.IsPhotoUsed(photoPath)) Data.DeleteFile(photoPath);
             }
+            // A photo taken in this edit isn't in the pilot yet, and goes the same way.
+            if(!String.IsNullOrEmpty(newPhotoPath) && !Data.IsPhotoUsed(newPhotoPath)) Data.DeleteFile(newPhotoPath);
 
             // Gives back the ID taken in the constructor for a new pilot, so the next new pilot
             // reuses it.
@@ -183,7 +185,7 @@ namespace RCLiPoLog
                 else
                     newPhotoPath = photo.FullPath;
 
-                image.Source = pilot.PhotoPath = newPhotoPath;
+                image.Source = newPhotoPath;
                 deletePhoto.IsVisible = rotateImageL.IsVisible = rotateImageR.IsVisible = true;
             }
             }
@@ -218,7 +220,7 @@ namespace RCLiPoLog
                 else
                     newPhotoPath = photo.FullPath;
 
-                image.Source = pilot.PhotoPath = newPhotoPath;
+                image.Source = newPhotoPath;
                 deletePhoto.IsVisible = rotateImageL.IsVisible = rotateImageR.IsVisible = true;
             }
         }

@@ -105,6 +105,9 @@ namespace RCLiPoLog
                     Data.DeleteFile(photoPath);
                 }
             }
+            // A photo taken in this edit isn't in the part yet, and goes the same way.
+            if (!string.IsNullOrEmpty(newPhotoPath) && !Data.IsPhotoUsed(newPhotoPath))
+                Data.DeleteFile(newPhotoPath);
             
             sparesList.Remove(sparepart);
             await Navigation.PopAsync();
@@ -169,9 +172,8 @@ namespace RCLiPoLog
                     newPhotoPath = photo.FullPath;
                 }
 
-                // Written to the part at once, so OnDeletePart can find and remove the new file
-                // even if the edit is cancelled.
-                image.Source = sparepart.PhotoPath = newPhotoPath;
+                // The part gets the new photo when the page is left without Cancel.
+                image.Source = newPhotoPath;
                 deletePhoto.IsVisible = rotateImageL.IsVisible = rotateImageR.IsVisible = true;
             }
             else
@@ -210,7 +212,7 @@ namespace RCLiPoLog
                 newPhotoPath = photo.FullPath;
             }
 
-            image.Source = sparepart.PhotoPath = newPhotoPath;
+            image.Source = newPhotoPath;
             deletePhoto.IsVisible = rotateImageL.IsVisible = rotateImageR.IsVisible = true;
         }
 

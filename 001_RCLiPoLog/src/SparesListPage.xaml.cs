@@ -105,7 +105,10 @@ namespace RCLiPoLog
         protected void OnDeletePart(System.Object sender, System.EventArgs e)
         {
             if (sparesList.SelectedItem != null)
+            {
                 spares.Remove((SparePart)sparesList.SelectedItem);
+                Refresh();
+            }
         }
 
         protected void OnChangeSort(System.Object sender, System.EventArgs e)

@@ -52,7 +52,7 @@ namespace RCLiPoLog
 			{
 				flightCountEnabled.IsToggled = true;
 				flightsRemaining.Text = task.RemainingFlights.ToString();
-				repeatCount.IsToggled = true;
+				repeatCount.IsToggled = task.DueAfterRepeat;
 				afterFlightCount.Text = task.DueAfterFlights.ToString();
 			}
 			else
@@ -98,6 +98,11 @@ namespace RCLiPoLog
 			{
                 // navigated back so save
                 SaveForm();
+			}
+			else if (isNewTask && !cancelClicked)
+			{
+				// a new task that can't be saved was never added
+				model.TaskList.Remove(task);
 			}
 		}
 
@@ -286,7 +291,7 @@ namespace RCLiPoLog
 
             // toggle buttons
             var enableSave = !String.IsNullOrEmpty(taskName.Text) 
-                && (!dueDateEnabled.IsToggled || date.Date >= DateTime.Now.Date)
+                && (!dueDateEnabled.IsToggled || date.Date >= DateTime.Now.Date || date.Date == task.DueDate.Date)
                 && (!flightCountEnabled.IsToggled || !String.IsNullOrWhiteSpace(flightsRemaining.Text))
                 && (!flightCountEnabled.IsToggled || !repeatCount.IsToggled || !String.IsNullOrWhiteSpace(afterFlightCount.Text))
                 && (!flightTimeEnabled.IsToggled || !String.IsNullOrEmpty(timeRemaining.Text))

@@ -99,6 +99,9 @@ namespace RCLiPoLog
 				if (!Data.IsPhotoUsed (p))
 					Data.DeleteFile (p);
 			}
+			// A photo taken in this edit isn't in the transmitter yet, and goes the same way.
+			if (!String.IsNullOrEmpty (newPhotoPath) && !Data.IsPhotoUsed (newPhotoPath))
+				Data.DeleteFile (newPhotoPath);
 
 			// Returns the ID taken in the constructor, which only holds while no other transmitter
 			// has been created since.
@@ -176,9 +179,8 @@ namespace RCLiPoLog
 				else
 					newPhotoPath = p.FullPath;
 
-				// Also set on the transmitter right away; OnDisappearing overwrites it again from
-				// newPhotoPath.
-				image.Source = tx.PhotoPath = newPhotoPath;
+				// The transmitter gets it in OnDisappearing, so Cancel leaves the old photo.
+				image.Source = newPhotoPath;
 				deletePhoto.IsVisible = rotateImageL.IsVisible = rotateImageR.IsVisible = true;
 			}
 			else
@@ -209,7 +211,7 @@ namespace RCLiPoLog
 			else
 				newPhotoPath = p.FullPath;
 			
-			image.Source = tx.PhotoPath = newPhotoPath;
+			image.Source = newPhotoPath;
 			deletePhoto.IsVisible = rotateImageL.IsVisible = rotateImageR.IsVisible = true;
 		}
 

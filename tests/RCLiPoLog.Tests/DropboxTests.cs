@@ -146,6 +146,12 @@ namespace RCLiPoLog.Tests
             DateTime kept = DateTime.ParseExact(previous.Substring(18), "yyyy.MM.dd HH.mm.ss", CultureInfo.InvariantCulture);
             Assert.InRange(kept, start.AddSeconds(-1), DateTime.Now);
             Assert.True(File.Exists(Path.Combine(Account, previous, "Batteries.json")));
+
+            // A backup whose upload fails, here as the account is gone, is not stamped as made.
+            DateTime last = Data.options.LastBackup;
+            Directory.Delete(Account, true);
+            screen.Run("tap 4");
+            Assert.Equal(last, Data.options.LastBackup);
             Assert.Empty(screen.Errors);
         }
 
@@ -175,6 +181,13 @@ namespace RCLiPoLog.Tests
             Assert.True(File.Exists(photo));
             Assert.Equal(Token, Data.options.DropboxToken);
             Assert.IsType<DropboxPage>(screen.Top);
+
+            // A restore whose download fails, here as the account is gone, is not stamped as a backup.
+            DateTime last = Data.options.LastBackup;
+            Directory.Delete(Account, true);
+            screen.Run("tap 6");
+            screen.Run("answer Yes");
+            Assert.Equal(last, Data.options.LastBackup);
             Assert.Empty(screen.Errors);
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using AndroidDevice;
@@ -53,6 +54,11 @@ namespace RCLiPoLog.Tests
             Data.options.mAhPerPack = true;
             page = Tap(s, Tap(s, page, "In Series."), "Button: Save");
             Assert.Equal(1800, Data.GetCharges()[0].mAH);
+            // A year chosen in the log stays chosen when an entry moves to an earlier year, which lengthens the list.
+            page = Pick(s, page, "Select year", "2026");
+            page = Tap(s, page, "In Series.");
+            page = Tap(s, s.Run($"date {N(page, "DatePicker:")} 2024-03-01"), "Button: Save");
+            Assert.Contains("Picker: Select year = 2026 (", page);
             Assert.Contains("ListView: 2 items", Pick(s, page, "Select contents", "IR tests"));
             Assert.Contains("SfChart: 1: 2026-03-03=3.5, 2026-03-08=4; 2: 2026-03-03=3.6, 2026-03-08=4.1; 3: 2026-03-03=3.9, 2026-03-08=4.4; Packs: 2026-03-03=11, 2026-03-08=12.5", s.Run("tab 2"));
             // Adding up the cells stacks them: the last line is the sum of the three cells.
@@ -86,6 +92,11 @@ namespace RCLiPoLog.Tests
             page = s.Run($"type {N(page, "Stepper:")} 3");
             page = Tap(s, page, "Button: Save");
             Assert.Contains("- Prop | Cost: $4.50, Stock: 3", page);
+            // A photo picked for the part and then cancelled is not kept.
+            string picture = Path.Combine(TestPhone.DeviceDir, "p.png");
+            File.WriteAllText(picture, "picture");
+            s.Run("photo " + picture);
+            page = Tap(s, Tap(s, Tap(s, page, "- Prop"), "Pick photo"), "Button: Cancel");
 
             page = Tap(s, s.Run("back"), "Button: Setup");
             page = Tap(s, page, "Button: New item");
@@ -93,7 +104,7 @@ namespace RCLiPoLog.Tests
             Assert.Contains("- Elevator | 5mm up | off", page);
             s.Run("back");
             Assert.Equal(("Elevator", "5mm up"), (Cub.Configuration.Single().Name, Cub.Configuration.Single().Description));
-            Assert.Equal(("Prop", 3, 4.5), (Cub.SpareParts.Single().Name, Cub.SpareParts.Single().Stock, Cub.SpareParts.Single().Price));
+            Assert.Equal(("Prop", 3, 4.5, ""), (Cub.SpareParts.Single().Name, Cub.SpareParts.Single().Stock, Cub.SpareParts.Single().Price, Cub.SpareParts.Single().PhotoPath ?? ""));
             // A maintenance entry with a spare used names it and takes it from the stock.
             Tap(s, Pick(s, Tap(s, Tap(s, s.Show(), "Button: Maintenance"), "Button: Spares"), "Select spare part", "Prop"), "Button: Save");
             Assert.Equal(("Spares:Prop", 2), (Data.GetFlights().Single().Details, Cub.SpareParts.Single().Stock));
@@ -130,6 +141,12 @@ namespace RCLiPoLog.Tests
             page = s.Run($"type {N(page, "hint: Flights remaining")} 1");
             page = Tap(s, page, "Button: Save");
             Assert.Contains("- Check prop | Due in 1 flights.", page);
+            // Opened and left again, the task keeps repeat off; a new task left without a name is not kept.
+            Tap(s, page, "- Check prop");
+            s.Run("back");
+            Assert.False(Cub.TaskList.Single().DueAfterRepeat);
+            Tap(s, page, "Button: New task");
+            Assert.Contains("ListView: 1 items", s.Run("back"));
 
             page = Tap(s, s.Run("back"), "Button: Flight");
             page = Pick(s, page, "Unknown location", "Field");
@@ -155,6 +172,12 @@ namespace RCLiPoLog.Tests
             s.Run("answer Accept");
             Assert.Equal(1900, Cub.TaskList.Single().DueDate.Year);
             Assert.Equal((Flight.LogReason.Maintenance, "Glue wing"), (Data.GetFlights().Last().Reason, Data.GetFlights().Last().Details));
+            // An overdue task can be done too.
+            Cub.TaskList.Single().DueDate = DateTime.Today.AddDays(-2);
+            Tap(s, Tap(s, Tap(s, Tap(s, s.Run("tab 2"), "- Cub |"), "Button: Tasks"), "Glue wing"), "Button: Done, keep the task");
+            Assert.Equal(1900, Cub.TaskList.Single().DueDate.Year);
+            s.Run("back");
+            s.Run("back");
             // A task done before its due date, and kept, is logged today.
             Cub.TaskList.Single().DueDate = DateTime.Today.AddDays(9);
             Tap(s, Tap(s, Tap(s, Tap(s, s.Run("tab 2"), "- Cub |"), "Button: Tasks"), "Glue wing"), "Button: Done, keep the task");

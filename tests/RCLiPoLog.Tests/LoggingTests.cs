@@ -247,6 +247,21 @@ namespace RCLiPoLog.Tests
             Assert.Contains("(81%)", page);
             s.Run("tap " + N(page, "Button: Save"));
             Assert.Equal((true, 1800), (Data.GetCharges().Last().InSeries, Data.GetCharges().Last().mAH));
+            // Deleted from the log, that charge comes off the cycles of both packs.
+            Assert.Equal((1, 2), (Bat("A").ChargeCount, Bat("E").ChargeCount));
+            page = s.Run("tap " + N(s.Run("tap " + N(s.Run("tab 3"), "| S |")), "Button: Log"));
+            s.Run("tap " + N(s.Run("tap " + N(page, "In Series.")), "Button: Delete"));
+            s.Run("answer Yes");
+            Assert.Equal((0, 1), (Bat("A").ChargeCount, Bat("E").ChargeCount));
+            s.Run("back");
+            s.Run("back");
+            // A stick pack whose packs are gone opens a charge page without a target voltage.
+            Data.SaveBatteries(Data.GetBatteries().Append(new Battery { Name = "G", Capacity = 2200, CellCount = 6, SubBatteries = new List<string> { "X", "Y" } }).ToList());
+            s.Run("tab 1");
+            page = Select("G");
+            Assert.Contains("== Charge ==", page);
+            Assert.DoesNotContain("V per cell", page);
+            s.Run("tap " + N(page, "Button: Cancel"));
 
             // IR test with one value a cell, from the battery's details.
             page = s.Run("tap " + N(s.Run("tab 3"), "| E |"));

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using AndroidDevice;
 using Plugin.InAppBilling;
@@ -47,6 +48,12 @@ namespace RCLiPoLog.Tests
             Assert.Contains("- Acro | Working. Flights: 0", t);
             var m = Data.GetModels().Single();
             Assert.Equal((Model.power.Electric, 3, 4, 2200, 3000), (m.Power, m.CellsPerPack, m.MaxCellsPerPack, m.minMAH, m.maxMAH));
+            // A weight that doesn't parse keeps the stored one.
+            t = Do(s, "tap 2");
+            Do(s, $"type {int.Parse(TestPhone.N(t, " (kg)")) + 1} 1.5", "tap " + TestPhone.N(t, "Button: Save"));
+            t = Do(s, "tap 2");
+            Do(s, $"type {int.Parse(TestPhone.N(t, " (kg)")) + 1} x", "tap " + TestPhone.N(t, "Button: Save"));
+            Assert.Equal(1500, Data.GetModels().Single().WeightGrams);
             Assert.Contains("- Acro2 | Working", Do(s, "tap 2", "type 2 Acro2", "tap 53"));
             AddModel(s, 3, "Glider", 1);
             Do(s, "tap 4");
@@ -74,8 +81,11 @@ namespace RCLiPoLog.Tests
             var p = Data.GetBatteries().Single();
             Assert.Equal((Battery.chemistry.LiPo, 2200, 3, 25.0, new DateTime(2025, 3, 1), 30.0, 180),
                 (p.Chemistry, p.Capacity, p.CellCount, p.DischargeRate, p.PurchaseDate, p.Cost, p.WeightGrams));
+            var t = Do(s, "tap 2");                                          // a weight that doesn't parse keeps the stored one
+            Do(s, $"type {int.Parse(TestPhone.N(t, "Label: Weight")) + 1} x", "tap " + TestPhone.N(t, "Button: Save"));
+            Assert.Equal(180, Data.GetBatteries().Single().WeightGrams);
             Do(s, "tap 2", "tap 38");                                        // clone
-            var t = Do(s, "tap 3", "type 2 P2", "tap 37");                   // edit the clone
+            t = Do(s, "tap 3", "type 2 P2", "tap 37");                       // edit the clone
             Assert.Contains("- P2 | Storage. LiPo 2200mAh 3S", t);
             Do(s, "tap 5", "pick 4 0", "pick 6 1", "pick 7 2", "tap 17", "back", "tap 23");               // scanner opened, then cancel
             Do(s, "tap 5", "type 2 Twin", "pick 4 0", "pick 6 1", "pick 7 2", "pick 8 1", "pick 9 1", "pick 8 0", "tap 25");   // pack 4 hidden again
@@ -110,6 +120,12 @@ namespace RCLiPoLog.Tests
             var p = Data.GetPilots().Single();
             Assert.Equal(("New style", new DateTime(1990, 5, 6)), (p.DefFlightStyle, p.BirthDate));
             Assert.Contains("- Ann Lee | Registration number: REG-2", Do(s, "tap 2", "type 8 REG-2", "back"));
+            string picture = Path.Combine(TestPhone.DeviceDir, "p.png");      // a photo picked, then Cancel: not kept
+            File.WriteAllText(picture, "picture");
+            t = Do(s, "tap 2", "photo " + picture);
+            t = Do(s, "tap " + TestPhone.N(t, "Pick photo"));
+            Do(s, "tap " + TestPhone.N(t, "Button: Cancel"));
+            Assert.Equal("", Data.GetPilots().Single().PhotoPath ?? "");
             Do(s, "tap 3");
             Assert.Equal("UnlockHelpPage", s.Top.GetType().Name);
             Assert.Contains("ListView: 0 items", Do(s, "back", "tap 2", "tap 17"));
@@ -127,6 +143,12 @@ namespace RCLiPoLog.Tests
             Assert.Contains("- DX9 | Spektrum DX9", t);
             Assert.Contains("- DX8 | Spektrum DX8", Do(s, "tap 2", "type 4 DX8", "pick 6 1", "back"));
             Assert.Equal("TxB", Data.GetTransmitters().Single().DefaultPack);
+            string picture = Path.Combine(TestPhone.DeviceDir, "p.png");      // a photo picked, then Cancel: not kept
+            File.WriteAllText(picture, "picture");
+            t = Do(s, "tap 2", "photo " + picture);
+            t = Do(s, "tap " + TestPhone.N(t, "Pick photo"));
+            Do(s, "tap " + TestPhone.N(t, "Button: Cancel"));
+            Assert.Equal("", Data.GetTransmitters().Single().PhotoPath ?? "");
             Do(s, "tap 3");
             Assert.Equal("UnlockHelpPage", s.Top.GetType().Name);
             Assert.Contains("ListView: 0 items", Do(s, "back", "tap 2", "tap 13"));
