@@ -36,6 +36,16 @@ namespace RCLiPoLog.Tests
         static void AddPack(Screen s, int newButton, string name, int chemistry, int mAh, int cellsIndex) =>
             Do(s, "tap " + newButton, "type 2 " + name, "pick 4 " + chemistry, "type 6 " + mAh, "pick 8 " + cellsIndex, "type 11 20", "tap 37");
 
+        /// <summary>Opens the first row of the list, picks a photo there and presses Cancel.</summary>
+        static void PickPhotoThenCancel(Screen s)
+        {
+            string picture = Path.Combine(TestPhone.DeviceDir, "p.png");
+            File.WriteAllText(picture, "picture");
+            var t = Do(s, "tap 2", "photo " + picture);
+            t = Do(s, "tap " + TestPhone.N(t, "Pick photo"));
+            Do(s, "tap " + TestPhone.N(t, "Button: Cancel"));
+        }
+
         [Fact]
         public void ModelsAreAddedEditedListedDeletedAndTheThirdNeedsTheUnlock()
         {
@@ -120,11 +130,7 @@ namespace RCLiPoLog.Tests
             var p = Data.GetPilots().Single();
             Assert.Equal(("New style", new DateTime(1990, 5, 6)), (p.DefFlightStyle, p.BirthDate));
             Assert.Contains("- Ann Lee | Registration number: REG-2", Do(s, "tap 2", "type 8 REG-2", "back"));
-            string picture = Path.Combine(TestPhone.DeviceDir, "p.png");      // a photo picked, then Cancel: not kept
-            File.WriteAllText(picture, "picture");
-            t = Do(s, "tap 2", "photo " + picture);
-            t = Do(s, "tap " + TestPhone.N(t, "Pick photo"));
-            Do(s, "tap " + TestPhone.N(t, "Button: Cancel"));
+            PickPhotoThenCancel(s);                                          // a photo picked, then Cancel: not kept
             Assert.Equal("", Data.GetPilots().Single().PhotoPath ?? "");
             Do(s, "tap 3");
             Assert.Equal("UnlockHelpPage", s.Top.GetType().Name);
@@ -143,11 +149,7 @@ namespace RCLiPoLog.Tests
             Assert.Contains("- DX9 | Spektrum DX9", t);
             Assert.Contains("- DX8 | Spektrum DX8", Do(s, "tap 2", "type 4 DX8", "pick 6 1", "back"));
             Assert.Equal("TxB", Data.GetTransmitters().Single().DefaultPack);
-            string picture = Path.Combine(TestPhone.DeviceDir, "p.png");      // a photo picked, then Cancel: not kept
-            File.WriteAllText(picture, "picture");
-            t = Do(s, "tap 2", "photo " + picture);
-            t = Do(s, "tap " + TestPhone.N(t, "Pick photo"));
-            Do(s, "tap " + TestPhone.N(t, "Button: Cancel"));
+            PickPhotoThenCancel(s);                                          // a photo picked, then Cancel: not kept
             Assert.Equal("", Data.GetTransmitters().Single().PhotoPath ?? "");
             Do(s, "tap 3");
             Assert.Equal("UnlockHelpPage", s.Top.GetType().Name);
