@@ -50,13 +50,11 @@ namespace RCLiPoLog
             batteryType.Items.Add(Data.Translate("Other"));
             for (int cc = 1; cc <= maxCells; cc++)
             {
-                string i = string.Format("{0}S", cc);
-                batteryCells.Items.Add(i);
+                batteryCells.Items.Add(string.Format("{0}S", cc));
             }
             for (int pc = 1; pc <= maxP; pc++)
             {
-                string i = string.Format("{0}P", pc);
-                batteryParallel.Items.Add(i);
+                batteryParallel.Items.Add(string.Format("{0}P", pc));
             }
 
             modelDelete.IsVisible = !newBattery;
@@ -305,7 +303,6 @@ namespace RCLiPoLog
                                 {
                                     res = true;
                                     barcode.Text = code;
-                                    continue;
                                 }
                             }
                             if (!res)
@@ -659,15 +656,15 @@ namespace RCLiPoLog
                 }
                 if (oldBattery != null)
                 {
-                    string newPhotoPath = oldBattery.PhotoPath;
-                    if (!string.IsNullOrEmpty(newPhotoPath))
+                    string storedPhotoPath = oldBattery.PhotoPath;
+                    if (!string.IsNullOrEmpty(storedPhotoPath))
                     {
                         // The stored path is cleared before the usage check, probably so this pack
                         // doesn't count itself as a user of the photo.
                         oldBattery.PhotoPath = string.Empty;
-                        if (!Data.IsPhotoUsed(newPhotoPath))
+                        if (!Data.IsPhotoUsed(storedPhotoPath))
                         {
-                            Data.DeleteFile(newPhotoPath);
+                            Data.DeleteFile(storedPhotoPath);
                         }
                     }
                 }
@@ -795,10 +792,10 @@ namespace RCLiPoLog
             }
         }
 
-        private void RenameInLogs(string oldBat, Battery newBat)
+        private void RenameInLogs(string oldName, Battery newBat)
         {
             // An unchanged name needs no updates.
-            if (oldBat == newBat.Name) { return; }
+            if (oldName == newBat.Name) { return; }
 
             List<Flight> flights = Data.GetFlights();
             if (flights.Count > 0)
@@ -809,7 +806,7 @@ namespace RCLiPoLog
                     // Only the first PackCount slots of Batteries are checked.
                     for (int c = 0; c < flights[i].PackCount; c++)
                     {
-                        if (flights[i].Batteries[c] == oldBat)
+                        if (flights[i].Batteries[c] == oldName)
                         {
                             changed = true;
                             flights[i].Batteries[c] = newBat.Name;
@@ -827,7 +824,7 @@ namespace RCLiPoLog
                 {
                     for (int c = 0; c < charges[i].PackCount; c++)
                     {
-                        if (charges[i].Batteries[c] == oldBat)
+                        if (charges[i].Batteries[c] == oldName)
                         {
                             changed = true;
                             charges[i].Batteries[c] = newBat.Name;
@@ -845,7 +842,7 @@ namespace RCLiPoLog
                 List<Model> models = Data.GetModels();
                 foreach (Model m in models)
                 {
-                    if (m.DefaultRxPack == oldBat)
+                    if (m.DefaultRxPack == oldName)
                     {
                         m.DefaultRxPack = newBat.Name;
                     }
@@ -858,7 +855,7 @@ namespace RCLiPoLog
                 List<Transmitter> tx = Data.GetTransmitters();
                 foreach (Transmitter t in tx)
                 {
-                    if (t.DefaultPack == oldBat)
+                    if (t.DefaultPack == oldName)
                     {
                         t.DefaultPack = newBat.Name;
                     }
@@ -879,12 +876,9 @@ namespace RCLiPoLog
                 if (b.QRCode == qrcode)
                 {
                     if (oldBattery == null) { return true; }
-                    if( oldBattery != null)
+                    if(b.Name != oldBattery.Name)
                     {
-                        if(b.Name != oldBattery.Name)
-                        {
-                            return true;
-                        }
+                        return true;
                     }
                 }
             }
@@ -903,12 +897,9 @@ namespace RCLiPoLog
                 if (b.TagID == id)
                 {
                     if (oldBattery == null) { return true; }
-                    if (oldBattery != null)
+                    if (b.Name != oldBattery.Name)
                     {
-                        if (b.Name != oldBattery.Name)
-                        {
-                            return true;
-                        }
+                        return true;
                     }
                 }
             }
