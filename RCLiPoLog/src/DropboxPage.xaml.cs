@@ -35,7 +35,7 @@ namespace RCLiPoLog
 			Title = "Dropbox";
 
 			db = new DropBoxService();
-			db.OnAuthenticated += DBAuthenicated;
+			db.OnAuthenticated += DBAuthenticated;
 
 			// Every data button starts disabled and is enabled only after sign-in has checked what
 			// the account holds.
@@ -289,22 +289,22 @@ namespace RCLiPoLog
 				rcFlightbookMessage = Data.Translate("ImportCopyError");
 		}
 
-		protected async void OnExport(object sender, EventArgs arge)
+		protected async void OnExport(object sender, EventArgs e)
 		{
-			Export e = new Export();
+			Export export = new Export();
 
 			// The export is written to a temporary file in the data folder before the config page
 			// sends it.
-			e.exportFile = Path.Combine(Data.GetDataFolder(), "tmpExport.txt");
+			export.exportFile = Path.Combine(Data.GetDataFolder(), "tmpExport.txt");
 
-			await Navigation.PushAsync(new ExportConfigPage(e, db.GetAccessToken()));
+			await Navigation.PushAsync(new ExportConfigPage(export, db.GetAccessToken()));
 		}
 
 		/// <summary>
 		/// Runs after sign-in; when the backup lookup fails the token is cleared and the page goes
 		/// back to needing a login.
 		/// </summary>
-		async void DBAuthenicated()
+		async void DBAuthenticated()
 		{
 			dropboxLoginButton.IsEnabled = false;
 
