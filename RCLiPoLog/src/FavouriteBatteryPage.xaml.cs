@@ -58,8 +58,7 @@ namespace RCLiPoLog
                 // CellsPerPack 3 with MaxCellsPerPack 0 gives 3..3.
                 int maxCells = Math.Max(minCells, model.MaxCellsPerPack);
                 // A maxMAH of 0 means there is no upper capacity limit.
-                IEnumerable<Battery> list = listBatteries.Where(b => b.CellCount >= minCells && b.CellCount <= maxCells && !b.Retired && b.Capacity >= model.minMAH && (model.maxMAH==0 || b.Capacity <= model.maxMAH));
-                batteryList.ItemsSource = list;
+                batteryList.ItemsSource = listBatteries.Where(b => b.CellCount >= minCells && b.CellCount <= maxCells && !b.Retired && b.Capacity >= model.minMAH && (model.maxMAH==0 || b.Capacity <= model.maxMAH));
             }
             else
             {
