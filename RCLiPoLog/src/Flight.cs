@@ -172,34 +172,34 @@ namespace RCLiPoLog
             get
             {
                 string sPow = ModelName;
-                string fuelType = string.Empty;
+                string powerText = string.Empty;
 
                 // Fuel takes precedence: an entry with both fuel and batteries shows only the
                 // fuel.
                 if (FuelUsed > 0)
                 {
-                    fuelType = "(";
+                    powerText = "(";
                     if (Data.options.WetUnits == Options.Units.Metric)
-                        fuelType += FuelUsed.ToString() + "ml";
+                        powerText += FuelUsed.ToString() + "ml";
                     else
-                        fuelType += Util.ConvertmlToGallons(FuelUsed, Data.options.WetUnits).ToString("F3") + " gal";
-                    fuelType += ")";
+                        powerText += Util.ConvertmlToGallons(FuelUsed, Data.options.WetUnits).ToString("F3") + " gal";
+                    powerText += ")";
                 }
                 else if (Batteries.Count > 0)
                 {
-                    fuelType = "(";
+                    powerText = "(";
                     for (int i = 0; i < Batteries.Count; i++)
                     {
                         if (i > 0)
-                            fuelType += ",";
-                        fuelType += Batteries[i];
+                            powerText += ",";
+                        powerText += Batteries[i];
                     }
-                    fuelType += ")";
+                    powerText += ")";
                 }
 
                 // This skips an empty "()", which can occur when every battery name is empty.
-                if (fuelType.Length > 2)
-                    sPow += " " + fuelType;
+                if (powerText.Length > 2)
+                    sPow += " " + powerText;
 
                 return sPow;
             }
