@@ -72,11 +72,11 @@ namespace RCLiPoLog
 			// The span is ten days, so the window runs from ten days before the 1st to ten days
 			// after the 28th, covering the days of adjacent months that a month grid shows. For
 			// March: 19 Feb 00:00 to 7 Apr 00:00.
-			TimeSpan oneDay = new TimeSpan (10, 0, 0, 0);
-			DateTime startDate = new DateTime (currentYear, currentMonth, 1)-oneDay;
-			DateTime endDate = new DateTime (currentYear, currentMonth, 28)+oneDay;
+			TimeSpan tenDays = new TimeSpan (10, 0, 0, 0);
+			DateTime startDate = new DateTime (currentYear, currentMonth, 1)-tenDays;
+			DateTime endDate = new DateTime (currentYear, currentMonth, 28)+tenDays;
 			var flights = Data.GetFlights ().Where (delegate(Flight f) {
-				if (model != null && f.ModelName != model?.Name) {
+				if (model != null && f.ModelName != model.Name) {
 					return false;
 				}
 				if (f.Date < startDate) {
