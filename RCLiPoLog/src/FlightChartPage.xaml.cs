@@ -275,8 +275,8 @@ namespace RCLiPoLog
 			// There is one slot per year from oldestYear to currentYear, inclusive. For example,
 			// 2019 to 2021 gives count 3, with index 0 being 2019.
 			int count = 1 + currentYear - oldestYear;
-			int[] big = new int[count];
-			int[] small = new int[count];
+			int[] flightCounts = new int[count];
+			int[] crashCounts = new int[count];
 
 			int maxY = 0;
 			foreach (Flight f in list)
@@ -285,24 +285,24 @@ namespace RCLiPoLog
 				// have no slot in the arrays.
 				if (f.Date.Year >= oldestYear && f.Date.Year <= currentYear)
 				{
-					big[f.Date.Year - oldestYear]++;
-					if (f.Reason == Flight.LogReason.Crash) small[f.Date.Year - oldestYear]++;
+					flightCounts[f.Date.Year - oldestYear]++;
+					if (f.Reason == Flight.LogReason.Crash) crashCounts[f.Date.Year - oldestYear]++;
 				}
 			}
 
-			var days = new ObservableCollection<ChartDataPoint>();
-			var deletions = new ObservableCollection<ChartDataPoint>();
+			var year = new ObservableCollection<ChartDataPoint>();
+			var crash = new ObservableCollection<ChartDataPoint>();
 
 			for (int y = 0; y < count; y++)
 			{
-				days.Add(new ChartDataPoint(y + oldestYear, big[y]));
-				deletions.Add(new ChartDataPoint(y + oldestYear, small[y]));
-				maxY = Math.Max(maxY, big[y]);
-				maxY = Math.Max(maxY, small[y]);
+				year.Add(new ChartDataPoint(y + oldestYear, flightCounts[y]));
+				crash.Add(new ChartDataPoint(y + oldestYear, crashCounts[y]));
+				maxY = Math.Max(maxY, flightCounts[y]);
+				maxY = Math.Max(maxY, crashCounts[y]);
 			}
 
-			Chart.Series.Add(new ColumnSeries { ItemsSource = days, Label = Data.Translate("Flight") });
-			Chart.Series.Add(new ColumnSeries { ItemsSource = deletions, Label = Data.Translate("Crash") });
+			Chart.Series.Add(new ColumnSeries { ItemsSource = year, Label = Data.Translate("Flight") });
+			Chart.Series.Add(new ColumnSeries { ItemsSource = crash, Label = Data.Translate("Crash") });
 
 			Chart.Legend = new ChartLegend()
 			{
@@ -349,16 +349,16 @@ namespace RCLiPoLog
 			// Days are indexed by day of month, so the arrays get one extra slot and index 0 is
 			// left unused. February 2024 gives 29 days and arrays of length 30.
 			int days = DateTime.DaysInMonth(selectedYear, selectedMonth);
-			int[] big = new int[days + 1];
-			int[] small = new int[days + 1];
+			int[] flightCounts = new int[days + 1];
+			int[] crashCounts = new int[days + 1];
 
 			int maxY = 0;
 
 			foreach (Flight f in list)
 			{
-				big[f.Date.Day]++;
+				flightCounts[f.Date.Day]++;
 
-				if (f.Reason == Flight.LogReason.Crash) small[f.Date.Day]++;
+				if (f.Reason == Flight.LogReason.Crash) crashCounts[f.Date.Day]++;
 			}
 
 			var day = new ObservableCollection<ChartDataPoint>();
@@ -366,10 +366,10 @@ namespace RCLiPoLog
 
 			for (int d = 1; d <= days; d++)
 			{
-				day.Add(new ChartDataPoint(d, big[d]));
-				crash.Add(new ChartDataPoint(d, small[d]));
-				maxY = Math.Max(maxY, big[d]);
-				maxY = Math.Max(maxY, small[d]);
+				day.Add(new ChartDataPoint(d, flightCounts[d]));
+				crash.Add(new ChartDataPoint(d, crashCounts[d]));
+				maxY = Math.Max(maxY, flightCounts[d]);
+				maxY = Math.Max(maxY, crashCounts[d]);
 			}
 			// setup common bits of the chart
 			Chart.Series.Add(new ColumnSeries { ItemsSource = day, Label = Data.Translate("Flight") });
@@ -420,11 +420,11 @@ namespace RCLiPoLog
 
 			// do the grouping
 			int[] monthly = new int[12];
-			int[] small = new int[12];
+			int[] crashCounts = new int[12];
 			foreach (Flight f in list)
 			{
 				monthly[f.Date.Month - 1]++;
-				if (f.Reason == Flight.LogReason.Crash) small[f.Date.Month - 1]++;
+				if (f.Reason == Flight.LogReason.Crash) crashCounts[f.Date.Month - 1]++;
 			}
 			var month = new ObservableCollection<ChartDataPoint>();
 			var crash = new ObservableCollection<ChartDataPoint>();
@@ -434,9 +434,9 @@ namespace RCLiPoLog
 			{
 				string mon = new DateTime(currentYear, m + 1, 1).ToString("MMM");
 				month.Add(new ChartDataPoint(mon, monthly[m]));
-				crash.Add(new ChartDataPoint(mon, small[m]));
+				crash.Add(new ChartDataPoint(mon, crashCounts[m]));
 				maxY = Math.Max(maxY, monthly[m]);
-				maxY = Math.Max(maxY, small[m]);
+				maxY = Math.Max(maxY, crashCounts[m]);
 			}
 
 			// setup common bits of the chart
@@ -462,8 +462,8 @@ namespace RCLiPoLog
 			if (Chart.Series.Count > 0) Chart.Series.Clear();
 			// For the current year the series stops at the current month. This is never fewer than
 			// two points, so a January line still draws as a segment. For example, in January
-			// tryMonth is 2 and the line shows Jan and Feb.
-			int tryMonth = Math.Max(DateTime.Now.Month, 2);
+			// currentYearMonths is 2 and the line shows Jan and Feb.
+			int currentYearMonths = Math.Max(DateTime.Now.Month, 2);
 			// Each year is filtered separately and becomes its own line series, labelled by the
 			// year, so the legend can toggle years.
 			for (int y = oldestYear; y <= currentYear; y++)
@@ -500,7 +500,7 @@ namespace RCLiPoLog
 					monthly[f.Date.Month - 1]++;
 				}
 				var month = new ObservableCollection<ChartDataPoint>();
-				for (int m = 0; m < (y == currentYear ? tryMonth : 12); m++)
+				for (int m = 0; m < (y == currentYear ? currentYearMonths : 12); m++)
 				{
 					// currentYear is used only to produce the month label. All series share the
 					// same category labels, so their points line up.
@@ -642,7 +642,7 @@ namespace RCLiPoLog
 			List<Model> models = Data.GetModels();
 			// There is one bar per model and no extra slot.
 			int mCount = models.Count;
-			int[] loc = new int[mCount];
+			int[] flts = new int[mCount];
 			int[] crashy = new int[mCount];
 
 			IEnumerable<Flight> list = flights.Where(
@@ -678,7 +678,7 @@ namespace RCLiPoLog
 				int index = models.FindIndex(m => m.Name == f.ModelName);
 				if (index >= 0)
 				{
-					loc[index]++;
+					flts[index]++;
 				}
 
 				if (f.Reason == Flight.LogReason.Crash && index >= 0)
@@ -687,24 +687,24 @@ namespace RCLiPoLog
 				}
 			}
 
-			var locationData = new ObservableCollection<ChartDataPoint>();
+			var modelData = new ObservableCollection<ChartDataPoint>();
 			var crashList = new ObservableCollection<ChartDataPoint>();
 			int maxY = 0;
-			for (int i = 0; i < loc.Count(); i++)
+			for (int i = 0; i < flts.Count(); i++)
 			{
 				string name = Data.Translate("Other");
 				if (i < mCount)
 				{
 					name = models[i].Name;
 				}
-				locationData.Add(new ChartDataPoint(name, loc[i]));
+				modelData.Add(new ChartDataPoint(name, flts[i]));
 				crashList.Add(new ChartDataPoint(name, crashy[i]));
-				maxY = Math.Max(maxY, loc[i]);
+				maxY = Math.Max(maxY, flts[i]);
 				maxY = Math.Max(maxY, crashy[i]);
 			}
 
 			// setup common bits of the chart
-			Chart.Series.Add(new ColumnSeries { ItemsSource = locationData, Label = Data.Translate("Flight") });
+			Chart.Series.Add(new ColumnSeries { ItemsSource = modelData, Label = Data.Translate("Flight") });
 			Chart.Series.Add(new ColumnSeries { ItemsSource = crashList, Label = Data.Translate("Crash") });
 			Chart.Legend = new ChartLegend()
 			{
@@ -762,7 +762,7 @@ namespace RCLiPoLog
 			// There is one stack layer per CrashType value. The cast of CrashReason to int is used
 			// as the column index, so the enum values must run from 0 to types-1.
 			int types = Enum.GetNames(typeof(Flight.CrashType)).Length;
-			int[,] monthly = new int[count, types];
+			int[,] yearly = new int[count, types];
 
 			int maxY = 0;
 
@@ -772,13 +772,13 @@ namespace RCLiPoLog
 				// Crashes dated outside oldestYear to currentYear have no slot and are skipped.
 				if (f.Reason == Flight.LogReason.Crash && f.Date.Year >= oldestYear && f.Date.Year <= currentYear)
 				{
-					monthly[f.Date.Year - oldestYear, (int)f.CrashReason]++;
+					yearly[f.Date.Year - oldestYear, (int)f.CrashReason]++;
 				}
 			}
 			// The tallest column is a year's crashes across the stacked types.
 			for (int y = 0; y < count; y++)
 			{
-				maxY = Math.Max(maxY, Enumerable.Range(0, types).Sum(t => monthly[y, t]));
+				maxY = Math.Max(maxY, Enumerable.Range(0, types).Sum(t => yearly[y, t]));
 			}
 
 			// type/year
@@ -789,7 +789,7 @@ namespace RCLiPoLog
 				crash[t] = new ObservableCollection<ChartDataPoint>();
 				for (int y = 0; y < count; y++)
 				{
-					crash[t].Add(new ChartDataPoint(y + oldestYear, monthly[y, t]));
+					crash[t].Add(new ChartDataPoint(y + oldestYear, yearly[y, t]));
 				}
 
 				// Series are added in enum order, and the label is taken from CrashTypeShortDesc
