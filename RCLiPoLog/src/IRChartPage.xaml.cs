@@ -153,7 +153,7 @@ namespace RCLiPoLog
         {
             (Chart.SecondaryAxis as NumericalAxis).StripLines.Clear();
 
-            NumericalStripLine AuthorName = new NumericalStripLine()
+            NumericalStripLine stripLine = new NumericalStripLine()
             {
                 Text = Data.Translate("AboutTitle"),
                 Start = 0,
@@ -161,10 +161,10 @@ namespace RCLiPoLog
                 FillColor = Color.Transparent
             };
 
-            AuthorName.LabelStyle.Angle = 310;
-            AuthorName.LabelStyle.TextColor = Color.FromHex("#C4CCCF");
-            AuthorName.LabelStyle.FontSize = 30;
-            (Chart.SecondaryAxis as NumericalAxis).StripLines.Add(AuthorName);
+            stripLine.LabelStyle.Angle = 310;
+            stripLine.LabelStyle.TextColor = Color.FromHex("#C4CCCF");
+            stripLine.LabelStyle.FontSize = 30;
+            (Chart.SecondaryAxis as NumericalAxis).StripLines.Add(stripLine);
         }
 
         protected async void OnPhoto(object sender, EventArgs e)
