@@ -71,12 +71,12 @@ namespace RCLiPoLog
             if (Device.RuntimePlatform == "iOS")
             {
                 MyMap.Pins.Clear();
-                Pin ios = new Pin
+                Pin pin = new Pin
                 {
                     Position = MyMap.VisibleRegion.Center,
                     Label = "Here"
                 };
-                MyMap.Pins.Add(ios);
+                MyMap.Pins.Add(pin);
             }
 
             // Sets the Save button's state once all the fields are filled. The Update button is
@@ -122,16 +122,13 @@ namespace RCLiPoLog
                 latEntry.Text = pos.Latitude.ToString("N6");
                 longEntry.Text = pos.Longitude.ToString("N6");
 
-                // Renames only happen when the old and new names differ. A rename rewrites every
-                // flight whose LocationName matches exactly, so two sites with the same name would
-                // both be affected.
                 MyMap.Pins.Clear();
-                Pin map = new Pin
+                Pin pin = new Pin
                 {
                     Position = MyMap.VisibleRegion.Center,
                     Label = "Here"
                 };
-                MyMap.Pins.Add(map);
+                MyMap.Pins.Add(pin);
 
                 mapScrolling = false;
             }
@@ -302,6 +299,9 @@ namespace RCLiPoLog
 
         private void RenameLocationInLogs(string oldName, string newName)
         {
+            // Renames only happen when the old and new names differ. A rename rewrites every
+            // flight whose LocationName matches exactly, so two sites with the same name would
+            // both be affected.
             if (oldName == newName)
             {
                 return;
