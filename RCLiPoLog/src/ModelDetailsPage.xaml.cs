@@ -12,11 +12,11 @@ namespace RCLiPoLog
 		private MainPage mainPage;
 		private Label ModelCondition;
 
-		public ModelDetailsPage (MainPage pag, Model m)
+		public ModelDetailsPage (MainPage page, Model m)
 		{
 			InitializeComponent();
 
-			mainPage = pag;
+			mainPage = page;
 			model = m;
 			if (model.State != Model.state.Crashed)
 			{
@@ -146,21 +146,20 @@ namespace RCLiPoLog
 
                 // The log button stays disabled when this model has no flights recorded.
                 buttonLog.IsEnabled = list.Count() > 0;
-                var reversed = list.Reverse();
 
-				int noflights = 0;
+				int flightsSinceMaint = 0;
 				bool maintFound = false;
 				int crashFlights = 0;
 				bool crashFound = false;
 
-				foreach (Flight f in reversed)
+				foreach (Flight f in list.Reverse())
 				{
 					if (f.Reason == Flight.LogReason.Crash) crashFound = true;
 					// Only Normal entries count as flights; maintenance, repair and crash entries
 					// are markers, not flights.
 					if (f.Reason == Flight.LogReason.Flight && crashFound == false) crashFlights++;
 					if ((f.Reason == Flight.LogReason.Maintenance) || (f.Reason == Flight.LogReason.Repaired)) maintFound = true;
-					else if (f.Reason == Flight.LogReason.Flight && maintFound == false) noflights++;
+					else if (f.Reason == Flight.LogReason.Flight && maintFound == false) flightsSinceMaint++;
 
 					// Both counters are settled once each marker has been seen, so older flights
 					// cannot change the result.
@@ -175,7 +174,7 @@ namespace RCLiPoLog
                 if (maintFound)
                 {
                     mainGrid.Children.Add(new Label { Text = Data.Translate("FlightsSinceMaint"), TextColor = Color.Gray }, 0, row);
-                    mainGrid.Children.Add(new Label { Text = noflights.ToString(), TextColor = Color.Gray }, 1, row++);
+                    mainGrid.Children.Add(new Label { Text = flightsSinceMaint.ToString(), TextColor = Color.Gray }, 1, row++);
                 }
 
 				// One Auto row is added per stat row, because the rows shown vary with which
@@ -217,8 +216,8 @@ namespace RCLiPoLog
 			bool bRepaired = false;
 			if (model.State == Model.state.Retired)
 			{
-				bool a = await DisplayAlert(Data.Translate("Flight"), Data.Translate("EndRetirement"), Data.Translate("Yes"), Data.Translate("No"));
-				if (a == false)
+				bool confirmed = await DisplayAlert(Data.Translate("Flight"), Data.Translate("EndRetirement"), Data.Translate("Yes"), Data.Translate("No"));
+				if (confirmed == false)
 				{
 					return;
 				}
@@ -228,8 +227,8 @@ namespace RCLiPoLog
 			// its retirement is ending.
 			if (model.State == Model.state.Crashed)
 			{
-				bool a = await DisplayAlert(Data.Translate("Flight"), Data.Translate("ModelRepaired"), Data.Translate("Yes"), Data.Translate("No"));
-				if (a == false)
+				bool confirmed = await DisplayAlert(Data.Translate("Flight"), Data.Translate("ModelRepaired"), Data.Translate("Yes"), Data.Translate("No"));
+				if (confirmed == false)
 				{
 					return;
 				}
@@ -250,21 +249,20 @@ namespace RCLiPoLog
 			// The button toggles the model: a retired model goes back to Working and any other
 			// state becomes Retired.
 			Model.state newState = Model.state.Retired;
-			bool a;
+			bool confirmed;
 			if (model.State == Model.state.Retired)
 			{
-				a = await DisplayAlert(Data.Translate("UnretireModel"), Data.Translate("AreYouSure"), Data.Translate("Yes"), Data.Translate("No"));
+				confirmed = await DisplayAlert(Data.Translate("UnretireModel"), Data.Translate("AreYouSure"), Data.Translate("Yes"), Data.Translate("No"));
 				newState = Model.state.Working;
 			} else
 			{
-				a = await DisplayAlert(Data.Translate("RetireModel"), Data.Translate("AreYouSure"), Data.Translate("Yes"), Data.Translate("No"));
+				confirmed = await DisplayAlert(Data.Translate("RetireModel"), Data.Translate("AreYouSure"), Data.Translate("Yes"), Data.Translate("No"));
 			}
-			if (a == true)
+			if (confirmed == true)
 			{
 				// The change is written to the stored list and saved, and model is pointed at the
 				// stored instance so later actions see the new state.
 				List<Model> models = Data.GetModels();
-				int n = 0;
 				foreach (Model m in models)
 				{
 					if (m.Name == model.Name)
@@ -275,7 +273,6 @@ namespace RCLiPoLog
 						ModelCondition.Text = model.StateString;
 						break;
 					}
-					n++;
 				}
 				Data.SaveModels(models);
 			}
