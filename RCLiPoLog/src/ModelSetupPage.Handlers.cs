@@ -100,9 +100,9 @@ namespace RCLiPoLog
                     string tempPath = Path.Combine(FileSystem.CacheDirectory, photo.FileName);
                     newPhotoPath = filesdep.GetNewName(tempPath);
 
-                    using (Stream street = await photo.OpenReadAsync())
+                    using (Stream photoStream = await photo.OpenReadAsync())
                     using (FileStream newStream = File.OpenWrite(tempPath))
-                        await street.CopyToAsync(newStream);
+                        await photoStream.CopyToAsync(newStream);
 
                     if (!filesdep.ResizeImage(tempPath, newPhotoPath))
                         newPhotoPath = filesdep.MoveFileToDataFolder(tempPath);
@@ -163,10 +163,10 @@ namespace RCLiPoLog
             }
         }
 
-        private void RenameInLogs(string oldModel, Model newModel)
+        private void RenameInLogs(string oldName, Model newModel)
         {
             // An unchanged name needs no rewrite of the logs.
-            if (oldModel == newModel.Name) return;
+            if (oldName == newModel.Name) return;
 
             List<Flight> flights = Data.GetFlights();
             if (flights.Count > 0)
@@ -174,7 +174,7 @@ namespace RCLiPoLog
                 bool update = false;
                 for (int i = 0; i < flights.Count; i++)
                 {
-                    if (flights[i].ModelName == oldModel)
+                    if (flights[i].ModelName == oldName)
                     {
                         update = true;
                         flights[i].ModelName = newModel.Name;
@@ -191,7 +191,7 @@ namespace RCLiPoLog
                 for (int i = 0; i < charges.Count; i++)
                 {
                     // Charges with no flown model are skipped.
-                    if (!string.IsNullOrEmpty(charges[i].FlownModel) && charges[i].FlownModel == oldModel)
+                    if (!string.IsNullOrEmpty(charges[i].FlownModel) && charges[i].FlownModel == oldName)
                     {
                         update = true;
                         charges[i].FlownModel = newModel.Name;

@@ -113,8 +113,7 @@ namespace RCLiPoLog
 
             for (int i = 1; i <= maxCells; i++)
             {
-                int cellNumber = i;
-                string cell = (cellNumber).ToString() + "S";
+                string cell = i.ToString() + "S";
                 electricCells.Items.Add(cell);
                 electricMaxCells.Items.Add(cell);
             }
@@ -284,7 +283,7 @@ namespace RCLiPoLog
 
                 // Total minutes go in the minutes field so durations over an hour are kept, for
                 // example 75:30 gives 75 and 30.
-                durMinutes.Text = Math.Floor(oldModel.FlightDuration.TotalMinutes).ToString(); ;
+                durMinutes.Text = Math.Floor(oldModel.FlightDuration.TotalMinutes).ToString();
                 durSeconds.Text = oldModel.FlightDuration.Seconds.ToString();
 
                 // Turning on the switch may raise its Toggled handler; the explicit call below
@@ -320,7 +319,7 @@ namespace RCLiPoLog
                 }
 
                 datePurchase.Date = oldModel.PurchaseDate;
-                costPurchase.Text = oldModel.Cost.ToString("N2"); ;
+                costPurchase.Text = oldModel.Cost.ToString("N2");
                 weight.Text = Util.ConvertGramToUnits(oldModel.WeightGrams, Data.options.WeightUnits).ToString("N2");
                 officialid.Text = oldModel.OfficialID;
                 flightCount.Text = oldModel.FlightCount.ToString();
