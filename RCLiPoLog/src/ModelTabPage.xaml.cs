@@ -148,7 +148,7 @@ namespace RCLiPoLog
             // flight exist.
             LogButton.IsVisible = (listModels.Count > 0) && Data.GetFlights().Count > 0;
             int limitModels = Data.ModelLimit;
-            List<Model.type> enabledModelTypes = GetEnabledModelList();
+            List<Model.type> enabledModelTypes = GetEnabledModelTypeList();
             List<Model.power> enabledModelPower = GetEnabledModelPowerList();
 
             // Models whose ID is not below Data.ModelLimit are never listed. Retired models are
@@ -251,14 +251,14 @@ namespace RCLiPoLog
             // This counts the flights logged since the last backup. For example, 130 flights with
             // 100 at the last backup gives 30.
             int flightCount = Data.LoadFlightList().Count - Data.options.BackupLastFlightCount;
-            int lastBackup = (DateTime.Now - Data.options.LastBackup).Days;
+            int daysSinceBackup = (DateTime.Now - Data.options.LastBackup).Days;
             bool RemindBackup = false;
             string backupMessage = "";
 
-            if (lastBackup >= Data.options.ReminderAfterDays)
+            if (daysSinceBackup >= Data.options.ReminderAfterDays)
             {
                 RemindBackup = true;
-                backupMessage = string.Format(Data.Translate("BackupDays"), lastBackup);
+                backupMessage = string.Format(Data.Translate("BackupDays"), daysSinceBackup);
             }
             else if (flightCount >= Data.options.ReminderFlightCount)
             {
@@ -280,7 +280,7 @@ namespace RCLiPoLog
             }
         }
 
-        private List<Model.type> GetEnabledModelList()
+        private List<Model.type> GetEnabledModelTypeList()
         {
             List<Model.type> enabledModelTypes = new List<Model.type>();
             if (Data.options.ModelShowPlanes) enabledModelTypes.Add(Model.type.Plane);
