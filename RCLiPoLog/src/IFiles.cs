@@ -19,8 +19,8 @@ namespace RCLiPoLog
         void WriteAllText(string path, string data);
         void WriteAllBytes(string path, byte[] data);
         /// <summary>
-        /// Existing comments say the copy and move results give the name actually used, which may
-        /// differ from the supplied one.
+        /// The copy and move methods return the name actually used, which may differ from the
+        /// supplied one.
         /// </summary>
         string GetNewName(string name); // get a new file name based on the supplied name
         string CopyFileToDataFolder(string name); // returns the file name copied to
