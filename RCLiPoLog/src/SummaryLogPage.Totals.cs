@@ -9,12 +9,12 @@ namespace RCLiPoLog
     public partial class SummaryLogPage : ContentPage
     {
         /// <summary>
-        /// Fills every summary section for one period. year must be a real year; mnth 0 means the
+        /// Fills every summary section for one period. year must be a real year; month 0 means the
         /// whole year and day 0 means every day, so (2023, 0, 0) covers all of 2023 and (2023, 5,
         /// 0) covers May 2023. A day without a month matches that day number in every month of the
         /// year.
         /// </summary>
-        protected void ShowDate(int year, int mnth, int day)
+        protected void ShowDate(int year, int month, int day)
         {
             int flights = 0;
             TimeSpan duration = new TimeSpan();
@@ -29,8 +29,8 @@ namespace RCLiPoLog
             List<Flight> flightslist = Data.GetFlights();
             // Sentinel for "no crash seen"; the check before the last-crash label treats any year
             // up to 1900 as unset, so a crash logged on or before that date would show as N/A.
-            DateTime lastcras = new DateTime(1900, 1, 1);
-            DateTime lastflt = new DateTime(1900, 1, 1);
+            DateTime lastCrashDate = new DateTime(1900, 1, 1);
+            DateTime lastFlightDate = new DateTime(1900, 1, 1);
             // Only models below Data.ModelLimit are counted, and retired ones are dropped when the
             // option says to hide them. The same filtered, name-sorted list drives both the totals
             // and the per-model table, so the two agree.
@@ -44,14 +44,14 @@ namespace RCLiPoLog
             }
             foreach (Flight flight in flightslist)
             {
-                if (flight.Date.Year == year && (mnth == 0 || flight.Date.Month == mnth) && (day == 0 || flight.Date.Day == day) && models.Contains(flight.ModelName))
+                if (flight.Date.Year == year && (month == 0 || flight.Date.Month == month) && (day == 0 || flight.Date.Day == day) && models.Contains(flight.ModelName))
                 {
                     // A crash counts both as a crash and as a flight, so crashes can never exceed
                     // the flight count.
                     if (flight.Reason == Flight.LogReason.Crash)
                     {
-                        if (flight.Date > lastcras)
-                            lastcras = flight.Date;
+                        if (flight.Date > lastCrashDate)
+                            lastCrashDate = flight.Date;
                         crashes++;
                     }
                     // Reasons other than Crash and Normal add no flight or time, yet their fuel is
@@ -60,8 +60,8 @@ namespace RCLiPoLog
                     {
                         flights++;
                         duration = duration.Add(flight.Duration);
-                        if (flight.Date > lastflt)
-                            lastflt = flight.Date;
+                        if (flight.Date > lastFlightDate)
+                            lastFlightDate = flight.Date;
                     }
                     // Fuel is summed as whole units per type and handed to UpdateFuel, which
                     // treats the values as millilitres. Fuel types not listed here are not shown.
@@ -82,15 +82,15 @@ namespace RCLiPoLog
             Flights.Text = flights.ToString();
             Duration.Text = Util.TimeSpanToString(duration);
             Crashes.Text = crashes.ToString();
-            if (lastflt.Year <= 1900)
+            if (lastFlightDate.Year <= 1900)
                 lastFlight.Text = "N/A";
             else if (Data.options.LogTime)
-                lastFlight.Text = lastflt.ToString();
+                lastFlight.Text = lastFlightDate.ToString();
             else
-                lastFlight.Text = lastflt.ToString("D");
-            // Also true when no crash fell in the period, because lastcras still holds the 1900
+                lastFlight.Text = lastFlightDate.ToString("D");
+            // Also true when no crash fell in the period, because lastCrashDate still holds the 1900
             // sentinel.
-            if (lastcras.Year <= 1900)
+            if (lastCrashDate.Year <= 1900)
             {
                 lastCrash.Text = "N/A";
             }
@@ -99,9 +99,9 @@ namespace RCLiPoLog
                 // Shows date and time when the log records times, otherwise only the long date
                 // form.
                 if (Data.options.LogTime)
-                    lastCrash.Text = lastcras.ToString();
+                    lastCrash.Text = lastCrashDate.ToString();
                 else
-                    lastCrash.Text = lastcras.ToString("D");
+                    lastCrash.Text = lastCrashDate.ToString("D");
             }
             // Must run before the grids are rebuilt; it only writes the fuel labels and does not
             // depend on them.
@@ -113,7 +113,7 @@ namespace RCLiPoLog
             {
                 // Only charges that reached Full count. Each counts once per battery it lists, so
                 // a charge of three batteries adds 3 cycles.
-                if (charge.Date.Year == year && (mnth == 0 || charge.Date.Month == mnth) && (day == 0 || charge.Date.Day == day) && charge.State == Battery.chargeState.Full)
+                if (charge.Date.Year == year && (month == 0 || charge.Date.Month == month) && (day == 0 || charge.Date.Day == day) && charge.State == Battery.chargeState.Full)
                     batterycycles += charge.Batteries.Count;
             }
             BatteryCycles.Text = batterycycles.ToString();
@@ -133,13 +133,13 @@ namespace RCLiPoLog
                 duration = new TimeSpan();
                 foreach (Flight flight in flightslist)
                 {
-                    if (flight.Date.Year == year && (mnth == 0 || flight.Date.Month == mnth) && (day == 0 || flight.Date.Day == day) && models.Contains(flight.ModelName) &&
+                    if (flight.Date.Year == year && (month == 0 || flight.Date.Month == month) && (day == 0 || flight.Date.Day == day) && models.Contains(flight.ModelName) &&
                     model.Name == flight.ModelName)
                     {
                         if (flight.Reason == Flight.LogReason.Crash)
                         {
-                            if (flight.Date > lastcras)
-                                lastcras = flight.Date;
+                            if (flight.Date > lastCrashDate)
+                                lastCrashDate = flight.Date;
                             crashes++;
                         }
                         if (flight.Reason == Flight.LogReason.Crash || flight.Reason == Flight.LogReason.Flight)
@@ -174,7 +174,7 @@ namespace RCLiPoLog
                 {
                     // A battery counts at most once per Full charge, even if its name appears
                     // twice in that charge's list.
-                    if (charge.Date.Year == year && (mnth == 0 || charge.Date.Month == mnth) && (day == 0 || charge.Date.Day == day) && charge.Batteries.Contains(battery.Name) && charge.State == Battery.chargeState.Full)
+                    if (charge.Date.Year == year && (month == 0 || charge.Date.Month == month) && (day == 0 || charge.Date.Day == day) && charge.Batteries.Contains(battery.Name) && charge.State == Battery.chargeState.Full)
                         batterycycles++;
                 }
                 if (batterycycles > 0)
@@ -203,16 +203,16 @@ namespace RCLiPoLog
                     pilotGrid.Children.Add(new Label { Text = pilot.Name, TextColor = Color.Gray }, 0, row);
                     // Unlike the model totals, this ignores the model filter, so per-pilot numbers
                     // can differ from the overall flight count.
-                    IEnumerable<Flight> flighthour = from f in flightslist where f.PilotID == pilot.ID && f.FlightOrCrash && f.Date.Year == year && (mnth == 0 || f.Date.Month == mnth) && (day == 0 || f.Date.Day == day) select f;
+                    IEnumerable<Flight> pilotFlights = from f in flightslist where f.PilotID == pilot.ID && f.FlightOrCrash && f.Date.Year == year && (month == 0 || f.Date.Month == month) && (day == 0 || f.Date.Day == day) select f;
                     TimeSpan totalflighttime = new TimeSpan();
-                    foreach (Flight flight in flighthour)
+                    foreach (Flight flight in pilotFlights)
                     {
                         totalflighttime += flight.Duration;
                     }
 
                     pilotGrid.Children.Add(new Label { Text = Util.TimeSpanToString(totalflighttime), TextColor = Color.Gray, HorizontalTextAlignment = TextAlignment.Center }, 1, row);
                     // The query is lazy, so Count() runs the filter over all flights again.
-                    pilotGrid.Children.Add(new Label { Text = flighthour.Count().ToString(), TextColor = Color.Gray, HorizontalTextAlignment = TextAlignment.Center }, 2, row);
+                    pilotGrid.Children.Add(new Label { Text = pilotFlights.Count().ToString(), TextColor = Color.Gray, HorizontalTextAlignment = TextAlignment.Center }, 2, row);
                     row++;
                 }
                 pilotGrid.Children.Add(new Label { Text = Data.Translate("Pilots") + " " + (row - 1).ToString(), FontSize = 10, TextColor = (Color)Application.Current.Resources["PrimaryTextColor"] }, 0, 0);
@@ -233,15 +233,15 @@ namespace RCLiPoLog
                 foreach (Transmitter transmitter in transmitters)
                 {
                     txGrid.Children.Add(new Label { Text = transmitter.Name, TextColor = Color.Gray }, 0, row);
-                    IEnumerable<Flight> flighthour = from f in flightslist where f.TransmitterID == transmitter.ID && f.FlightOrCrash && f.Date.Year == year && (mnth == 0 || f.Date.Month == mnth) && (day == 0 || f.Date.Day == day) select f;
+                    IEnumerable<Flight> txFlights = from f in flightslist where f.TransmitterID == transmitter.ID && f.FlightOrCrash && f.Date.Year == year && (month == 0 || f.Date.Month == month) && (day == 0 || f.Date.Day == day) select f;
                     TimeSpan totalflighttime = new TimeSpan();
-                    foreach (Flight flight in flighthour)
+                    foreach (Flight flight in txFlights)
                     {
                         totalflighttime += flight.Duration;
                     }
 
                     txGrid.Children.Add(new Label { Text = Util.TimeSpanToString(totalflighttime), TextColor = Color.Gray, HorizontalTextAlignment = TextAlignment.Center }, 1, row);
-                    txGrid.Children.Add(new Label { Text = flighthour.Count().ToString(), TextColor = Color.Gray, HorizontalTextAlignment = TextAlignment.Center }, 2, row);
+                    txGrid.Children.Add(new Label { Text = txFlights.Count().ToString(), TextColor = Color.Gray, HorizontalTextAlignment = TextAlignment.Center }, 2, row);
                     row++;
                 }
                 txGrid.Children.Add(new Label { Text = Data.Translate("Transmitters") + " " + (row - 1).ToString(), FontSize = 10, TextColor = (Color)Application.Current.Resources["PrimaryTextColor"] }, 0, 0);
@@ -264,15 +264,15 @@ namespace RCLiPoLog
                     locationGrid.Children.Add(new Label { Text = location.Name, TextColor = Color.Gray }, 0, row);
                     // Flights are matched to locations by name, so renaming a location separates
                     // it from earlier flights.
-                    IEnumerable<Flight> flighthour = from f in flightslist where f.LocationName == location.Name && f.FlightOrCrash && f.Date.Year == year && (mnth == 0 || f.Date.Month == mnth) && (day == 0 || f.Date.Day == day) select f;
+                    IEnumerable<Flight> locationFlights = from f in flightslist where f.LocationName == location.Name && f.FlightOrCrash && f.Date.Year == year && (month == 0 || f.Date.Month == month) && (day == 0 || f.Date.Day == day) select f;
                     TimeSpan totalflighttime = new TimeSpan();
-                    foreach (Flight flight in flighthour)
+                    foreach (Flight flight in locationFlights)
                     {
                         totalflighttime += flight.Duration;
                     }
 
                     locationGrid.Children.Add(new Label { Text = Util.TimeSpanToString(totalflighttime), TextColor = Color.Gray, HorizontalTextAlignment = TextAlignment.Center }, 1, row);
-                    locationGrid.Children.Add(new Label { Text = flighthour.Count().ToString(), TextColor = Color.Gray, HorizontalTextAlignment = TextAlignment.Center }, 2, row);
+                    locationGrid.Children.Add(new Label { Text = locationFlights.Count().ToString(), TextColor = Color.Gray, HorizontalTextAlignment = TextAlignment.Center }, 2, row);
                     row++;
                 }
                 locationGrid.Children.Add(new Label { Text = Data.Translate("Locations") + " " + (row - 1).ToString(), FontSize = 10, TextColor = (Color)Application.Current.Resources["PrimaryTextColor"] }, 0, 0);

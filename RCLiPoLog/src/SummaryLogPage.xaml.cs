@@ -196,7 +196,7 @@ namespace RCLiPoLog
             // listed.
             modelGrid.Children.Add(new Label() { Text = Data.Translate("Models") + " " + (row - 1).ToString(), FontSize = 10, TextColor = (Color)Application.Current.Resources["PrimaryTextColor"] }, 0, 0);
 
-            var orderedBatteries = from b in Data.GetBatteries() where b.ID < Data.BatteryLimit orderby b.Name select b; ;
+            var orderedBatteries = from b in Data.GetBatteries() where b.ID < Data.BatteryLimit orderby b.Name select b;
             batteryGrid.Children.Clear();
             batteryGrid.Children.Add(new Label() { Text = Data.Translate("ChargeCycles"), FontSize = 10, TextColor = (Color)Application.Current.Resources["PrimaryTextColor"] }, 1, 0);
             row = 1;
