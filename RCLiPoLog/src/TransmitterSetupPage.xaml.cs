@@ -19,7 +19,7 @@ namespace RCLiPoLog
 		string newPhotoPath;
 		double photoRotation;
 
-		public TransmitterSetupPage (ObservableCollection<Transmitter> tranmitters, Transmitter t, bool isNew = false)
+		public TransmitterSetupPage (ObservableCollection<Transmitter> transmitters, Transmitter t, bool isNew = false)
 		{
 			InitializeComponent ();
 			isNewTx = isNew;
@@ -33,15 +33,15 @@ namespace RCLiPoLog
 					t.ID = Data.options.NextTransmitterID++;
 			}
 
-			TxList = tranmitters;
+			TxList = transmitters;
 			tx = t;
 
-			var a = GetCompatibleTxPackList ();
+			var packs = GetCompatibleTxPackList ();
 			txPack.Items.Clear ();
 			txPack.Items.Add (Data.Translate ("None"));
-			if (a.Count > 0)
+			if (packs.Count > 0)
 			{
-				foreach (Battery b in a)
+				foreach (Battery b in packs)
 					txPack.Items.Add (b.Name);
 			}
 		}
@@ -131,8 +131,7 @@ namespace RCLiPoLog
 			// flight can be pointed at it.
 			if (TxList.Count == 1 && isNewTx)
 			{
-				bool b = await DisplayAlert (Data.Translate ("Transmitters"), Data.Translate ("AssignAllFlightsTx"), Data.Translate ("Yes"), Data.Translate ("No"));
-				if (b)
+				if (await DisplayAlert (Data.Translate ("Transmitters"), Data.Translate ("AssignAllFlightsTx"), Data.Translate ("Yes"), Data.Translate ("No")))
 				{
 					var fl = Data.GetFlights ();
 					foreach (Flight f in fl)
@@ -152,32 +151,31 @@ namespace RCLiPoLog
 				return;
 			}
 
-			bool b = await Data.GetCameraPermission (this);
-			if (b)
+			if (await Data.GetCameraPermission (this))
 			{
-				FileResult p = await MediaPicker.CapturePhotoAsync ();
-				if (p == null)
+				FileResult photo = await MediaPicker.CapturePhotoAsync ();
+				if (photo == null)
 					return;
 
-				IFiles f = DependencyService.Get<IFiles> ();
-				if (f != null)
+				IFiles files = DependencyService.Get<IFiles> ();
+				if (files != null)
 				{
-					string name = Path.Combine (FileSystem.CacheDirectory, p.FileName);
+					string name = Path.Combine (FileSystem.CacheDirectory, photo.FileName);
 					// The capture is first copied to the cache, then resized into the new name; if
 					// resizing fails the cached copy itself is moved into the data folder instead.
-					newPhotoPath = f.GetNewName (name);
+					newPhotoPath = files.GetNewName (name);
 
-					using (Stream stream = await p.OpenReadAsync ())
+					using (Stream stream = await photo.OpenReadAsync ())
 					using (FileStream newStream = File.OpenWrite (name))
 						await stream.CopyToAsync (newStream);
 
-					if (!f.ResizeImage (name, newPhotoPath))
-						newPhotoPath = f.MoveFileToDataFolder (name);
+					if (!files.ResizeImage (name, newPhotoPath))
+						newPhotoPath = files.MoveFileToDataFolder (name);
 					else
-						f.DeleteFile (name);
+						files.DeleteFile (name);
 				}
 				else
-					newPhotoPath = p.FullPath;
+					newPhotoPath = photo.FullPath;
 
 				// The transmitter gets it in OnDisappearing, so Cancel leaves the old photo.
 				image.Source = newPhotoPath;
@@ -195,21 +193,21 @@ namespace RCLiPoLog
 				return;
 			}
 
-			FileResult p = await MediaPicker.PickPhotoAsync ();
-			if (p == null)
+			FileResult photo = await MediaPicker.PickPhotoAsync ();
+			if (photo == null)
 				return;
 
-			IFiles f = DependencyService.Get<IFiles> ();
-			if (f != null)
+			IFiles files = DependencyService.Get<IFiles> ();
+			if (files != null)
 			{
-				string source = p.FullPath;
-				newPhotoPath = f.GetNewName (System.DateTime.Now.ToString ("yyyyMMd-HHmmss") + ".jpg");
+				string source = photo.FullPath;
+				newPhotoPath = files.GetNewName (System.DateTime.Now.ToString ("yyyyMMd-HHmmss") + ".jpg");
 
-				if (!f.ResizeImage (source, newPhotoPath))
-					newPhotoPath = f.CopyFileToDataFolder (source);
+				if (!files.ResizeImage (source, newPhotoPath))
+					newPhotoPath = files.CopyFileToDataFolder (source);
 			}
 			else
-				newPhotoPath = p.FullPath;
+				newPhotoPath = photo.FullPath;
 			
 			image.Source = newPhotoPath;
 			deletePhoto.IsVisible = rotateImageL.IsVisible = rotateImageR.IsVisible = true;
@@ -217,8 +215,7 @@ namespace RCLiPoLog
 
 		async void OnDeletePhoto (object sender, EventArgs e)
 		{
-			bool b = await DisplayAlert (Data.Translate ("Delete"), Data.Translate ("AreYouSure"), Data.Translate ("Yes"), Data.Translate ("No"));
-			if (b)
+			if (await DisplayAlert (Data.Translate ("Delete"), Data.Translate ("AreYouSure"), Data.Translate ("Yes"), Data.Translate ("No")))
 			{
 				image.Source = null;
 				deletePhoto.IsVisible = rotateImageL.IsVisible = rotateImageR.IsVisible = false;
