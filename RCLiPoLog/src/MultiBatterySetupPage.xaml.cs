@@ -297,11 +297,11 @@ namespace RCLiPoLog
                     // This matches against the list loaded when the page opened. A pack that has
                     // been renamed or removed since then adds nothing to the totals, but its name
                     // is still stored.
-                    var oldBat = from s in batteries
+                    var matchingPacks = from s in batteries
                                  where s.Name == batName
                                  select s;
 
-                    foreach(Battery bat in oldBat)
+                    foreach(Battery bat in matchingPacks)
                     {
                         if (b.SubsInParallel)
                         {

@@ -112,9 +112,9 @@ namespace RCLiPoLog {
         }
 
         protected string GetModelFromTag(string id) {
-            foreach (Model b in Data.GetModels()) {
-                if (b.TagID == id) {
-                    return b.Name;
+            foreach (Model m in Data.GetModels()) {
+                if (m.TagID == id) {
+                    return m.Name;
                 }
             }
             return null;

@@ -146,17 +146,17 @@ namespace RCLiPoLog
         private async void SaveNewRepair()
         {
             List<Flight> flL = Data.GetFlights();
-            int i = 1;
+            int newID = 1;
             if (flL.Count > 0)
             {
                 // New IDs are one more than the highest existing ID, or 1 for an empty log. For
                 // example, IDs 3 and 7 give 8. Gaps left by deletions are never reused.
-                i = (from fl in flL orderby fl.ID descending select fl).ElementAt(0).ID + 1;
+                newID = (from fl in flL orderby fl.ID descending select fl).ElementAt(0).ID + 1;
             }
             // This runs before the flight's Details are copied from the editor, so the spares line
             // it appends to the editor text is part of that copy.
             AdjustStock(Data.options.CountSparesStock);
-            Flight flight = new Flight(i) { ModelName = model.Name, Date = pickerDate.Date + pickerTime.Time, Details = Details.Text, Reason = Reason };
+            Flight flight = new Flight(newID) { ModelName = model.Name, Date = pickerDate.Date + pickerTime.Time, Details = Details.Text, Reason = Reason };
             // An empty cost field leaves RepairCost at its default.
             if (!string.IsNullOrEmpty(Cost.Text)) flight.RepairCost = Util.ParseDouble(Cost.Text);
             flL.Add(flight);

@@ -67,7 +67,7 @@ namespace RCLiPoLog
 				flightTimeEnabled.IsToggled = true;
 
 				timeRemaining.Text = Util.TimeSpanToString(task.DueAfterTime);
-				repeatTime.IsToggled = task.RepeatAfterTime > new TimeSpan(0); ;
+				repeatTime.IsToggled = task.RepeatAfterTime > new TimeSpan(0);
 				timeRemainingRepeat.Text = Util.TimeSpanToString(task.RepeatAfterTime);
 			}
 			else
