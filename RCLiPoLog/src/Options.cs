@@ -317,7 +317,6 @@ namespace RCLiPoLog {
 					Battery b = new Battery();
 					b.ID = accu.accu_id;
 					b.Name = accu.accu_name;
-					b.ID = accu.accu_id;
 					b.ChargeCount = accu.accu_initcycles;
 					b.Notes = accu.accu_memo;
 					// Every type row is checked; if several share the ID, the last one wins, and
@@ -486,7 +485,7 @@ namespace RCLiPoLog {
 					} catch {
 					}
 					// flight_time is in seconds, e.g. 330 becomes 5:30.
-					f.Duration = new TimeSpan(0, 0, System.Convert.ToInt32(tf.flight_time));
+					f.Duration = new TimeSpan(0, 0, tf.flight_time);
 					// -100 matches the value Options uses for temperature and wind speed before
 					// any is known.
 					f.TemperatureC = f.WindSpeedKPH = -100.0;
@@ -548,7 +547,7 @@ namespace RCLiPoLog {
 						Charge c = new Charge();
 						c.Date = f.Date;
 						c.State = Battery.chargeState.Empty;
-						c.mAH = Convert.ToInt32(tf.flight_capused);
+						c.mAH = tf.flight_capused;
 						c.FlownModel = f.ModelName;
 						foreach (Battery b in batts) {
 							c.Batteries.Add(b.Name);
