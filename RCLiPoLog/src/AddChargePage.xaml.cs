@@ -46,10 +46,10 @@ namespace RCLiPoLog
                 }
                 else
                 {
-                    IEnumerable<Battery> parBats = allBatteries.Where(bat => (b.SubBatteries).Contains(bat.Name));
+                    IEnumerable<Battery> subBats = allBatteries.Where(bat => (b.SubBatteries).Contains(bat.Name));
                     inSeries = !b.SubsInParallel;
                     CellCount = 0;
-                    foreach (var pb in parBats)
+                    foreach (var pb in subBats)
                     {
                         batteries.Add(pb);
                         CellCount += pb.CellCount;
@@ -63,7 +63,7 @@ namespace RCLiPoLog
 
             logIRTest = IRTest;
 
-            logIR.IsToggled = Data.options.AlwaysLogIR && (batteries?.Count == 1);
+            logIR.IsToggled = Data.options.AlwaysLogIR && (batteries.Count == 1);
             SetupPage();
         }
         public AddChargePage(Charge chrg)
@@ -96,7 +96,7 @@ namespace RCLiPoLog
             else
                 CellCount = 0;
 
-            logIRTest = (existingCharge.State == Battery.chargeState.IRTest ? true : false);
+            logIRTest = (existingCharge.State == Battery.chargeState.IRTest);
 
             SetupPage();
         }
@@ -118,7 +118,7 @@ namespace RCLiPoLog
                 Separator2.IsVisible = false;
                 if (existingCharge == null)
                 {   // list the new battery or batteries
-                    if (batteries?.Count > 0)
+                    if (batteries.Count > 0)
                         foreach (var b in batteries)
                             Description.Text += b.Name + Environment.NewLine;
                     date.Date = DateTime.Now;
@@ -145,7 +145,7 @@ namespace RCLiPoLog
             else if (existingCharge == null)
             {   // it's a charge / discharge log
                 if (batteries.Count > 0)  // not None
-                    charge = (batteries[0].ChargeState == Battery.chargeState.Full ? false : true);
+                    charge = (batteries[0].ChargeState != Battery.chargeState.Full);
                 date.Date = DateTime.Now;
                 if (Data.options.LogTime)
                     time.Time = DateTime.Now.TimeOfDay;
@@ -182,7 +182,7 @@ namespace RCLiPoLog
             }
             else
             {   // it's an existing charge log
-                charge = (existingCharge.State == Battery.chargeState.Full || existingCharge.State == Battery.chargeState.Storage ? true : false);
+                charge = (existingCharge.State == Battery.chargeState.Full || existingCharge.State == Battery.chargeState.Storage);
                 if (charge)
                 {
                     if (existingCharge.Batteries.Count > 1)
@@ -469,7 +469,6 @@ namespace RCLiPoLog
             else
             {
                 var cellIRs = GetCellIRs();
-                ir = 0;
                 foreach (var IRVal in cellIRs)
                     ir += IRVal;
             }
@@ -563,7 +562,7 @@ namespace RCLiPoLog
                 return;
             }
 
-            double vit = 0;     // vit = Volts per cell in Top lines
+            double voltsPerCell = 0;
             if (Storage.IsToggled)
             {
                 switch (batteries[0].Chemistry)
@@ -571,7 +570,7 @@ namespace RCLiPoLog
                     case Battery.chemistry.LiPo:
                     case Battery.chemistry.LiPoHV:
                     case Battery.chemistry.LiIon:
-                        vit = 3.85;
+                        voltsPerCell = 3.85;
                         break;
                 }
             }
@@ -580,16 +579,16 @@ namespace RCLiPoLog
                 switch (batteries[0].Chemistry)
                 {
                     case Battery.chemistry.LiPo:
-                        vit = 4.2;
+                        voltsPerCell = 4.2;
                         break;
                     case Battery.chemistry.LiPoHV:
-                        vit = 4.35;
+                        voltsPerCell = 4.35;
                         break;
                     case Battery.chemistry.LiIon:
-                        vit = 4.1;
+                        voltsPerCell = 4.1;
                         break;
                     case Battery.chemistry.LiFe:
-                        vit = 3.6;
+                        voltsPerCell = 3.6;
                         break;
                 }
             }
@@ -600,21 +599,21 @@ namespace RCLiPoLog
                     case Battery.chemistry.LiPo:
                     case Battery.chemistry.LiPoHV:
                     case Battery.chemistry.LiIon:
-                        vit = 3.0;
+                        voltsPerCell = 3.0;
                         break;
                     case Battery.chemistry.LiFe:
-                        vit = 2.8;
+                        voltsPerCell = 2.8;
                         break;
                 }
             }
             Voltage.Text = Data.Translate("TargetVoltage") + ": ";
-            if (vit == 0)
+            if (voltsPerCell == 0)
             {
                 Voltage.Text += "N/A";
                 return;
             }
-            Voltage.Text += (vit * (inSeries ? CellCount : batteries[0].CellCount)).ToString("N2") + "V (" 
-                                     + vit.ToString("N2") + "V " + Data.Translate("PerCell") + ")";
+            Voltage.Text += (voltsPerCell * (inSeries ? CellCount : batteries[0].CellCount)).ToString("N2") + "V (" 
+                                     + voltsPerCell.ToString("N2") + "V " + Data.Translate("PerCell") + ")";
         }
         protected void SetupControls(bool IRTest)
         {
@@ -637,7 +636,7 @@ namespace RCLiPoLog
         }
         protected void OnCellsToggle(Object sender, EventArgs e)
         {
-            if (CellIRs.IsToggled == true)
+            if (CellIRs.IsToggled)
             {
                 // show entry fields for Cell IR
                 Grid g = new Grid()
@@ -667,7 +666,7 @@ namespace RCLiPoLog
 
                 foreach (View v in g.Children)
                 {
-                    ((Entry)v).TextChanged += E_TextChanged;
+                    ((Entry)v).TextChanged += CellIREntry_TextChanged;
                 }
                 CellLayout.Children.Clear();
                 CellLayout.Children.Add(g);
@@ -678,7 +677,7 @@ namespace RCLiPoLog
             }
             OnChanged(sender, e);
         }
-        private void E_TextChanged(Object sender, TextChangedEventArgs e)
+        private void CellIREntry_TextChanged(Object sender, TextChangedEventArgs e)
         {
             OnChanged(sender, e);
 
