@@ -84,8 +84,8 @@ namespace RCLiPoLog
 							// One code can list several comma-separated battery codes, e.g.
 							// "A1,B2" selects two packs, and each unknown code raises its own
 							// alert.
-							var qrString = result.Text.Split(',').ToList();
-							foreach (var qr in qrString) {
+							var qrCodes = result.Text.Split(',').ToList();
+							foreach (var qr in qrCodes) {
 								string bName = GetBatteryFromBarcode(qr);
 								if (bName != null) {
 									SelectBattery(bName);
@@ -103,7 +103,7 @@ namespace RCLiPoLog
 			}
         }
 
-        protected bool SelectBattery(string batName, bool subBat=false)
+        protected bool SelectBattery(string batName, bool isSubBattery=false)
         {
             bool found = false;
             // Every pack picker is assumed to hold the same items, so checking [0,0] decides
@@ -134,14 +134,14 @@ namespace RCLiPoLog
                     selectPack [fCount - 1, packCount - 1].SelectedItem = batName;
                     found = true;
                 }
-            } else if (!subBat) {
+            } else if (!isSubBattery) {
                 var mBats = Data.GetBatteries ().Where (x => x.Name == batName);
                 foreach (Battery bat in mBats) {
                     if (bat.IsMultiPack) {
-                        foreach (string subBat2 in bat.SubBatteries) {
+                        foreach (string subBatName in bat.SubBatteries) {
                             // found reflects only the last sub-battery, so an earlier success can
                             // be reported as false.
-                            found = SelectBattery (subBat2, true);
+                            found = SelectBattery (subBatName, true);
                         }
                     }
                 }

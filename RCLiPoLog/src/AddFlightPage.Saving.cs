@@ -325,7 +325,7 @@ namespace RCLiPoLog
 
             // One record is written per flight in fCount, all sharing the same date and duration.
             // i advances by one at the end of each pass.
-            for (int flightCount = 0; flightCount < fCount; flightCount++)
+            for (int flightIndex = 0; flightIndex < fCount; flightIndex++)
             {
                 Flight flight = new Flight(i);
                 if (Data.options.LogTime)
@@ -404,7 +404,7 @@ namespace RCLiPoLog
                     flight.Batteries = new List<string>();
                     for (int j = 0; j < packCount; j++)
                     {
-                        string batName = (string)(selectPack[flightCount, j].SelectedItem);
+                        string batName = (string)(selectPack[flightIndex, j].SelectedItem);
                         foreach (Battery b in from Battery b in batteries
                             where b.Name == batName
                             select b)
@@ -431,7 +431,7 @@ namespace RCLiPoLog
                 {
                     // Each fuel picker step is 10 percent. Index 3 on a 200 ml tank gives 200 * 30
                     // / 100 = 60. Integer division truncates.
-                    int percentUsed = selectFuel[flightCount].SelectedIndex * 10;
+                    int percentUsed = selectFuel[flightIndex].SelectedIndex * 10;
                     flight.FuelUsed = model.FuelUsage * percentUsed / 100;
                 }
 
@@ -528,7 +528,7 @@ namespace RCLiPoLog
                     {
                         // Same 10 percent step as the flight record above, so model totals match
                         // the sum of the flights.
-                        int percentUsed = selectFuel[flightCount].SelectedIndex * 10;
+                        int percentUsed = selectFuel[flightIndex].SelectedIndex * 10;
                         models[selIndex].TotalFuelUsage += models[selIndex].FuelUsage * percentUsed / 100;
                     }
                     UpdateTasks(flightDuration);
@@ -884,7 +884,7 @@ namespace RCLiPoLog
                 {
                     b.DateLastCharged = date;
                 }
-                if (toStorage == true)
+                if (toStorage)
                 {
                     b.ChargeState = Battery.chargeState.Storage;
                 }

@@ -202,7 +202,7 @@ namespace RCLiPoLog
                             // Setting SelectedItem to a style that is not in the list leaves no
                             // selection. The flight styles are loaded before this in InitPage, so
                             // the item can be matched.
-                            flightStyle.SelectedItem = (String)pilots[0].DefFlightStyle;
+                            flightStyle.SelectedItem = pilots[0].DefFlightStyle;
                         }
                     }
                 }
@@ -216,7 +216,7 @@ namespace RCLiPoLog
                     pilot.SelectedIndex = 0;
                     if (!String.IsNullOrEmpty(pilots[0].DefFlightStyle))
                     {
-                        flightStyle.SelectedItem = (String)pilots[0].DefFlightStyle;
+                        flightStyle.SelectedItem = pilots[0].DefFlightStyle;
                     }
                 }
             }
@@ -596,7 +596,7 @@ namespace RCLiPoLog
                         // and depends on the charge-and-fly toggle, so this method must run again
                         // when that toggle changes.
                         var batList = GetCompatibleBatteryList(model, chargeAndFly.IsToggled);
-                        if (batList != null && batList?.Count > 0)
+                        if (batList != null && batList.Count > 0)
                         {
                             foreach (Battery b in batList)
                             {
@@ -673,7 +673,7 @@ namespace RCLiPoLog
                         // integer division. Example: 45 used of 300 gives 15.5, so 15, so index 1
                         // (10%). A value above a full tank gives an index past 100%, and a
                         // FuelUsage of zero divides by zero.
-                        int p = (int)(0.5 + (((100.0 * editedFlight.FuelUsed) / (double)model.FuelUsage)));
+                        int p = (int)(0.5 + (((100.0 * editedFlight.FuelUsed) / model.FuelUsage)));
                         selectFuel[j].SelectedIndex = p / 10;
                     }
                     else if (Data.options.DefaultFuelUsed > 0)
