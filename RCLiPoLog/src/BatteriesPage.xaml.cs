@@ -26,7 +26,7 @@ namespace RCLiPoLog
 
             // Multi-packs open their own setup page; all others open the single setup in edit
             // mode.
-            if (battery.IsMultiPack == true)
+            if (battery.IsMultiPack)
             {
                 await Navigation.PushAsync(new MultiBatterySetupPage(battery));
             }

@@ -119,11 +119,11 @@ namespace RCLiPoLog
 			var allBatteries = Data.GetBatteries();
 			// Names of packs that belong to a multi-pack are collected so they can be hidden when
 			// the option asks for it.
-			var multiPackBatteries = allBatteries.Where(b => b.IsMultiPack == true);
-			List<string> packsInSticks = new List<string>();
+			var multiPackBatteries = allBatteries.Where(b => b.IsMultiPack);
+			List<string> subBatteryNames = new List<string>();
 			foreach (Battery pack in multiPackBatteries)
 				foreach (string subBat in pack.SubBatteries)
-					packsInSticks.Add(subBat);
+					subBatteryNames.Add(subBat);
 
 			emptyMessage.IsVisible = allBatteries.Count == 0;
 			sortGroup.IsVisible = selectMessage.IsVisible = allBatteries.Count > 0;
@@ -140,7 +140,7 @@ namespace RCLiPoLog
 			                                     (b.CellCount <= Data.options.BatShowMaxCells) && 
 			                                     b.Capacity >= Data.options.BatShowMinmAh && 
 			                                     b.Capacity <= Data.options.BatShowMaxmAh &&
-			                                     (!Data.options.HideSubBatteries || !packsInSticks.Contains(b.Name)) &&
+			                                     (!Data.options.HideSubBatteries || !subBatteryNames.Contains(b.Name)) &&
 			                                     ((b.RxPack && Data.options.BatShowRx) ||
 			                                     (b.TxPack && Data.options.BatShowTx) ||
 			                                     (b.FlightPack && Data.options.BatShowFlight)))
@@ -149,28 +149,28 @@ namespace RCLiPoLog
 			// stable, so ties in the chosen key stay in name order.
 			switch (sortOrder.SelectedIndex)
 			{
-				case 1: // Name, ignoring case
+				case Util.sortOrder.Name: // Name, ignoring case
 					displayBats = displayBats.OrderBy(b => b.Name.ToLower());
 					break;
-				case 2: // Cell count
+				case Util.sortOrder.Cells: // Cell count
 					displayBats = displayBats.OrderBy(b => b.CellCount).ThenBy(b => b.Capacity);
 					break;
-				case 3: // Capacity
+				case Util.sortOrder.Capacity: // Capacity
 					displayBats = displayBats.OrderBy(b => b.Capacity).ThenBy(b => b.CellCount);
 					break;
-				case 4: // Last used date
+				case Util.sortOrder.DateLastUsed: // Last used date
 					displayBats = displayBats.OrderBy(b => b.DateLastUsed);
 					break;
-				case 5: // Purchase date
+				case Util.sortOrder.PurchaseDate: // Purchase date
 					displayBats = displayBats.OrderBy(b => b.PurchaseDate);
 					break;
-				case 6: // Charge cycles
+				case Util.sortOrder.ChargeCycles: // Charge cycles
 					displayBats = displayBats.OrderBy(b => b.ChargeCount);
 					break;
-				case 7: // Battery type
+				case Util.sortOrder.Chemistry: // Battery type
 					displayBats = displayBats.OrderBy(b => b.Chemistry).ThenBy(b => b.CellCount);
 					break;
-				case 8: // IR
+				case Util.sortOrder.IR: // IR
 					// A LastIR of 0 is pushed to the end by adding 1000000, so packs with no
 					// reading sort after every measured one when ascending.
 					displayBats = displayBats.OrderBy(b => b.LastIR + (b.LastIR == 0 ? 1000000 : 0));
@@ -225,7 +225,7 @@ namespace RCLiPoLog
 			var packsToCharge = new List<Battery>();
 
 			// check for valid combination of batteries selected.
-			foreach (Battery battery in (IEnumerable<object>)batteryList.ItemsSource)
+			foreach (Battery battery in batteryList.ItemsSource)
 			{
 				if (battery.Selected)
 				{

@@ -175,7 +175,7 @@ namespace RCLiPoLog
             maxCells.Value = maximumCells;
             minmAh.Value = 0;
             maxmAh.Value = maximumMAH;
-            sortOrder.SelectedIndex = 0;
+            sortOrder.SelectedIndex = Util.sortOrder.ChargeState;
             // Reset makes the sort ascending, as the default options and a new page have it.
             sortAscending = true;
             sortReverse.ImageSource = sortAscending ? "Down" : "Up";
