@@ -63,7 +63,7 @@ namespace RCLiPoLog
 				{
 					modelImage.Source = model.PhotoPath;
 					modelImage.Rotation = model.PhotoRotation;
-					if (Device.RuntimePlatform == "Android")  modelImage.HeightRequest = 200;
+					if (Device.RuntimePlatform == Device.Android)  modelImage.HeightRequest = 200;
 				}
 
 				int row = 0;
@@ -258,7 +258,7 @@ namespace RCLiPoLog
 			{
 				confirmed = await DisplayAlert(Data.Translate("RetireModel"), Data.Translate("AreYouSure"), Data.Translate("Yes"), Data.Translate("No"));
 			}
-			if (confirmed == true)
+			if (confirmed)
 			{
 				// The change is written to the stored list and saved, and model is pointed at the
 				// stored instance so later actions see the new state.
