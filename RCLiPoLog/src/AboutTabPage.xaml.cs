@@ -13,7 +13,7 @@ namespace RCLiPoLog
             InitializeComponent();
             // On iOS the privacy notice describes Android permissions and the NFC help does not
             // apply, so both buttons are hidden there.
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
             {
                 this.Title = Data.Translate("About");
                 buttonPrivacy.IsVisible = false;

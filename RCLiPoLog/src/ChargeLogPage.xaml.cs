@@ -22,7 +22,7 @@ namespace RCLiPoLog
         {
             InitializeComponent();
 
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
             {
                 IconImageSource = "Lines";
             }

@@ -19,7 +19,7 @@ namespace RCLiPoLog
 			InitializeComponent ();
 			this.parentPage = parent;
 
-			if( Device.RuntimePlatform == "iOS") {
+			if( Device.RuntimePlatform == Device.iOS) {
 				this.IconImageSource = "Log";
 			}
 			this.Title = Data.Translate ("Calendar");

@@ -43,7 +43,7 @@ namespace RCLiPoLog
 		{
 			InitializeComponent();
 
-			if (Device.RuntimePlatform == "iOS")
+			if (Device.RuntimePlatform == Device.iOS)
 			{
 				this.IconImageSource = "Chart";
 			}

@@ -25,7 +25,7 @@ namespace RCLiPoLog
         {
             InitializeComponent();
             parentPage = parent;
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
                 IconImageSource = "Lines";
 
             Title = "Log";

@@ -28,7 +28,7 @@ namespace RCLiPoLog
             {
                 // iOS titles the page with the model's name; other platforms use the translated
                 // "Log".
-                Title = Device.RuntimePlatform == "iOS" ? model.Name : Data.Translate("Log");
+                Title = Device.RuntimePlatform == Device.iOS ? model.Name : Data.Translate("Log");
             }
 
             // Tab order is summary (all models only), calendar, chart, log.

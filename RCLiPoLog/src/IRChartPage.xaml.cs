@@ -21,7 +21,7 @@ namespace RCLiPoLog
         public IRChartPage (List<Battery> b)
         {
             InitializeComponent ();
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
                 IconImageSource = "Chart";
             Title = Data.Translate("IRTests");
             batteries = b;

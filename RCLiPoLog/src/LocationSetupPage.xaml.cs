@@ -68,7 +68,7 @@ namespace RCLiPoLog
 
             // On iOS a single pin is placed at the starting centre. On other platforms a pin
             // appears only after the map pans.
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
             {
                 MyMap.Pins.Clear();
                 Pin pin = new Pin

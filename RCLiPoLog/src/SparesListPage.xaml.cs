@@ -18,7 +18,7 @@ namespace RCLiPoLog
 
             model = m;
             // iOS gets the short title without the model name.
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
                 Title = Data.Translate("Spares");
             else
                 Title = m.Name + " " + Data.Translate("Spares");

@@ -16,7 +16,7 @@ namespace RCLiPoLog
 		{
 			InitializeComponent ();
 			model = m;
-			if (Device.RuntimePlatform == "iOS") {
+			if (Device.RuntimePlatform == Device.iOS) {
 				Title = Data.Translate ("TaskList");
 			} else {
 				Title = model.Name + " " + Data.Translate ("TaskList");
