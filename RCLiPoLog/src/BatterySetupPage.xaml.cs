@@ -57,8 +57,8 @@ namespace RCLiPoLog
                 batteryParallel.Items.Add(string.Format("{0}P", pc));
             }
 
-            modelDelete.IsVisible = !newBattery;
-            modelClone.IsVisible = !newBattery;
+            batteryDelete.IsVisible = !newBattery;
+            batteryClone.IsVisible = !newBattery;
             tagGroup.IsVisible = Data.tagsActivated;
 
             if (Data.options.LargeText)
@@ -171,7 +171,7 @@ namespace RCLiPoLog
 
             // Leaving the page by the back button saves the form whenever it is valid. Cancel and
             // Clone prevent this, and so does an earlier explicit save, tracked by savedData.
-            if (!savedData && !cancelClicked && !cloneClicked && modelSave.IsEnabled)
+            if (!savedData && !cancelClicked && !cloneClicked && batterySave.IsEnabled)
             {
                 SaveData();
             }
@@ -214,7 +214,7 @@ namespace RCLiPoLog
             flightsPerChargeGrid.IsVisible = (rxPack.IsToggled || txPack.IsToggled);
             // Save needs capacity, chemistry, cell count and discharge rating. It also needs
             // flights per charge, but only when the pack is marked for Rx or Tx.
-            modelSave.IsEnabled = (
+            batterySave.IsEnabled = (
                 (batteryCapacity.Text?.Length > 0) &&
                 (batteryType.SelectedIndex >= 0) &&
                 (batteryCells.SelectedIndex >= 0) &&
@@ -602,7 +602,7 @@ namespace RCLiPoLog
 
         private async void OnCancel(System.Object sender, System.EventArgs e)
         {
-            modelCancel.IsEnabled = modelSave.IsEnabled = modelDelete.IsEnabled = false;
+            batteryCancel.IsEnabled = batterySave.IsEnabled = batteryDelete.IsEnabled = false;
 
             scanningQRCode = false;
 
@@ -612,7 +612,7 @@ namespace RCLiPoLog
 
         private async void OnSave(System.Object sender, System.EventArgs e)
         {
-            modelCancel.IsEnabled = modelSave.IsEnabled = modelDelete.IsEnabled = false;
+            batteryCancel.IsEnabled = batterySave.IsEnabled = batteryDelete.IsEnabled = false;
 
             scanningQRCode = false;
 
@@ -629,7 +629,7 @@ namespace RCLiPoLog
                 return;
             }
 
-            modelCancel.IsEnabled = modelSave.IsEnabled = modelDelete.IsEnabled = false;
+            batteryCancel.IsEnabled = batterySave.IsEnabled = batteryDelete.IsEnabled = false;
 
             cloneClicked = true;
             SaveData();
@@ -641,7 +641,7 @@ namespace RCLiPoLog
             if (await DisplayAlert(Data.Translate("Delete"), Data.Translate("AreYouSure"), Data.Translate("Yes"), Data.Translate("No")))
             {
 
-                modelCancel.IsEnabled = modelSave.IsEnabled = modelDelete.IsEnabled = false;
+                batteryCancel.IsEnabled = batterySave.IsEnabled = batteryDelete.IsEnabled = false;
 
                 deleteClicked = true;
 

@@ -115,7 +115,7 @@ namespace RCLiPoLog
             {
                 // Leaving the page any way other than Cancel or Delete saves automatically, as
                 // long as the form is complete enough to enable Save.
-                if (!cancelClicked && modelSave.IsEnabled)
+                if (!cancelClicked && batterySave.IsEnabled)
                 {
                     SaveData();
                 }
@@ -126,7 +126,7 @@ namespace RCLiPoLog
         {
             // Save needs at least two real packs and a chosen configuration. OnDisappearing also
             // checks this flag, so an incomplete form is never auto-saved.
-            modelSave.IsEnabled = (Pack1.SelectedIndex > 0 && Pack2.SelectedIndex > 0 && configuration.SelectedIndex >= 0);
+            batterySave.IsEnabled = (Pack1.SelectedIndex > 0 && Pack2.SelectedIndex > 0 && configuration.SelectedIndex >= 0);
 
             foreach(var p in selectPack)
             {
@@ -150,7 +150,7 @@ namespace RCLiPoLog
 
         protected async void OnSave(object sender, EventArgs e)
         {
-            modelCancel.IsEnabled = modelSave.IsEnabled = modelDelete.IsEnabled = false;
+            batteryCancel.IsEnabled = batterySave.IsEnabled = batteryDelete.IsEnabled = false;
 
             scanningQRCode = false;
 
